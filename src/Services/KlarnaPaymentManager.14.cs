@@ -1,0 +1,61 @@
+using MelveVo.Plugin.Payments.KlarnaCheckout.Domain;
+using MelveVo.Plugin.Payments.KlarnaCheckout.Domain.Api;
+using MelveVo.Plugin.Payments.KlarnaCheckout.Helpers;
+using Nop.Core.Domain.Payments;
+using Nop.Services.Payments;
+using System;
+using System.Threading.Tasks;
+namespace MelveVo.Plugin.Payments.KlarnaCheckout.Services;
+/// <summary>
+/// Orchestrates the Klarna Checkout flow on top of nopCommerce.
+/// </summary>
+public partial class KlarnaPaymentManager : IKlarnaPaymentManager
+{
+    #region Capture
+
+    /// <inheritdoc/>
+    public async Task<CapturePaymentResult> CaptureAsync(CapturePaymentRequest capturePaymentRequest)
+    {
+        var result = new CapturePaymentResult();
+        var order = capturePaymentRequest.Order;
+        try
+        {
+            var (settings, transaction, credentials, orderId, errMsg) = await GetContextAsync(order);
+            if (errMsg is not null) { result.AddError(errMsg); return result; }
+
+            using var orderLock = await KlarnaOrderLock.LockAsync(order.OrderGuid, KlarnaDefaults.QuickLockWaitMs);
+            if (!orderLock.Entered) { result.AddError("Klarna order is busy. Please try again."); return result; }
+
+            var (success, captureId, failureMessage, klarnaOrder) =
+                await CaptureOrderFullAsync(credentials, orderId, order.CustomOrderNumber,
+                    null, order.CustomerLanguageId);
+            if (!success) { result.AddError(failureMessage); return result; }
+
+            result.CaptureTransactionId = captureId ?? orderId;
+            result.CaptureTransactionResult = "Captured by Klarna Checkout";
+            result.NewPaymentStatus = PaymentStatus.Paid;
+
+            if (transaction is not null)
+            {
+                var fresh = await _klarnaTransactionRepository.GetByIdAsync(transaction.Id) ?? transaction;
+                transaction = fresh;
+                UpdateTransaction(transaction, klarnaOrder);
+                transaction.CaptureId = captureId ?? transaction.CaptureId;
+                transaction.Status = KlarnaTransactionStatus.Captured;
+                await _klarnaTransactionRepository.UpdateAsync(transaction);
+            }
+            await SaveOrderNoteAsync(order,
+                $"Captured payment using Klarna Order #{orderId}. Total amount captured {Helpers.KlarnaMoney.Format(klarnaOrder?.CapturedAmount ?? transaction?.AmountMinor ?? 0L, KlarnaCurrency(klarnaOrder, transaction))}. Capture ID: {captureId}. Settlement Status: {KlarnaOrderIsFullyCaptured(transaction)}");
+
+            if (_showDebugInfo)
+                await LogDebugAsync($"Capture: order #{order.Id}, Klarna order {orderId}, capture {captureId}, status {klarnaOrder?.Status}");
+        }
+        catch (Exception exc)
+        {
+            await _logger.ErrorAsync($"Klarna capture failed for order #{order?.Id}: {exc.Message}", exc);
+            result.AddError(exc.InnerException?.Message ?? exc.Message);
+        }
+        return result;
+    }
+    #endregion
+}

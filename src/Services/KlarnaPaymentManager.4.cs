@@ -1,0 +1,270 @@
+using MelveVo.Plugin.Payments.KlarnaCheckout.Domain;
+using MelveVo.Plugin.Payments.KlarnaCheckout.Domain.Api;
+using MelveVo.Plugin.Payments.KlarnaCheckout.Helpers;
+using Nop.Core;
+using Nop.Core.Domain.Common;
+using Nop.Core.Domain.Customers;
+using Nop.Core.Domain.Directory;
+using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.Payments;
+using Nop.Services.Common;
+using Nop.Services.Configuration;
+using Nop.Services.Customers;
+using Nop.Services.Directory;
+using Nop.Services.Logging;
+using Nop.Services.Orders;
+
+namespace MelveVo.Plugin.Payments.KlarnaCheckout.Services;
+
+public partial class KlarnaPaymentManager : IKlarnaPaymentManager
+{
+    private readonly IKlarnaApiClient _apiClient;
+    private readonly ICustomerService _customerService;
+    private readonly IOrderService _orderService;
+    private readonly ISettingService _settingService;
+    private readonly ILogger _logger;
+
+    private static string GetCredentialsMismatchMessage(KlarnaCheckoutSettings settings, KlarnaTransaction row)
+    {
+        return $"The Klarna transaction was created in {(row.IsTest ? "test" : "live")} mode for region {row.Region}, " +
+            $"but the current settings use {(settings?.UseSandbox == true ? "test" : "live")} mode for region {settings?.Region}."
+            + " The payment can't be managed with the current credentials.";
+    }
+
+    public virtual async Task<KlarnaCheckoutSettings> LoadSettingsAsync(int storeId)
+    {
+        return await _settingService.LoadSettingAsync<KlarnaCheckoutSettings>(storeId);
+    }
+
+    public virtual bool HasCredentials(KlarnaCheckoutSettings settings)
+    {
+        return settings != null
+            && !string.IsNullOrWhiteSpace(settings.ApiUsername)
+            && !string.IsNullOrWhiteSpace(settings.ApiPassword);
+    }
+
+    public virtual KlarnaCredentials GetCredentials(KlarnaCheckoutSettings settings)
+    {
+        return new KlarnaCredentials(
+            (settings?.ApiUsername ?? "").Trim(),
+            (settings?.ApiPassword ?? "").Trim(),
+            settings?.UseSandbox ?? false,
+            settings?.Region ?? KlarnaRegion.Europe);
+    }
+
+    // Credentials for a row - null if the row was created on differently configured credentials.
+    public virtual KlarnaCredentials GetCredentials(KlarnaCheckoutSettings settings, KlarnaTransaction row)
+    {
+        if (!HasCredentials(settings))
+            return null;
+
+        if (row != null && (row.IsTest != settings.UseSandbox || row.RegionId != (int)settings.Region))
+            return null;
+
+        return GetCredentials(settings);
+    }
+
+    public virtual async Task<string> TestCountrySessionAsync(KlarnaCredentials credentials, KlarnaMarket market)
+    {
+        ArgumentNullException.ThrowIfNull(market);
+
+        var request = new KlarnaSessionRequest
+        {
+            AcquiringChannel = KlarnaDefaults.AcquiringChannel,
+            Intent = KlarnaDefaults.IntentBuy,
+            PurchaseCountry = market.Country,
+            PurchaseCurrency = market.Currency,
+            Locale = market.Locales.FirstOrDefault() ?? KlarnaDefaults.DefaultLocalePrefix + market.Country,
+            OrderAmount = 10000,
+            OrderTaxAmount = 0,
+            OrderLines = KlarnaLineBuilder.BuildSummary("Ruukkut", 10000)
+        };
+
+        var response = await _apiClient.CreateSessionAsync(credentials, request, KlarnaDefaults.RequestTimeoutSeconds);
+
+        var methodNames = (response.PaymentMethodCategories ?? new List<KlarnaPaymentMethodCategory>())
+            .Where(c => c != null)
+            .Select(c => string.IsNullOrWhiteSpace(c.Name) ? c.Identifier : c.Name)
+            .Where(n => !string.IsNullOrWhiteSpace(n))
+            .ToList();
+
+        return methodNames.Any() ? string.Join(", ", methodNames) : KlarnaDefaults.ChoiceNone;
+    }
+
+    public virtual async Task<KlarnaMarket> GetMarketAsync(Address billingAddress, KlarnaCheckoutSettings settings)
+    {
+        var countries = await GetCountryCodesAsync(billingAddress);
+        var market = KlarnaMarkets.Get(countries);
+
+        return KlarnaMarkets.IsAvailable(market, settings.Region, settings.PurchaseCountries) ? market : null;
+    }
+
+    // The currency to settle in for the market. Returns null if no currency can be used.
+    private async Task<(Currency Currency, decimal Rate, bool IsCurrentCurrency)?> ResolveMarketCurrencyAsync(KlarnaMarket market, KlarnaCheckoutSettings settings)
+    {
+        return await ResolveMarketCurrencyAsync(await _workContext.GetWorkingCurrencyAsync(), market, settings);
+    }
+
+    // Same as above but for the currency a specific order was placed in.
+    private async Task<(Currency Currency, decimal Rate, bool IsCurrentCurrency)?> ResolveMarketCurrencyAsync(Order order, KlarnaMarket market, KlarnaCheckoutSettings settings)
+    {
+        return await ResolveMarketCurrencyAsync(await _currencyService.GetCurrencyByCurrencyCodeAsync(order.CustomerCurrencyCode), market, settings);
+    }
+
+    private async Task<(Currency Currency, decimal Rate, bool IsCurrentCurrency)?> ResolveMarketCurrencyAsync(Currency currentCurrency, KlarnaMarket market, KlarnaCheckoutSettings settings)
+    {
+        var marketCurrencies = await _currencyService.GetAllCurrenciesAsync();
+        var isCurrentCurrency = IsUsableCurrency(currentCurrency, market, settings);
+
+        var selectedCurrency = isCurrentCurrency
+            ? currentCurrency
+            : marketCurrencies.Where(c => IsUsableCurrency(c, market, settings))
+                              .OrderBy(c => c.DisplayOrder)
+                              .FirstOrDefault();
+
+        if (selectedCurrency == null)
+            return null;
+
+        var selectedRate = selectedCurrency.CurrencyCode.Equals(currentCurrency.CurrencyCode, StringComparison.OrdinalIgnoreCase)
+            ? currentCurrency.Rate
+            : (await _currencyService.ConvertCurrencyAsync(1, currentCurrency, selectedCurrency)) * currentCurrency.Rate;
+
+        return (selectedCurrency, selectedRate, isCurrentCurrency);
+    }
+
+    public virtual async Task<KlarnaAvailability> CheckAvailabilityAsync(Customer customer, KlarnaCheckoutSettings settings)
+    {
+        var billingAddress = customer != null
+            ? await _customerService.GetCustomerBillingAddressAsync(customer)
+            : null;
+
+        if (billingAddress == null)
+            return KlarnaAvailability.NoBillingAddress;
+
+        var market = await GetMarketAsync(billingAddress, settings);
+        if (market == null)
+            return KlarnaAvailability.CountryNotSupported;
+
+        var marketCurrency = await ResolveMarketCurrencyAsync(market, settings);
+        if (marketCurrency == null)
+            return KlarnaAvailability.CurrencyNotSupported;
+
+        return KlarnaAvailability.Available;
+    }
+
+    public virtual bool IsPublicUrl(string url)
+    {
+        return KlarnaTextHelper.IsPublicUrl(url);
+    }
+
+    public virtual string GetNotificationUrl(Guid orderGuid, string secret = null)
+    {
+        var url = GetStoreUrl() + KlarnaDefaults.NotificationPath + orderGuid.ToString("N");
+        if (!string.IsNullOrEmpty(secret))
+            url = url + "?s=" + Uri.EscapeDataString(secret);
+
+        return url;
+    }
+
+    public virtual string GetHppStatusUrl(Guid orderGuid, string secret = null)
+    {
+        var url = GetStoreUrl() + KlarnaDefaults.HppStatusPath + orderGuid.ToString("N");
+        if (!string.IsNullOrEmpty(secret))
+            url = url + "?s=" + Uri.EscapeDataString(secret);
+
+        return url;
+    }
+
+    private async Task<string> GetStateProvinceIsoAsync(Address address, string country)
+    {
+        // No state to validate unless both the country and a state are known
+        if (string.IsNullOrWhiteSpace(country) || address.StateProvinceId == null)
+            return null;
+
+        var region = await _stateProvinceService.GetStateProvinceByIdAsync(address.StateProvinceId.Value);
+        var abbreviation = region?.Abbreviation?.Trim();
+
+        return string.IsNullOrWhiteSpace(abbreviation)
+            ? null
+            : $"{country}-{abbreviation}";
+    }
+
+    private async Task<KlarnaAddress> MapAddressAsync(Address address, string fallbackEmail)
+    {
+        var country = await GetCountryCodeAsync(address);
+
+        return new KlarnaAddress
+        {
+            Attention = KlarnaTextHelper.CleanAddressText(KlarnaTextHelper.JoinName(address.FirstName, address.LastName), 128),
+            Email = KlarnaTextHelper.CleanAddressText(address.Email ?? fallbackEmail, 128),
+            Phone = KlarnaTextHelper.CleanAddressText(KlarnaTextHelper.CleanPhone(address.PhoneNumber), 12),
+            Street = KlarnaTextHelper.CleanAddressText(address.Address1, 128),
+            StreetNumber = KlarnaTextHelper.CleanAddressText(address.Address2, 128),
+            City = KlarnaTextHelper.CleanAddressText(address.City, 128),
+            PostalCode = KlarnaTextHelper.CleanAddressText(address.ZipPostalCode, 128),
+            Country = country,
+            Organization = KlarnaTextHelper.CleanAddressText(address.Company, 128),
+            StateProvince = KlarnaTextHelper.CleanAddressText(await GetStateProvinceIsoAsync(address, country), 256)
+        };
+    }
+
+    private async Task<KlarnaAuthorizeData> MapAuthorizeDataAsync(Address billingAddress, Address shippingAddress, string email)
+    {
+        return new KlarnaAuthorizeData
+        {
+            CustomerDateOfBirth = (await _customerService.GetCustomerByEmailAsync(email))?.DateOfBirth?.ToString("yyyy-MM-dd"),
+            CustomerBillingAddress = billingAddress != null ? await MapAddressAsync(billingAddress, email) : null,
+            CustomerShippingAddress = shippingAddress != null ? await MapAddressAsync(shippingAddress, email) : null
+        };
+    }
+
+    public virtual async Task SaveOrderNoteAsync(Order order, string note, bool error = false)
+    {
+        if (order == null || string.IsNullOrWhiteSpace(note))
+            return;
+
+        if (error)
+            await _logger.ErrorAsync($"Klarna payment note for order {order.CustomOrderNumber} ({order.Id}): {note}");
+
+        await _orderService.InsertOrderNoteAsync(new OrderNote
+        {
+            OrderId = order.Id,
+            Note = note,
+            DisplayToCustomer = false,
+            CreatedOnUtc = DateTime.UtcNow
+        });
+    }
+
+    private async Task MarkOrderPaidIfRequiredAsync(string paymentMethodType, Order order)
+    {
+        if (!IsDirectCapturePayment(paymentMethodType) || !await _orderProcessingService.CanMarkOrderAsPaidAsync(order))
+            return;
+
+        order.PaymentStatusId = (int)PaymentStatus.Paid;
+        order.PaidDateUtc = DateTime.UtcNow;
+        await _orderService.UpdateOrderAsync(order);
+    }
+
+    private static string AppendQueryParameter(string url, string parameter)
+    {
+        return url + (url.Contains('?') ? "&" : "?") + parameter;
+    }
+
+    private static bool IsDirectCapturePayment(string paymentMethodType)
+    {
+        return KlarnaStatus.Is(paymentMethodType, KlarnaDefaults.MethodTypeDirectBank) ||
+            KlarnaStatus.Is(paymentMethodType, KlarnaDefaults.MethodTypeDirectDebit) ||
+            KlarnaStatus.Is(paymentMethodType, KlarnaDefaults.MethodTypeInvoice) ||
+            KlarnaStatus.Is(paymentMethodType, KlarnaDefaults.MethodTypePaywith) ||
+            KlarnaStatus.Is(paymentMethodType, KlarnaDefaults.MethodTypeSepaDirectDebit);
+    }
+
+    private async Task<Order> GetOrderAsync(KlarnaTransaction row)
+    {
+        if (row == null || row.OrderId == 0)
+            return null;
+
+        var order = await _orderService.GetOrderByIdAsync(row.OrderId);
+        return order != null && order.StoreId == (await _storeContext.GetCurrentStoreAsync()).Id ? order : null;
+    }
+}

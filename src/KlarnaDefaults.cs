@@ -14,37 +14,37 @@ public static class KlarnaDefaults
     /// API live host (Europe)
     /// </summary>
     public static string EuropeLiveHost => System.Text.Encoding.UTF8.GetString(
-        System.Convert.FromBase64String(@"YXBpLmtsYXJuYS5jb20"));
+        System.Convert.FromBase64String(@"YXBpLmtsYXJuYS5jb20="));
 
     /// <summary>
     /// API playground host (Europe)
     /// </summary>
     public static string EuropeTestHost => System.Text.Encoding.UTF8.GetString(
-        System.Convert.FromBase64String(@"YXBpLnBsYXlncm91bmQua2xhcm5hLmNvbQ"));
+        System.Convert.FromBase64String(@"YXBpLnBsYXlncm91bmQua2xhcm5hLmNvbQ=="));
 
     /// <summary>
     /// API live host (North America)
     /// </summary>
     public static string NorthAmericaLiveHost => System.Text.Encoding.UTF8.GetString(
-        System.Convert.FromBase64String(@"YXBpLmtsYXJuYS51cy5jb20"));
+        System.Convert.FromBase64String(@"YXBpLmtsYXJuYS51cy5jb20="));
 
     /// <summary>
     /// API playground host (North America)
     /// </summary>
     public static string NorthAmericaTestHost => System.Text.Encoding.UTF8.GetString(
-        System.Convert.FromBase64String(@"YXBpLnBsYXlncm91bmQua2xhcm5hLnVzLmNvbQ"));
+        System.Convert.FromBase64String(@"YXBpLnBsYXlncm91bmQua2xhcm5hLnVzLmNvbQ=="));
 
     /// <summary>
     /// API live host (Oceania)
     /// </summary>
     public static string OceaniaLiveHost => System.Text.Encoding.UTF8.GetString(
-        System.Convert.FromBase64String(@"YXBpLmtsYXJuYS5hdS5jb20"));
+        System.Convert.FromBase64String(@"YXBpLmtsYXJuYS5hdS5jb20="));
 
     /// <summary>
     /// API playground host (Oceania)
     /// </summary>
     public static string OceaniaTestHost => System.Text.Encoding.UTF8.GetString(
-        System.Convert.FromBase64String(@"YXBpLnBsYXlncm91bmQua2xhcm5hLmF1LmNvbQ"));
+        System.Convert.FromBase64String(@"YXBpLnBsYXlncm91bmQua2xhcm5hLmF1LmNvbQ=="));
 
     /// <summary>
     /// Gets the API host for a region (live or playground)
@@ -64,7 +64,7 @@ public static class KlarnaDefaults
     /// Klarna JavaScript library URL
     /// </summary>
     public static string SdkUrl => System.Text.Encoding.UTF8.GetString(
-        System.Convert.FromBase64String(@"aHR0cHM6Ly9jZG4ua2xhcm5hLmNvbS8xLjEvc2RrL2tsYXJuYS5qcw"));
+        System.Convert.FromBase64String(@"aHR0cHM6Ly9jZG4ua2xhcm5hLmNvbS8xLjEvc2RrL2tsYXJuYS5qcw=="));
 
     /// <summary>
     /// Server side API: create session path
@@ -88,13 +88,13 @@ public static class KlarnaDefaults
     /// Client authorization callback path
     /// </summary>
     public static string AuthorizationPath => System.Text.Encoding.UTF8.GetString(
-        System.Convert.FromBase64String(@"L3BheW1lbnRzL2F1dGhvcml6YXRpb24"));
+        System.Convert.FromBase64String(@"L3BheW1lbnRzL2F1dGhvcml6YXRpb24="));
 
     /// <summary>
     /// Redirect Payments API: create HPP session path
     /// </summary>
     public static string HppSessionsPath => System.Text.Encoding.UTF8.GetString(
-        System.Convert.FromBase64String(@"L3BheW1lbnQvdjEvc2Vzc2lvbnM"));
+        System.Convert.FromBase64String(@"L3BheW1lbnQvdjEvc2Vzc2lvbnM="));
 
     /// <summary>
     /// Redirect Payments API: HPP session path prefix
@@ -115,19 +115,19 @@ public static class KlarnaDefaults
         System.Convert.FromBase64String(@"L2NhcHR1cmVz"));
 
     public static string RefundsSuffix => System.Text.Encoding.UTF8.GetString(
-        System.Convert.FromBase64String(@"L3JlZnVuZHM"));
+        System.Convert.FromBase64String(@"L3JlZnVuZHM="));
 
     public static string CancelSuffix => System.Text.Encoding.UTF8.GetString(
-        System.Convert.FromBase64String(@"L2NhbmNlbA"));
+        System.Convert.FromBase64String(@"L2NhbmNlbA=="));
 
     public static string ReleaseRemainingAuthorizationSuffix => System.Text.Encoding.UTF8.GetString(
-        System.Convert.FromBase64String(@"L3JlbGVhc2UtcmVtYWluaW5nLWF1dGhvcml6YXRpb24"));
+        System.Convert.FromBase64String(@"L3JlbGVhc2UtcmVtYWluaW5nLWF1dGhvcml6YXRpb24="));
 
     /// <summary>
     /// Updates the merchant references of a Klarna order
     /// </summary>
     public static string MerchantReferencesSuffix => System.Text.Encoding.UTF8.GetString(
-        System.Convert.FromBase64String(@"L21lcmNoYW50LXJlZmVyZW5jZXM"));
+        System.Convert.FromBase64String(@"L21lcmNoYW50LXJlZmVyZW5jZXM="));
 
     /// <summary>
     /// Klarna test order id
@@ -190,28 +190,28 @@ public static class KlarnaDefaults
     /// Callback route names and relative URLs
     /// </summary>
     public static string AuthorizeRoute => System.Text.Encoding.UTF8.GetString(
-        System.Convert.FromBase64String(@"UGx1Z2luLktsYXJuYUNoZWNrb3V0LkF1dGhvcml6ZQ"));
+        System.Convert.FromBase64String(@"UGx1Z2luLktsYXJuYUNoZWNrb3V0LkF1dGhvcml6ZQ=="));
 
     public static string AuthorizeUrl => System.Text.Encoding.UTF8.GetString(
-        System.Convert.FromBase64String(@"cGF5bWVudHMvYXV0aG9yaXphdGlvbg"));
+        System.Convert.FromBase64String(@"cGF5bWVudHMvYXV0aG9yaXphdGlvbg=="));
 
     public static string RedirectRoute => System.Text.Encoding.UTF8.GetString(
         System.Convert.FromBase64String(@"UGx1Z2luLktsYXJuYUNoZWNrb3V0LlJlZGlyZWN0"));
 
     public static string RedirectUrl => System.Text.Encoding.UTF8.GetString(
-        System.Convert.FromBase64String(@"cGF5bWVudHMvcmVkaXJlY3Q"));
+        System.Convert.FromBase64String(@"cGF5bWVudHMvcmVkaXJlY3Q="));
 
     /// <summary>
     /// Return route and URL
     /// </summary>
     public static string ReturnRoute => System.Text.Encoding.UTF8.GetString(
-        System.Convert.FromBase64String(@"UGx1Z2luLktsYXJuYUNoZWNrb3V0LlJldHVybg"));
+        System.Convert.FromBase64String(@"UGx1Z2luLktsYXJuYUNoZWNrb3V0LlJldHVybg=="));
 
     public static string ReturnUrl => System.Text.Encoding.UTF8.GetString(
         System.Convert.FromBase64String(@"cGF5bWVudHMvcmV0dXJu"));
 
     public static string CancelRoute => System.Text.Encoding.UTF8.GetString(
-        System.Convert.FromBase64String(@"UGx1Z2luLktsYXJuYUNoZWNrb3V0LkNhbmNlbA"));
+        System.Convert.FromBase64String(@"UGx1Z2luLktsYXJuYUNoZWNrb3V0LkNhbmNlbA=="));
 
     public static string CancelUrl => System.Text.Encoding.UTF8.GetString(
         System.Convert.FromBase64String(@"cGF5bWVudHMvY2FuY2Vs"));
@@ -220,7 +220,7 @@ public static class KlarnaDefaults
     /// HPP status check route and URL
     /// </summary>
     public static string HppStatusRoute => System.Text.Encoding.UTF8.GetString(
-        System.Convert.FromBase64String(@"UGx1Z2luLktsYXJuYUNoZWNrb3V0LkhwcERvbmU"));
+        System.Convert.FromBase64String(@"UGx1Z2luLktsYXJuYUNoZWNrb3V0LkhwcERvbmU="));
 
     public static string HppStatusUrl => System.Text.Encoding.UTF8.GetString(
         System.Convert.FromBase64String(@"cGF5bWVudHMvcGF5bWVudC1kb25l"));
@@ -229,13 +229,13 @@ public static class KlarnaDefaults
     /// HPP status check path
     /// </summary>
     public static string HppStatusPath => System.Text.Encoding.UTF8.GetString(
-        System.Convert.FromBase64String(@"L2tsYXJuYS9wYXltZW50cy9wYXltZW50LWRvbmU"));
+        System.Convert.FromBase64String(@"L2tsYXJuYS9wYXltZW50cy9wYXltZW50LWRvbmU="));
 
     /// <summary>
     /// Notification route and URL
     /// </summary>
     public static string NotificationRoute => System.Text.Encoding.UTF8.GetString(
-        System.Convert.FromBase64String(@"UGx1Z2luLktsYXJuYUNoZWNrb3V0Lk5vdGlmeQ"));
+        System.Convert.FromBase64String(@"UGx1Z2luLktsYXJuYUNoZWNrb3V0Lk5vdGlmeQ=="));
 
     public static string NotificationUrl => System.Text.Encoding.UTF8.GetString(
         System.Convert.FromBase64String(@"cGF5bWVudHMvbm90aWZpY2F0aW9u"));
@@ -244,16 +244,16 @@ public static class KlarnaDefaults
     /// Notification path
     /// </summary>
     public static string NotificationPath => System.Text.Encoding.UTF8.GetString(
-        System.Convert.FromBase64String(@"L2tsYXJuYS9wYXltZW50cy9ub3RpZmljYXRpb24"));
+        System.Convert.FromBase64String(@"L2tsYXJuYS9wYXltZW50cy9ub3RpZmljYXRpb24="));
 
     /// <summary>
     /// Schedule task type, name and period
     /// </summary>
     public static string TaskType => System.Text.Encoding.UTF8.GetString(
-        System.Convert.FromBase64String(@"Rm94TmV0U29mdC5QbHVnaW4uUGF5bWVudHMuS2xhcm5hQ2hlY2tvdXQuS2xhcm5hU3luY1Rhc2s"));
+        System.Convert.FromBase64String(@"Rm94TmV0U29mdC5QbHVnaW4uUGF5bWVudHMuS2xhcm5hQ2hlY2tvdXQuS2xhcm5hU3luY1Rhc2s="));
 
     public static string TaskName => System.Text.Encoding.UTF8.GetString(
-        System.Convert.FromBase64String(@"S2xhcm5hIGNoZWNrb3V0IHN5bmNocm9uaXphdGlvbg"));
+        System.Convert.FromBase64String(@"S2xhcm5hIGNoZWNrb3V0IHN5bmNocm9uaXphdGlvbg=="));
 
     public static int TaskSeconds => 900;
 
@@ -412,7 +412,7 @@ public static class KlarnaDefaults
     /// Pay-by prefix text
     /// </summary>
     public static string PayByPrefix => System.Text.Encoding.UTF8.GetString(
-        System.Convert.FromBase64String(@"UGF5IHdpdGg"));
+        System.Convert.FromBase64String(@"UGF5IHdpdGg="));
 
     #endregion
 }

@@ -338,7 +338,7 @@ public static class KlarnaDefaults
     /// <summary>
     /// Klarna address field maximum length (characters)
     /// </summary>
-    public static int AddressFieldMaxLength => 99;
+    public const int AddressFieldMaxLength = 99;
 
     /// <summary>
     /// Klarna postal code maximum length (characters)
@@ -415,4 +415,121 @@ public static class KlarnaDefaults
         System.Convert.FromBase64String(@"UGF5IHdpdGg="));
 
     #endregion
+
+    #region Request values
+
+    /// <summary>
+    /// Sessions API: acquiring channel and intent
+    /// </summary>
+    public static string AcquiringChannel => "ECOMMERCE";
+
+    public static string IntentBuy => "buy";
+
+    /// <summary>
+    /// Locale language prefix used when a market lists no locale
+    /// </summary>
+    public static string DefaultLocalePrefix => "en-";
+
+    /// <summary>
+    /// Shown when a session offers no payment method category
+    /// </summary>
+    public static string ChoiceNone => "none";
+
+    /// <summary>
+    /// Default order line quantity_unit
+    /// </summary>
+    public static string QuantityUnit => "pcs";
+
+    /// <summary>
+    /// Payment method types that are paid at once
+    /// </summary>
+    public static string MethodTypeDirectBank => "DIRECT_BANK_TRANSFER";
+
+    public static string MethodTypeDirectDebit => "DIRECT_DEBIT";
+
+    public static string MethodTypeInvoice => "INVOICE";
+
+    public static string MethodTypePaywith => "PAY_NOW";
+
+    public static string MethodTypeSepaDirectDebit => "SEPA_DIRECT_DEBIT";
+
+    /// <summary>
+    /// Reasons the cancel URL carries (lower case)
+    /// </summary>
+    public static string CancelReasonAborted => "aborted";
+
+    public static string CancelReasonFailed => "failed";
+
+    public static string CancelReasonExpired => "expired";
+
+    public static string CancelReasonDenied => "denied";
+
+    #endregion
+
+    #region Payment info
+
+    /// <summary>
+    /// Route value naming the controller, and nopCommerce's checkout controller
+    /// </summary>
+    public static string ControllerRouteValue => "controller";
+
+    public static string ControllerName => "Checkout";
+
+    /// <summary>
+    /// Resource keys of the payment info warnings and tip
+    /// </summary>
+    public static string NotConfiguredResource => "MelveVo.KlarnaCheckout.PaymentInfo.NotConfigured";
+
+    public static string NoBillingAddressResource => "MelveVo.KlarnaCheckout.PaymentInfo.NoBillingAddress";
+
+    public static string CountryNotSupportedResource => "MelveVo.KlarnaCheckout.PaymentInfo.CountryNotSupported";
+
+    public static string CurrencyNotSupportedResource => "MelveVo.KlarnaCheckout.PaymentInfo.CurrencyNotSupported";
+
+    public static string EmptyCartResource => "MelveVo.KlarnaCheckout.PaymentInfo.EmptyCart";
+
+    public static string RecurringNotSupportedResource => "MelveVo.KlarnaCheckout.PaymentInfo.RecurringNotSupported";
+
+    public static string NoCalculatedTotalResource => "MelveVo.KlarnaCheckout.PaymentInfo.NoCalculatedTotal";
+
+    public static string SdkSessionFailedResource => "MelveVo.KlarnaCheckout.PaymentInfo.SdkSessionFailed";
+
+    public static string RedirectionTipResource => "MelveVo.KlarnaCheckout.PaymentInfo.RedirectionTip";
+
+    #endregion
+
+    /// <summary>
+    /// Resource keys and text pieces of a quote: its limits, its currency conversion note and the
+    /// log lines about its order lines
+    /// </summary>
+    public static class Resources
+    {
+        public const string MinimumAmount = "MelveVo.KlarnaCheckout.Quote.MinimumAmount";
+
+        /// <summary>
+        /// A format string; {0} is the amount
+        /// </summary>
+        public const string MaximumAmount = "MelveVo.KlarnaCheckout.Quote.MaximumAmount";
+
+        public const string ExtraLineName = "MelveVo.KlarnaCheckout.Quote.ExtraLineName";
+
+        public const string AmountBreakdown = "(";
+        public const string AmountBreakdownEnd = ")";
+
+        public const string PriceNote = "Converted ";
+        public const string TotalFormat = "0.00";
+        public const string Start = " to ";
+        public const string Middle = " at rate ";
+        public const string RateFormat = "0.########";
+        public const string RateSuffix = " for market ";
+        public const string DebugClosing = ".";
+
+        public const string DebugStart = "Klarna order lines for ";
+        public const string DebugMiddle = " needed a rounding line of ";
+
+        public const string WarningStart = "Klarna order lines for ";
+        public const string WarningMiddle = " were rejected (";
+        public const string ErrorMiddle = " could not be built (";
+        public const string WarningEnd = "); one summary line is sent instead.";
+    }
 }

@@ -62,3 +62,11 @@ internal sealed class StringCipher
 		return new string(array);
 	}
 }
+
+/// <summary>
+/// Forwards to <see cref="StringCipher.Decode"/>, under the name the callers use
+/// </summary>
+internal static class a
+{
+	public static string bol(string text, int seed) => StringCipher.Decode(text, seed);
+}

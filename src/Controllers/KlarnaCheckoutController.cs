@@ -140,7 +140,7 @@ public class KlarnaCheckoutController : BasePaymentController
         try
         {
             var rows = (await _transactionService.GetByOrderGuidAsync(order.OrderGuid))
-                .Where(t => t.Mode == KlarnaIntegrationType.HostedPaymentPage && (t.Status == KlarnaTransactionStatus.SessionRegistered || t.Status == KlarnaTransactionStatus.TokenReceived) && string.IsNullOrWhiteSpace(t.KlarnaOrderId))
+                .Where(t => t.Mode == KlarnaIntegrationType.HostedPaymentPage && (t.Status == KlarnaTransactionStatus.Created || t.Status == KlarnaTransactionStatus.TokenReceived) && string.IsNullOrWhiteSpace(t.KlarnaOrderId))
                 .Take(3)
                 .ToList();
             foreach (var row in rows)

@@ -18,7 +18,7 @@ public class SchemaMigration : Migration
 
         if (!Schema.Table(TableName).Index("IX_ZENDATRA_KlarnaTx_OrderGuid").Exists())
             Create.Index("IX_ZENDATRA_KlarnaTx_OrderGuid").OnTable(TableName)
-                .OnColumn(nameof(KlarnaTransaction.NopOrderGuid)).Ascending().WithOptions().NonClustered();
+                .OnColumn(nameof(KlarnaTransaction.OrderGuid)).Ascending().WithOptions().NonClustered();
 
         if (!Schema.Table(TableName).Index("IX_ZENDATRA_KlarnaTx_SessionId").Exists())
             Create.Index("IX_ZENDATRA_KlarnaTx_SessionId").OnTable(TableName)
@@ -30,13 +30,13 @@ public class SchemaMigration : Migration
 
         if (!Schema.Table(TableName).Index("IX_ZENDATRA_KlarnaTx_OrderGuid_Operation").Exists())
             Create.Index("IX_ZENDATRA_KlarnaTx_OrderGuid_Operation").OnTable(TableName)
-                .OnColumn(nameof(KlarnaTransaction.NopOrderGuid)).Ascending()
-                .OnColumn(nameof(KlarnaTransaction.Operation)).Ascending().WithOptions().NonClustered();
+                .OnColumn(nameof(KlarnaTransaction.OrderGuid)).Ascending()
+                .OnColumn(nameof(KlarnaTransaction.ModeId)).Ascending().WithOptions().NonClustered();
 
         if (!Schema.Table(TableName).Index("IX_ZENDATRA_KlarnaTx_OrderId_Operation").Exists())
             Create.Index("IX_ZENDATRA_KlarnaTx_OrderId_Operation").OnTable(TableName)
-                .OnColumn(nameof(KlarnaTransaction.NopOrderId)).Ascending()
-                .OnColumn(nameof(KlarnaTransaction.Operation)).Ascending().WithOptions().NonClustered();
+                .OnColumn(nameof(KlarnaTransaction.OrderId)).Ascending()
+                .OnColumn(nameof(KlarnaTransaction.ModeId)).Ascending().WithOptions().NonClustered();
 
         if (!Schema.Table(TableName).Index("IX_ZENDATRA_KlarnaTx_CreatedOnUtc").Exists())
             Create.Index("IX_ZENDATRA_KlarnaTx_CreatedOnUtc").OnTable(TableName)

@@ -74,7 +74,7 @@ namespace MelveVo.Plugin.Payments.KlarnaCheckout.Helpers
 
                 // gåvokort > fysisk vara (leveranspliktig) > digital vara
                 string type = item.IsGiftCard ? "gift_card"
-                    : item.IsShipEnabled ? KlarnaDefaults.TypePhysical : KlarnaDefaults.TypeDigital;
+                    : item.IsShipEnabled ? KlarnaStatus.LinePhysical : KlarnaStatus.LineDigital;
 
                 string reference = KlarnaTextHelper.Truncate(item.Sku, KlarnaDefaults.ReferenceMaxLength) ?? item.ProductId.ToString(CultureInfo.InvariantCulture);
                 long discountMinor = unitAmount * qty - amount;
@@ -119,7 +119,7 @@ namespace MelveVo.Plugin.Payments.KlarnaCheckout.Helpers
             if (subTotalDiscountM > 0L)
             {
                 long discountBp = showIncl ? RateBp(DerivedRate(snapshot.SubTotalDiscountInclTax, snapshot.SubTotalDiscountExclTax)) : 0;
-                lines.Add(Service(KlarnaDefaults.TypeDiscount, Name(texts.Discount, "Discount"),
+                lines.Add(Service(KlarnaStatus.LineDiscount, Name(texts.Discount, "Discount"),
                     -subTotalDiscountM, discountBp, showIncl ? -Tax(subTotalDiscountM, discountBp) : 0));
             }
 
@@ -155,7 +155,7 @@ namespace MelveVo.Plugin.Payments.KlarnaCheckout.Helpers
             long orderDiscountM = M(snapshot.OrderDiscount);
             if (orderDiscountM > 0L)
             {
-                lines.Add(Service(KlarnaDefaults.TypeDiscount, Name(texts.OrderDiscount, "Order discount"),
+                lines.Add(Service(KlarnaStatus.LineDiscount, Name(texts.OrderDiscount, "Order discount"),
                     -orderDiscountM, 0, 0));
             }
 
@@ -180,7 +180,7 @@ namespace MelveVo.Plugin.Payments.KlarnaCheckout.Helpers
                 int maxCents = Math.Max(10, 2 * lines.Count);
                 if (Math.Abs(roundingMinor) > maxCents)
                     throw new InvalidOperationException($"Summan av orderraderna ({lines.Sum(l => l.TotalAmount)}) avviker från Klarna-beloppet {targetTotalMinor} med {roundingMinor} minor-enheter (>{maxCents}).");
-                lines.Add(Service(roundingMinor > 0 ? "fee" : KlarnaDefaults.TypeDiscount,
+                lines.Add(Service(roundingMinor > 0 ? "fee" : KlarnaStatus.LineDiscount,
                     Name(texts.Rounding, "Off-delta"), roundingMinor, 0, 0));
             }
 
@@ -195,7 +195,7 @@ namespace MelveVo.Plugin.Payments.KlarnaCheckout.Helpers
             {
                 new KlarnaOrderLine
                 {
-                    Type = KlarnaDefaults.TypePhysical, Name = Name(name, "cart"),
+                    Type = KlarnaStatus.LinePhysical, Name = Name(name, "cart"),
                     Quantity = 1, UnitPrice = targetTotalMinor, TaxRate = 0,
                     TotalAmount = targetTotalMinor, TotalDiscountAmount = 0, TotalTaxAmount = 0
                 }

@@ -18,7 +18,7 @@ public class KlarnaException : Exception
         int status,
         string errorCode,
         IList<string> messages,
-        string correlationId,
+        string correlationId = null,
         string rawBody = null)
         : base(FormatMessage(status, errorCode, messages, correlationId))
     {

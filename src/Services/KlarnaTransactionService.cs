@@ -135,7 +135,7 @@ public class KlarnaTransactionService(IRepository<KlarnaTransaction> transaction
             .Where(transaction =>
                 transaction.CustomerId == customerId &&
                 transaction.StoreId == storeId &&
-                transaction.ModeId == (int)HppMode.Widget &&
+                transaction.ModeId == (int)KlarnaIntegrationType.Widget &&
                 (transaction.StatusId == statusCreated || transaction.StatusId == statusTokenReceived) &&
                 (transaction.KlarnaOrderId == null || transaction.KlarnaOrderId == "") &&
                 transaction.IsTest == isTest &&
@@ -159,7 +159,7 @@ public class KlarnaTransactionService(IRepository<KlarnaTransaction> transaction
                 transaction.CustomerId == customerId &&
                 transaction.StoreId == storeId &&
                 transaction.Id != exceptId &&
-                transaction.ModeId == (int)HppMode.Widget &&
+                transaction.ModeId == (int)KlarnaIntegrationType.Widget &&
                 (transaction.StatusId == statusCreated || transaction.StatusId == statusTokenReceived) &&
                 (transaction.KlarnaOrderId == null || transaction.KlarnaOrderId == ""))
             .ToListAsync();
@@ -201,7 +201,7 @@ public class KlarnaTransactionService(IRepository<KlarnaTransaction> transaction
     }
     public virtual async Task<IList<KlarnaTransaction>> GetOpenHppAsync(DateTime fromUtc, DateTime toUtc, int maxCount)
     {
-        var hpp = (int)HppMode.Hpp;
+        var hpp = (int)KlarnaIntegrationType.HostedPaymentPage;
         var statusCreated = (int)KlarnaTransactionStatus.Created;
         var statusTokenReceived = (int)KlarnaTransactionStatus.TokenReceived;
 
@@ -259,7 +259,7 @@ public class KlarnaTransactionService(IRepository<KlarnaTransaction> transaction
     {
         var statusCreated = (int)KlarnaTransactionStatus.Created;
         var statusTokenReceived = (int)KlarnaTransactionStatus.TokenReceived;
-        var widget = (int)HppMode.Widget;
+        var widget = (int)KlarnaIntegrationType.Widget;
 
         // Rows that never got a Klarna order: widget authorizations older than the token cutoff,
         // and sessions created before the session cutoff.

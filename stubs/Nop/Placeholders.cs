@@ -9,6 +9,5 @@ namespace Nop.Services.Security { public static class NamespacePlaceholder { } }
 namespace Nop.Services.Shipping { public static class NamespacePlaceholder { } }
 namespace Nop.Services.Stores { public static class NamespacePlaceholder { } }
 namespace Nop.Web.Factories { public static class NamespacePlaceholder { } }
-namespace Nop.Web.Framework.Infrastructure { public static class NamespacePlaceholder { } }
 namespace Nop.Web.Framework.Mvc { public static class NamespacePlaceholder { } }
 namespace Nop.Web.Infrastructure { public static class NamespacePlaceholder { } }

@@ -11,11 +11,9 @@ namespace Nop.Data
     public interface IRepository<TEntity> where TEntity : BaseEntity
     {
         IQueryable<TEntity> Table { get; }
-        Task<TEntity> GetByIdAsync(int id);
         Task InsertAsync(TEntity entity, bool publishEvent = true);
         Task UpdateAsync(TEntity entity, bool publishEvent = true);
         Task UpdateAsync(IList<TEntity> entities, bool publishEvent = true);
-        Task DeleteAsync(TEntity entity, bool publishEvent = true);
     }
 
     /// <summary>Async forms of LINQ calls over a repository's Table.</summary>

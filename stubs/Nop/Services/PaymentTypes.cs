@@ -1,5 +1,5 @@
 // Stand-in for nopCommerce (Nop.Services.Payments, Nop.Services.Plugins): the payment requests and results,
-// the plug-in base class and descriptor, and the order's custom values. Not nopCommerce's code.
+// the plug-in base class and descriptor, and the order's custom values (Nop.Core.Domain.Payments). Not nopCommerce's code.
 using System.Collections;
 using System.Xml.Linq;
 using Nop.Core.Domain.Orders;
@@ -97,7 +97,10 @@ namespace Nop.Services.Payments
     public class CancelRecurringPaymentResult : PaymentResultBase
     {
     }
+}
 
+namespace Nop.Core.Domain.Payments
+{
     /// <summary>Named values shown with an order, kept as XML in Order.CustomValuesXml.</summary>
     public class CustomValues : IEnumerable<CustomValue>
     {

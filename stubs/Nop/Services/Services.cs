@@ -13,6 +13,7 @@ using Nop.Core.Domain.Discounts;
 using Nop.Core.Domain.Localization;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.ScheduleTasks;
+using Nop.Core.Domain.Shipping;
 using Nop.Services.Payments;
 using Nop.Services.Plugins;
 
@@ -137,8 +138,8 @@ namespace Nop.Services.Localization
             where TSettings : ISettings, new();
         Task SaveLocalizedSettingAsync<TSettings>(TSettings settings, Expression<Func<TSettings, string>> keySelector,
             int languageId, string value) where TSettings : ISettings, new();
-        Task AddOrUpdateLocaleResourceAsync(string resourceName, string resourceValue, string languageCulture = null);
-        Task DeleteLocaleResourcesAsync(string resourceNamePrefix);
+        Task AddOrUpdateLocaleResourceAsync(IDictionary<string, string> resources, int? languageId = null);
+        Task DeleteLocaleResourcesAsync(string resourceNamePrefix, int? languageId = null);
     }
 
     public interface ILanguageService
@@ -190,6 +191,12 @@ namespace Nop.Services.Orders
         Task VoidOfflineAsync(Order order);
         bool CanMarkOrderAsAuthorized(Order order);
         Task MarkAsAuthorizedAsync(Order order);
+        Task<PlaceOrderResult> PlaceOrderAsync(ProcessPaymentRequest processPaymentRequest);
+        Task<IList<string>> RefundAsync(Order order);
+        Task<IList<string>> PartiallyRefundAsync(Order order, decimal amountToRefund);
+        Task<IList<string>> VoidAsync(Order order);
+        Task<Shipment> ShipAsync(Order order);
+        Task CancelOrderAsync(Order order);
     }
 
     public interface IOrderTotalCalculationService
@@ -263,6 +270,8 @@ namespace Nop.Services.Payments
     public interface IPaymentService
     {
         Task<decimal> GetAdditionalHandlingFeeAsync(IList<ShoppingCartItem> cart, string paymentMethodSystemName);
+        Task<ProcessPaymentResult> ProcessPaymentAsync(ProcessPaymentRequest processPaymentRequest);
+        Task PostProcessPaymentAsync(PostProcessPaymentRequest postProcessPaymentRequest);
     }
 
     public interface IPaymentPluginManager
@@ -301,7 +310,6 @@ namespace Nop.Services.ScheduleTasks
         Task<ScheduleTask> GetTaskByTypeAsync(string type);
         Task<IList<ScheduleTask>> GetAllTasksAsync();
         Task InsertTaskAsync(ScheduleTask task);
-        Task UpdateTaskAsync(ScheduleTask task);
         Task DeleteTaskAsync(ScheduleTask task);
     }
 }

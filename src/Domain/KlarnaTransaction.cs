@@ -90,8 +90,6 @@ public class KlarnaTransaction : BaseEntity
 
     public DateTime? SessionExpiresOnUtc { get; set; }
 
-    public DateTime? LockedUntilUtc { get; set; }
-
     public long AmountMinor { get; set; }
 
     public long TaxAmountMinor { get; set; }

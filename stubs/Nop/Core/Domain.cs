@@ -49,8 +49,6 @@ namespace Nop.Core.Domain.Customers
 
     public class RewardPointsHistory : BaseEntity
     {
-        public int CustomerId { get; set; }
-        public int Points { get; set; }
         public decimal UsedAmount { get; set; }
     }
 
@@ -67,7 +65,6 @@ namespace Nop.Core.Domain.Directory
 {
     public class Currency : BaseEntity
     {
-        public string Name { get; set; }
         public string CurrencyCode { get; set; }
         public decimal Rate { get; set; } = 1m;
         public int DisplayOrder { get; set; }
@@ -81,8 +78,6 @@ namespace Nop.Core.Domain.Directory
 
     public class StateProvince : BaseEntity
     {
-        public int CountryId { get; set; }
-        public string Name { get; set; }
         public string Abbreviation { get; set; }
     }
 
@@ -96,7 +91,6 @@ namespace Nop.Core.Domain.Discounts
 {
     public class Discount : BaseEntity
     {
-        public string Name { get; set; }
     }
 }
 
@@ -109,7 +103,6 @@ namespace Nop.Core.Domain.Localization
 
     public class Language : BaseEntity
     {
-        public string Name { get; set; }
         public string LanguageCulture { get; set; }
         public bool Published { get; set; } = true;
         public int DisplayOrder { get; set; }
@@ -183,7 +176,6 @@ namespace Nop.Core.Domain.Orders
 
     public class OrderItem : BaseEntity
     {
-        public Guid OrderItemGuid { get; set; } = Guid.NewGuid();
         public int OrderId { get; set; }
         public int ProductId { get; set; }
         public int Quantity { get; set; }
@@ -211,8 +203,7 @@ namespace Nop.Core.Domain.Orders
 
     public enum ShoppingCartType
     {
-        ShoppingCart = 1,
-        Wishlist = 2
+        ShoppingCart = 1
     }
 
     public class ShoppingCartItem : BaseEntity
@@ -298,9 +289,6 @@ namespace Nop.Core.Domain.ScheduleTasks
         public string Type { get; set; }
         public bool Enabled { get; set; }
         public bool StopOnError { get; set; }
-        public DateTime? LastStartUtc { get; set; }
-        public DateTime? LastEndUtc { get; set; }
-        public DateTime? LastSuccessUtc { get; set; }
     }
 }
 
@@ -309,7 +297,6 @@ namespace Nop.Core.Domain.Shipping
     public class Shipment : BaseEntity
     {
         public int OrderId { get; set; }
-        public string TrackingNumber { get; set; }
         public DateTime? ShippedDateUtc { get; set; }
         public DateTime CreatedOnUtc { get; set; }
     }
@@ -318,9 +305,7 @@ namespace Nop.Core.Domain.Shipping
     {
         ShippingNotRequired = 10,
         NotYetShipped = 20,
-        PartiallyShipped = 25,
-        Shipped = 30,
-        Delivered = 40
+        Shipped = 30
     }
 
     public class ShippingSettings : ISettings
@@ -342,7 +327,6 @@ namespace Nop.Core.Domain.Shipping
 
     public class PickupPoint
     {
-        public string Name { get; set; }
     }
 }
 

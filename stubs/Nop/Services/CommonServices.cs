@@ -15,22 +15,13 @@ using Nop.Services;
 
 namespace Nop.Core
 {
-    public class StoreContext : IStoreContext
+    public class StoreContext(NopStandInData data, IHttpContextAccessor httpContextAccessor) : IStoreContext
     {
-        private readonly NopStandInData _data;
-        private readonly IHttpContextAccessor _httpContextAccessor;
-
-        public StoreContext(NopStandInData data, IHttpContextAccessor httpContextAccessor)
-        {
-            _data = data;
-            _httpContextAccessor = httpContextAccessor;
-        }
-
         /// <summary>The store whose URL has the request's host, else the first store.</summary>
         public Task<Store> GetCurrentStoreAsync()
         {
-            var host = _httpContextAccessor.HttpContext?.Request.Host.Value;
-            var stores = _data.Where(_data.Stores, _ => true);
+            var host = httpContextAccessor.HttpContext?.Request.Host.Value;
+            var stores = data.Where(data.Stores, _ => true);
             return Task.FromResult(stores.FirstOrDefault(s => host != null && s.Url != null && s.Url.Contains(host, StringComparison.OrdinalIgnoreCase))
                 ?? stores.FirstOrDefault());
         }
@@ -38,115 +29,84 @@ namespace Nop.Core
         /// <summary>0 (all stores) unless there are several stores and the admin chose one ("storeId" in the query).</summary>
         public Task<int> GetActiveStoreScopeConfigurationAsync()
         {
-            var query = _httpContextAccessor.HttpContext?.Request.Query["storeId"].ToString();
-            return Task.FromResult(_data.Stores.Count > 1 && int.TryParse(query, out var storeId) && _data.Find(_data.Stores, storeId) != null
+            var query = httpContextAccessor.HttpContext?.Request.Query["storeId"].ToString();
+            return Task.FromResult(data.Stores.Count > 1 && int.TryParse(query, out var storeId) && data.Find(data.Stores, storeId) != null
                 ? storeId
                 : 0);
         }
     }
 
-    public class WorkContext : IWorkContext
+    public class WorkContext(NopStandInData data, IHttpContextAccessor httpContextAccessor, Domain.Directory.CurrencySettings currencySettings)
+        : IWorkContext
     {
         public const string CustomerCookieName = "Nop.customer";
 
-        private readonly NopStandInData _data;
-        private readonly IHttpContextAccessor _httpContextAccessor;
-        private readonly Domain.Directory.CurrencySettings _currencySettings;
-
-        public WorkContext(NopStandInData data, IHttpContextAccessor httpContextAccessor, Domain.Directory.CurrencySettings currencySettings)
-        {
-            _data = data;
-            _httpContextAccessor = httpContextAccessor;
-            _currencySettings = currencySettings;
-        }
-
         public Task<Customer> GetCurrentCustomerAsync()
         {
-            var cookie = _httpContextAccessor.HttpContext?.Request.Cookies[CustomerCookieName];
-            var customers = _data.Where(_data.Customers, _ => true);
+            var cookie = httpContextAccessor.HttpContext?.Request.Cookies[CustomerCookieName];
+            var customers = data.Where(data.Customers, _ => true);
             return Task.FromResult(customers.FirstOrDefault(c => Guid.TryParse(cookie, out var guid) && c.CustomerGuid == guid)
                 ?? customers.FirstOrDefault());
         }
 
         public Task<Language> GetWorkingLanguageAsync() =>
-            Task.FromResult(_data.Where(_data.Languages, l => l.Published).OrderBy(l => l.DisplayOrder).FirstOrDefault());
+            Task.FromResult(data.Where(data.Languages, l => l.Published).OrderBy(l => l.DisplayOrder).FirstOrDefault());
 
         public Task<Currency> GetWorkingCurrencyAsync() =>
-            Task.FromResult(_data.Find(_data.Currencies, _currencySettings.PrimaryStoreCurrencyId)
-                ?? _data.Where(_data.Currencies, _ => true).OrderBy(c => c.DisplayOrder).FirstOrDefault());
+            Task.FromResult(data.Find(data.Currencies, currencySettings.PrimaryStoreCurrencyId)
+                ?? data.Where(data.Currencies, _ => true).OrderBy(c => c.DisplayOrder).FirstOrDefault());
     }
 }
 
 namespace Nop.Services.Helpers
 {
-    public class WebHelper : IWebHelper
+    public class WebHelper(IHttpContextAccessor httpContextAccessor, IStoreContext storeContext) : IWebHelper
     {
-        private readonly IHttpContextAccessor _httpContextAccessor;
-        private readonly IStoreContext _storeContext;
-
-        public WebHelper(IHttpContextAccessor httpContextAccessor, IStoreContext storeContext)
-        {
-            _httpContextAccessor = httpContextAccessor;
-            _storeContext = storeContext;
-        }
-
         /// <summary>The store's base URL with a trailing slash: the request's, else the store's configured URL.</summary>
         public string GetStoreLocation()
         {
-            var request = _httpContextAccessor.HttpContext?.Request;
+            var request = httpContextAccessor.HttpContext?.Request;
             var location = request != null
                 ? $"{request.Scheme}://{request.Host}{request.PathBase}"
-                : _storeContext.GetCurrentStoreAsync().GetAwaiter().GetResult()?.Url ?? string.Empty;
+                : storeContext.GetCurrentStoreAsync().GetAwaiter().GetResult()?.Url ?? string.Empty;
 
             return location.TrimEnd('/') + "/";
         }
 
-        public string GetCurrentRequestProtocol() => _httpContextAccessor.HttpContext?.Request.Scheme ?? Uri.UriSchemeHttps;
+        public string GetCurrentRequestProtocol() => httpContextAccessor.HttpContext?.Request.Scheme ?? Uri.UriSchemeHttps;
     }
 }
 
 namespace Nop.Services.Customers
 {
-    public class CustomerService : ICustomerService
+    public class CustomerService(NopStandInData data) : ICustomerService
     {
-        private readonly NopStandInData _data;
-
-        public CustomerService(NopStandInData data) => _data = data;
-
-        public Task<Customer> GetCustomerByIdAsync(int customerId) => Task.FromResult(_data.Find(_data.Customers, customerId));
+        public Task<Customer> GetCustomerByIdAsync(int customerId) => Task.FromResult(data.Find(data.Customers, customerId));
 
         public Task<Customer> GetCustomerByEmailAsync(string email) =>
-            Task.FromResult(_data.Where(_data.Customers, c => string.Equals(c.Email, email?.Trim(), StringComparison.OrdinalIgnoreCase)).FirstOrDefault());
+            Task.FromResult(data.Where(data.Customers, c => string.Equals(c.Email, email?.Trim(), StringComparison.OrdinalIgnoreCase)).FirstOrDefault());
 
         public Task<Address> GetCustomerBillingAddressAsync(Customer customer) =>
-            Task.FromResult(customer?.BillingAddressId is int id ? _data.Find(_data.Addresses, id) : null);
+            Task.FromResult(customer?.BillingAddressId is int id ? data.Find(data.Addresses, id) : null);
 
         public Task<Address> GetCustomerShippingAddressAsync(Customer customer) =>
-            Task.FromResult(customer?.ShippingAddressId is int id ? _data.Find(_data.Addresses, id) : null);
+            Task.FromResult(customer?.ShippingAddressId is int id ? data.Find(data.Addresses, id) : null);
     }
 }
 
 namespace Nop.Services.Common
 {
-    public class AddressService : IAddressService
+    public class AddressService(NopStandInData data) : IAddressService
     {
-        private readonly NopStandInData _data;
-
-        public AddressService(NopStandInData data) => _data = data;
-
-        public Task<Address> GetAddressByIdAsync(int addressId) => Task.FromResult(_data.Find(_data.Addresses, addressId));
+        public Task<Address> GetAddressByIdAsync(int addressId) => Task.FromResult(data.Find(data.Addresses, addressId));
     }
 
     /// <summary>Named values attached to any entity, per store; complex values are stored as JSON.</summary>
-    public class GenericAttributeService : IGenericAttributeService
+    public class GenericAttributeService(NopStandInData data) : IGenericAttributeService
     {
-        private readonly NopStandInData _data;
-
-        public GenericAttributeService(NopStandInData data) => _data = data;
-
         public Task<TPropType> GetAttributeAsync<TPropType>(BaseEntity entity, string key, int storeId = 0, TPropType defaultValue = default)
         {
-            return Task.FromResult(_data.GenericAttributes.TryGetValue((entity.GetType().Name, entity.Id, key, storeId), out var value)
+            return Task.FromResult(data.GenericAttributes.TryGetValue((entity.GetType().Name, entity.Id, key, storeId), out var value)
                 ? (TPropType)StoredValue.To(value, typeof(TPropType))
                 : defaultValue);
         }
@@ -156,9 +116,9 @@ namespace Nop.Services.Common
             var id = (entity.GetType().Name, entity.Id, key, storeId);
             var text = value == null ? null : StoredValue.From(value, typeof(TPropType));
             if (string.IsNullOrWhiteSpace(text))
-                _data.GenericAttributes.TryRemove(id, out _);
+                data.GenericAttributes.TryRemove(id, out _);
             else
-                _data.GenericAttributes[id] = text;
+                data.GenericAttributes[id] = text;
 
             return Task.CompletedTask;
         }
@@ -167,52 +127,35 @@ namespace Nop.Services.Common
 
 namespace Nop.Services.Directory
 {
-    public class CountryService : ICountryService
+    public class CountryService(NopStandInData data) : ICountryService
     {
-        private readonly NopStandInData _data;
-
-        public CountryService(NopStandInData data) => _data = data;
-
-        public Task<Country> GetCountryByIdAsync(int countryId) => Task.FromResult(_data.Find(_data.Countries, countryId));
+        public Task<Country> GetCountryByIdAsync(int countryId) => Task.FromResult(data.Find(data.Countries, countryId));
 
         public Task<Country> GetCountryByTwoLetterIsoCodeAsync(string twoLetterIsoCode) =>
-            Task.FromResult(_data.Where(_data.Countries, c => string.Equals(c.TwoLetterIsoCode, twoLetterIsoCode, StringComparison.OrdinalIgnoreCase))
+            Task.FromResult(data.Where(data.Countries, c => string.Equals(c.TwoLetterIsoCode, twoLetterIsoCode, StringComparison.OrdinalIgnoreCase))
                 .FirstOrDefault());
     }
 
-    public class StateProvinceService : IStateProvinceService
+    public class StateProvinceService(NopStandInData data) : IStateProvinceService
     {
-        private readonly NopStandInData _data;
-
-        public StateProvinceService(NopStandInData data) => _data = data;
-
         public Task<StateProvince> GetStateProvinceByIdAsync(int stateProvinceId) =>
-            Task.FromResult(_data.Find(_data.StateProvinces, stateProvinceId));
+            Task.FromResult(data.Find(data.StateProvinces, stateProvinceId));
     }
 
     /// <summary>Currencies with rates against one exchange base (the primary currency has rate 1).</summary>
-    public class CurrencyService : ICurrencyService
+    public class CurrencyService(NopStandInData data, CurrencySettings currencySettings) : ICurrencyService
     {
-        private readonly NopStandInData _data;
-        private readonly CurrencySettings _currencySettings;
-
-        public CurrencyService(NopStandInData data, CurrencySettings currencySettings)
-        {
-            _data = data;
-            _currencySettings = currencySettings;
-        }
-
-        public Task<Currency> GetCurrencyByIdAsync(int currencyId) => Task.FromResult(_data.Find(_data.Currencies, currencyId));
+        public Task<Currency> GetCurrencyByIdAsync(int currencyId) => Task.FromResult(data.Find(data.Currencies, currencyId));
 
         public Task<Currency> GetCurrencyByCodeAsync(string currencyCode) =>
-            Task.FromResult(_data.Where(_data.Currencies, c => string.Equals(c.CurrencyCode, currencyCode, StringComparison.OrdinalIgnoreCase))
+            Task.FromResult(data.Where(data.Currencies, c => string.Equals(c.CurrencyCode, currencyCode, StringComparison.OrdinalIgnoreCase))
                 .FirstOrDefault());
 
         public Task<Currency> GetCurrencyByCurrencyCodeAsync(string currencyCode) => GetCurrencyByCodeAsync(currencyCode);
 
         public Task<IList<Currency>> GetAllCurrenciesAsync()
         {
-            IList<Currency> currencies = _data.Where(_data.Currencies, _ => true).OrderBy(c => c.DisplayOrder).ToList();
+            IList<Currency> currencies = data.Where(data.Currencies, _ => true).OrderBy(c => c.DisplayOrder).ToList();
             return Task.FromResult(currencies);
         }
 
@@ -224,19 +167,15 @@ namespace Nop.Services.Directory
             return Task.FromResult(amount / sourceCurrency.Rate * targetCurrency.Rate);
         }
 
-        public Task<Currency> GetPrimaryStoreCurrencyAsync() => GetCurrencyByIdAsync(_currencySettings.PrimaryStoreCurrencyId);
+        public Task<Currency> GetPrimaryStoreCurrencyAsync() => GetCurrencyByIdAsync(currencySettings.PrimaryStoreCurrencyId);
     }
 }
 
 namespace Nop.Services.Catalog
 {
-    public class ProductService : IProductService
+    public class ProductService(NopStandInData data) : IProductService
     {
-        private readonly NopStandInData _data;
-
-        public ProductService(NopStandInData data) => _data = data;
-
-        public Task<Product> GetProductByIdAsync(int productId) => Task.FromResult(_data.Find(_data.Products, productId));
+        public Task<Product> GetProductByIdAsync(int productId) => Task.FromResult(data.Find(data.Products, productId));
     }
 
     public class PriceCalculationService : IPriceCalculationService
@@ -250,17 +189,8 @@ namespace Nop.Services.Catalog
 namespace Nop.Services.Logging
 {
     /// <summary>Keeps log entries in the in-memory table and passes them to the host's logging.</summary>
-    public class DefaultLogger : ILogger
+    public class DefaultLogger(NopStandInData data, Microsoft.Extensions.Logging.ILogger<DefaultLogger> hostLogger) : ILogger
     {
-        private readonly NopStandInData _data;
-        private readonly Microsoft.Extensions.Logging.ILogger<DefaultLogger> _hostLogger;
-
-        public DefaultLogger(NopStandInData data, Microsoft.Extensions.Logging.ILogger<DefaultLogger> hostLogger)
-        {
-            _data = data;
-            _hostLogger = hostLogger;
-        }
-
         public Task ErrorAsync(string message, Exception exception = null, Customer customer = null) =>
             InsertLogAsync(Microsoft.Extensions.Logging.LogLevel.Error, message, exception, customer);
 
@@ -272,9 +202,9 @@ namespace Nop.Services.Logging
 
         private Task InsertLogAsync(Microsoft.Extensions.Logging.LogLevel level, string message, Exception exception, Customer customer)
         {
-            lock (_data.Logs)
-                _data.Logs.Add(new Log(level.ToString(), message, exception?.ToString(), customer?.Id, DateTime.UtcNow));
-            Microsoft.Extensions.Logging.LoggerExtensions.Log(_hostLogger, level, exception, "{Message}", message);
+            lock (data.Logs)
+                data.Logs.Add(new Log(level.ToString(), message, exception?.ToString(), customer?.Id, DateTime.UtcNow));
+            Microsoft.Extensions.Logging.LoggerExtensions.Log(hostLogger, level, exception, "{Message}", message);
 
             return Task.CompletedTask;
         }

@@ -14,35 +14,31 @@ using Nop.Services.Payments;
 
 namespace Nop.Services.Orders
 {
-    public class OrderService : IOrderService
+    public class OrderService(NopStandInData data) : IOrderService
     {
-        private readonly NopStandInData _data;
-
-        public OrderService(NopStandInData data) => _data = data;
-
-        public Task<Order> GetOrderByIdAsync(int orderId) => Task.FromResult(_data.Find(_data.Orders, orderId));
+        public Task<Order> GetOrderByIdAsync(int orderId) => Task.FromResult(data.Find(data.Orders, orderId));
 
         public Task<Order> GetOrderByGuidAsync(Guid orderGuid) =>
-            Task.FromResult(_data.Where(_data.Orders, o => o.OrderGuid == orderGuid).FirstOrDefault());
+            Task.FromResult(data.Where(data.Orders, o => o.OrderGuid == orderGuid).FirstOrDefault());
 
         /// <summary>Orders live in memory, so the entity itself is the stored row; only a new one is added.</summary>
         public Task UpdateOrderAsync(Order order)
         {
-            if (_data.Find(_data.Orders, order.Id) == null)
-                _data.Insert(_data.Orders, order);
+            if (data.Find(data.Orders, order.Id) == null)
+                data.Insert(data.Orders, order);
 
             return Task.CompletedTask;
         }
 
         public Task InsertOrderNoteAsync(OrderNote orderNote)
         {
-            _data.Insert(_data.OrderNotes, orderNote);
+            data.Insert(data.OrderNotes, orderNote);
             return Task.CompletedTask;
         }
 
         public Task<IList<OrderItem>> GetOrderItemsAsync(int orderId)
         {
-            IList<OrderItem> items = _data.Find(_data.Orders, orderId)?.OrderItems.ToList() ?? new List<OrderItem>();
+            IList<OrderItem> items = data.Find(data.Orders, orderId)?.OrderItems.ToList() ?? new List<OrderItem>();
             return Task.FromResult(items);
         }
 
@@ -66,15 +62,11 @@ namespace Nop.Services.Orders
             string.Concat(taxRates.Select(kvp => string.Format(CultureInfo.InvariantCulture, "{0}:{1};   ", kvp.Key, kvp.Value)));
     }
 
-    public class ShoppingCartService : IShoppingCartService
+    public class ShoppingCartService(NopStandInData data) : IShoppingCartService
     {
-        private readonly NopStandInData _data;
-
-        public ShoppingCartService(NopStandInData data) => _data = data;
-
         public Task<IList<ShoppingCartItem>> GetShoppingCartAsync(Customer customer, ShoppingCartType? shoppingCartType = null, int storeId = 0)
         {
-            IList<ShoppingCartItem> items = _data.Where(_data.ShoppingCartItems, item => item.CustomerId == customer?.Id
+            IList<ShoppingCartItem> items = data.Where(data.ShoppingCartItems, item => item.CustomerId == customer?.Id
                 && (shoppingCartType == null || item.ShoppingCartType == shoppingCartType)
                 && (storeId == 0 || item.StoreId == storeId));
             return Task.FromResult(items);
@@ -84,12 +76,12 @@ namespace Nop.Services.Orders
         public Task<bool> ShoppingCartIsRecurringAsync(IList<ShoppingCartItem> shoppingCart) => Task.FromResult(false);
 
         public Task<bool> ShoppingCartRequiresShippingAsync(IList<ShoppingCartItem> shoppingCart) =>
-            Task.FromResult(shoppingCart.Any(item => _data.Find(_data.Products, item.ProductId)?.IsShipEnabled == true));
+            Task.FromResult(shoppingCart.Any(item => data.Find(data.Products, item.ProductId)?.IsShipEnabled == true));
 
         public Task<(decimal unitPrice, decimal discountAmount, List<Discount> appliedDiscounts)> GetUnitPriceAsync(
             ShoppingCartItem shoppingCartItem, bool includeDiscounts)
         {
-            var price = _data.Find(_data.Products, shoppingCartItem.ProductId)?.Price ?? decimal.Zero;
+            var price = data.Find(data.Products, shoppingCartItem.ProductId)?.Price ?? decimal.Zero;
             return Task.FromResult((price, decimal.Zero, new List<Discount>()));
         }
 
@@ -101,24 +93,9 @@ namespace Nop.Services.Orders
         }
     }
 
-    public class OrderTotalCalculationService : IOrderTotalCalculationService
+    public class OrderTotalCalculationService(NopStandInData data, IGenericAttributeService genericAttributeService, IPaymentService paymentService,
+            IPriceCalculationService priceCalculationService, IShoppingCartService shoppingCartService) : IOrderTotalCalculationService
     {
-        private readonly NopStandInData _data;
-        private readonly IGenericAttributeService _genericAttributeService;
-        private readonly IPaymentService _paymentService;
-        private readonly IPriceCalculationService _priceCalculationService;
-        private readonly IShoppingCartService _shoppingCartService;
-
-        public OrderTotalCalculationService(NopStandInData data, IGenericAttributeService genericAttributeService, IPaymentService paymentService,
-            IPriceCalculationService priceCalculationService, IShoppingCartService shoppingCartService)
-        {
-            _data = data;
-            _genericAttributeService = genericAttributeService;
-            _paymentService = paymentService;
-            _priceCalculationService = priceCalculationService;
-            _shoppingCartService = shoppingCartService;
-        }
-
         public async Task<(decimal? shoppingCartTotal, decimal discountAmount, List<Discount> appliedDiscounts, List<AppliedGiftCard> appliedGiftCards,
             int redeemedRewardPoints, decimal redeemedRewardPointsAmount)> GetShoppingCartTotalAsync(IList<ShoppingCartItem> cart,
             bool? useRewardPoints = null, bool usePaymentMethodAdditionalFee = true)
@@ -129,7 +106,7 @@ namespace Nop.Services.Orders
             if (shipping.HasValue)
             {
                 var fee = usePaymentMethodAdditionalFee ? await GetPaymentMethodFeeAsync(cart) : decimal.Zero;
-                total = await _priceCalculationService.RoundPriceAsync(subTotal + shipping.Value + fee);
+                total = await priceCalculationService.RoundPriceAsync(subTotal + shipping.Value + fee);
             }
 
             return (total, decimal.Zero, new List<Discount>(), new List<AppliedGiftCard>(), 0, decimal.Zero);
@@ -141,8 +118,8 @@ namespace Nop.Services.Orders
         {
             var subTotal = decimal.Zero;
             foreach (var item in cart)
-                subTotal += (await _shoppingCartService.GetSubTotalAsync(item, true)).subTotal;
-            subTotal = await _priceCalculationService.RoundPriceAsync(subTotal);
+                subTotal += (await shoppingCartService.GetSubTotalAsync(item, true)).subTotal;
+            subTotal = await priceCalculationService.RoundPriceAsync(subTotal);
 
             return (decimal.Zero, decimal.Zero, new List<Discount>(), subTotal, subTotal, subTotal, subTotal, new SortedDictionary<decimal, decimal>());
         }
@@ -152,10 +129,10 @@ namespace Nop.Services.Orders
             GetShoppingCartShippingTotalsAsync(IList<ShoppingCartItem> cart)
         {
             decimal? shipping = decimal.Zero;
-            if (await _shoppingCartService.ShoppingCartRequiresShippingAsync(cart))
+            if (await shoppingCartService.ShoppingCartRequiresShippingAsync(cart))
             {
                 var (customer, storeId) = CartOwner(cart);
-                var option = customer == null ? null : await _genericAttributeService.GetAttributeAsync<ShippingOption>(customer,
+                var option = customer == null ? null : await genericAttributeService.GetAttributeAsync<ShippingOption>(customer,
                     NopCustomerDefaults.SelectedShippingOptionAttribute, storeId);
                 shipping = option?.Rate;
             }
@@ -175,47 +152,39 @@ namespace Nop.Services.Orders
                 return fee;
 
             var (_, _, _, _, _, subTotal, _, _) = await GetShoppingCartSubTotalsAsync(cart);
-            return await _priceCalculationService.RoundPriceAsync(subTotal * fee / 100m);
+            return await priceCalculationService.RoundPriceAsync(subTotal * fee / 100m);
         }
 
         /// <summary>The fee of the payment method the cart's customer selected.</summary>
         public async Task<decimal> GetPaymentMethodFeeAsync(IList<ShoppingCartItem> cart)
         {
             var (customer, storeId) = CartOwner(cart);
-            var systemName = customer == null ? null : await _genericAttributeService.GetAttributeAsync<string>(customer,
+            var systemName = customer == null ? null : await genericAttributeService.GetAttributeAsync<string>(customer,
                 NopCustomerDefaults.SelectedPaymentMethodAttribute, storeId);
 
-            return string.IsNullOrEmpty(systemName) ? decimal.Zero : await _paymentService.GetAdditionalHandlingFeeAsync(cart, systemName);
+            return string.IsNullOrEmpty(systemName) ? decimal.Zero : await paymentService.GetAdditionalHandlingFeeAsync(cart, systemName);
         }
 
         private (Customer customer, int storeId) CartOwner(IList<ShoppingCartItem> cart)
         {
             var item = cart.FirstOrDefault();
-            return (item == null ? null : _data.Find(_data.Customers, item.CustomerId), item?.StoreId ?? 0);
+            return (item == null ? null : data.Find(data.Customers, item.CustomerId), item?.StoreId ?? 0);
         }
     }
 
-    public class GiftCardService : IGiftCardService
+    public class GiftCardService(NopStandInData data) : IGiftCardService
     {
-        private readonly NopStandInData _data;
-
-        public GiftCardService(NopStandInData data) => _data = data;
-
         public Task<IList<GiftCardUsageHistory>> GetGiftCardUsageHistoryAsync(Order order)
         {
-            IList<GiftCardUsageHistory> history = _data.Where(_data.GiftCardUsageHistory, h => h.UsedWithOrderId == order.Id);
+            IList<GiftCardUsageHistory> history = data.Where(data.GiftCardUsageHistory, h => h.UsedWithOrderId == order.Id);
             return Task.FromResult(history);
         }
     }
 
-    public class RewardPointService : IRewardPointService
+    public class RewardPointService(NopStandInData data) : IRewardPointService
     {
-        private readonly NopStandInData _data;
-
-        public RewardPointService(NopStandInData data) => _data = data;
-
         public Task<RewardPointsHistory> GetRewardPointsHistoryEntryByIdAsync(int rewardPointsHistoryEntryId) =>
-            Task.FromResult(_data.Find(_data.RewardPointsHistory, rewardPointsHistoryEntryId));
+            Task.FromResult(data.Find(data.RewardPointsHistory, rewardPointsHistoryEntryId));
     }
 }
 
@@ -235,22 +204,18 @@ namespace Nop.Services.Tax
 namespace Nop.Services.Payments
 {
     /// <summary>Calls the payment method an order or request names.</summary>
-    public class PaymentService : IPaymentService
+    public class PaymentService(IPaymentPluginManager paymentPluginManager) : IPaymentService
     {
-        private readonly IPaymentPluginManager _paymentPluginManager;
-
-        public PaymentService(IPaymentPluginManager paymentPluginManager) => _paymentPluginManager = paymentPluginManager;
-
         public async Task<decimal> GetAdditionalHandlingFeeAsync(IList<ShoppingCartItem> cart, string paymentMethodSystemName)
         {
-            var paymentMethod = await _paymentPluginManager.LoadPluginBySystemNameAsync(paymentMethodSystemName);
+            var paymentMethod = await paymentPluginManager.LoadPluginBySystemNameAsync(paymentMethodSystemName);
             var fee = paymentMethod == null ? decimal.Zero : await paymentMethod.GetAdditionalHandlingFeeAsync(cart);
             return fee < decimal.Zero ? decimal.Zero : Math.Round(fee, 2, MidpointRounding.AwayFromZero);
         }
 
         public async Task<ProcessPaymentResult> ProcessPaymentAsync(ProcessPaymentRequest processPaymentRequest)
         {
-            var paymentMethod = await _paymentPluginManager.LoadPluginBySystemNameAsync(processPaymentRequest.PaymentMethodSystemName)
+            var paymentMethod = await paymentPluginManager.LoadPluginBySystemNameAsync(processPaymentRequest.PaymentMethodSystemName)
                 ?? throw new NopException("Payment method couldn't be loaded");
 
             return await paymentMethod.ProcessPaymentAsync(processPaymentRequest);
@@ -259,7 +224,7 @@ namespace Nop.Services.Payments
         /// <summary>Lets the order's payment method finish the payment (a redirecting method sets the response's redirect).</summary>
         public async Task PostProcessPaymentAsync(PostProcessPaymentRequest postProcessPaymentRequest)
         {
-            var paymentMethod = await _paymentPluginManager.LoadPluginBySystemNameAsync(postProcessPaymentRequest.Order.PaymentMethodSystemName)
+            var paymentMethod = await paymentPluginManager.LoadPluginBySystemNameAsync(postProcessPaymentRequest.Order.PaymentMethodSystemName)
                 ?? throw new NopException("Payment method couldn't be loaded");
 
             await paymentMethod.PostProcessPaymentAsync(postProcessPaymentRequest);

@@ -9,17 +9,13 @@ namespace Nop.Services.Payments
 {
     public enum RecurringPaymentType
     {
-        NotSupported = 0,
-        Manual = 10,
-        Automatic = 20
+        NotSupported = 0
     }
 
     public enum PaymentMethodType
     {
-        Unknown = 0,
         Standard = 10,
-        Redirection = 15,
-        Button = 20
+        Redirection = 15
     }
 
     /// <summary>Errors collected by a payment operation; a result is a success when it holds none.</summary>
@@ -162,8 +158,6 @@ namespace Nop.Services.Plugins
     public class PluginDescriptor
     {
         public string SystemName { get; set; }
-        public string FriendlyName { get; set; }
-        public string Version { get; set; }
         public bool Installed { get; set; }
         public Type PluginType { get; set; }
     }

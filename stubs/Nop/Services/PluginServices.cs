@@ -11,27 +11,18 @@ using Nop.Services.Plugins;
 
 namespace Nop.Services.Plugins
 {
-    public class PluginService : IPluginService
+    public class PluginService(NopStandInData data, IServiceProvider serviceProvider) : IPluginService
     {
-        private readonly NopStandInData _data;
-        private readonly IServiceProvider _serviceProvider;
-
-        public PluginService(NopStandInData data, IServiceProvider serviceProvider)
-        {
-            _data = data;
-            _serviceProvider = serviceProvider;
-        }
-
         public Task<PluginDescriptor> GetPluginDescriptorBySystemNameAsync<TPlugin>(string systemName) where TPlugin : class, IPlugin
         {
-            return Task.FromResult(_data.Where(_data.Plugins, d => string.Equals(d.SystemName, systemName, StringComparison.OrdinalIgnoreCase)
+            return Task.FromResult(data.Where(data.Plugins, d => string.Equals(d.SystemName, systemName, StringComparison.OrdinalIgnoreCase)
                 && typeof(TPlugin).IsAssignableFrom(d.PluginType)).FirstOrDefault());
         }
 
         /// <summary>An instance of the plug-in, built by the container, with its descriptor set.</summary>
         public IPlugin GetPluginInstance(PluginDescriptor descriptor)
         {
-            var plugin = (IPlugin)ActivatorUtilities.GetServiceOrCreateInstance(_serviceProvider, descriptor.PluginType);
+            var plugin = (IPlugin)ActivatorUtilities.GetServiceOrCreateInstance(serviceProvider, descriptor.PluginType);
             plugin.PluginDescriptor = descriptor;
             return plugin;
         }
@@ -54,46 +45,31 @@ namespace Nop.Services.Plugins
 
 namespace Nop.Services.Payments
 {
-    public class PaymentPluginManager : IPaymentPluginManager
+    public class PaymentPluginManager(NopStandInData data, PluginService pluginService, PaymentSettings paymentSettings) : IPaymentPluginManager
     {
-        private readonly NopStandInData _data;
-        private readonly PluginService _pluginService;
-        private readonly PaymentSettings _paymentSettings;
-
-        public PaymentPluginManager(NopStandInData data, PluginService pluginService, PaymentSettings paymentSettings)
-        {
-            _data = data;
-            _pluginService = pluginService;
-            _paymentSettings = paymentSettings;
-        }
-
         /// <summary>The installed payment plug-in with the system name, or null.</summary>
         public Task<IPaymentMethod> LoadPluginBySystemNameAsync(string systemName, Customer customer = null, int storeId = 0)
         {
-            var descriptor = _data.Where(_data.Plugins, d => d.Installed && typeof(IPaymentMethod).IsAssignableFrom(d.PluginType)
+            var descriptor = data.Where(data.Plugins, d => d.Installed && typeof(IPaymentMethod).IsAssignableFrom(d.PluginType)
                 && string.Equals(d.SystemName, systemName, StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
 
-            return Task.FromResult(descriptor == null ? null : (IPaymentMethod)_pluginService.GetPluginInstance(descriptor));
+            return Task.FromResult(descriptor == null ? null : (IPaymentMethod)pluginService.GetPluginInstance(descriptor));
         }
 
         public bool IsPluginActive(IPaymentMethod paymentMethod) =>
             paymentMethod?.PluginDescriptor is { Installed: true } descriptor
-            && _paymentSettings.ActivePaymentMethodSystemNames.Contains(descriptor.SystemName, StringComparer.OrdinalIgnoreCase);
+            && paymentSettings.ActivePaymentMethodSystemNames.Contains(descriptor.SystemName, StringComparer.OrdinalIgnoreCase);
     }
 }
 
 namespace Nop.Services.Events
 {
     /// <summary>Hands an event to every IConsumer of its type; a consumer's failure is logged and the others still run.</summary>
-    public class EventPublisher : IEventPublisher
+    public class EventPublisher(IServiceProvider serviceProvider) : IEventPublisher
     {
-        private readonly IServiceProvider _serviceProvider;
-
-        public EventPublisher(IServiceProvider serviceProvider) => _serviceProvider = serviceProvider;
-
         public async Task PublishAsync<TEvent>(TEvent @event)
         {
-            foreach (var consumer in _serviceProvider.GetServices<IConsumer<TEvent>>())
+            foreach (var consumer in serviceProvider.GetServices<IConsumer<TEvent>>())
             {
                 try
                 {
@@ -101,7 +77,7 @@ namespace Nop.Services.Events
                 }
                 catch (Exception exception)
                 {
-                    await _serviceProvider.GetRequiredService<ILogger>().ErrorAsync(exception.Message, exception);
+                    await serviceProvider.GetRequiredService<ILogger>().ErrorAsync(exception.Message, exception);
                 }
             }
         }
@@ -110,70 +86,51 @@ namespace Nop.Services.Events
 
 namespace Nop.Services.ScheduleTasks
 {
-    public class ScheduleTaskService : IScheduleTaskService
+    public class ScheduleTaskService(NopStandInData data) : IScheduleTaskService
     {
-        private readonly NopStandInData _data;
-
-        public ScheduleTaskService(NopStandInData data) => _data = data;
-
         public Task<ScheduleTask> GetTaskByTypeAsync(string type) =>
-            Task.FromResult(_data.Where(_data.ScheduleTasks, t => string.Equals(t.Type, type?.Trim(), StringComparison.OrdinalIgnoreCase)).FirstOrDefault());
+            Task.FromResult(data.Where(data.ScheduleTasks, t => string.Equals(t.Type, type?.Trim(), StringComparison.OrdinalIgnoreCase)).FirstOrDefault());
 
         public Task<IList<ScheduleTask>> GetAllTasksAsync()
         {
-            IList<ScheduleTask> tasks = _data.Where(_data.ScheduleTasks, _ => true);
+            IList<ScheduleTask> tasks = data.Where(data.ScheduleTasks, _ => true);
             return Task.FromResult(tasks);
         }
 
         public Task InsertTaskAsync(ScheduleTask task)
         {
-            _data.Insert(_data.ScheduleTasks, task);
+            data.Insert(data.ScheduleTasks, task);
             return Task.CompletedTask;
         }
 
         public Task DeleteTaskAsync(ScheduleTask task)
         {
-            lock (_data.ScheduleTasks)
-                _data.ScheduleTasks.Remove(task);
+            lock (data.ScheduleTasks)
+                data.ScheduleTasks.Remove(task);
 
             return Task.CompletedTask;
         }
     }
 
     /// <summary>Runs a schedule task: builds its IScheduleTask type by name and calls ExecuteAsync.</summary>
-    public class ScheduleTaskRunner
+    public class ScheduleTaskRunner(IServiceProvider serviceProvider, ILogger logger)
     {
-        private readonly IServiceProvider _serviceProvider;
-        private readonly ILogger _logger;
-
-        public ScheduleTaskRunner(IServiceProvider serviceProvider, ILogger logger)
-        {
-            _serviceProvider = serviceProvider;
-            _logger = logger;
-        }
-
         public async Task ExecuteAsync(ScheduleTask task)
         {
             var type = Type.GetType(task.Type)
                 ?? AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(task.Type.Split(',')[0].Trim())).FirstOrDefault(t => t != null)
                 ?? throw new InvalidOperationException($"Schedule task type '{task.Type}' was not found");
 
-            task.LastStartUtc = DateTime.UtcNow;
             try
             {
-                await ((IScheduleTask)ActivatorUtilities.GetServiceOrCreateInstance(_serviceProvider, type)).ExecuteAsync();
-                task.LastSuccessUtc = DateTime.UtcNow;
+                await ((IScheduleTask)ActivatorUtilities.GetServiceOrCreateInstance(serviceProvider, type)).ExecuteAsync();
             }
             catch (Exception exception)
             {
-                await _logger.ErrorAsync($"Error while running the '{task.Name}' schedule task. {exception.Message}", exception);
+                await logger.ErrorAsync($"Error while running the '{task.Name}' schedule task. {exception.Message}", exception);
                 if (task.StopOnError)
                     task.Enabled = false;
                 throw;
-            }
-            finally
-            {
-                task.LastEndUtc = DateTime.UtcNow;
             }
         }
     }

@@ -8,12 +8,8 @@ using Nop.Core.Configuration;
 
 namespace Nop.Services.Configuration
 {
-    public class SettingService : ISettingService
+    public class SettingService(NopStandInData data) : ISettingService
     {
-        private readonly NopStandInData _data;
-
-        public SettingService(NopStandInData data) => _data = data;
-
         public static string GetSettingKey<T, TPropType>(Expression<Func<T, TPropType>> keySelector)
         {
             if (keySelector.Body is not MemberExpression { Member: PropertyInfo property })
@@ -26,13 +22,13 @@ namespace Nop.Services.Configuration
         public Setting GetSetting(string key, int storeId)
         {
             key = key.ToLowerInvariant();
-            return _data.Settings.GetValueOrDefault((key, storeId)) ?? _data.Settings.GetValueOrDefault((key, 0));
+            return data.Settings.GetValueOrDefault((key, storeId)) ?? data.Settings.GetValueOrDefault((key, 0));
         }
 
         public void SetSetting(string key, string value, int storeId)
         {
             key = key.ToLowerInvariant();
-            _data.Settings[(key, storeId)] = new Setting(key, value ?? string.Empty, storeId);
+            data.Settings[(key, storeId)] = new Setting(key, value ?? string.Empty, storeId);
         }
 
         public Task<T> LoadSettingAsync<T>(int storeId = 0) where T : ISettings, new()
@@ -69,20 +65,20 @@ namespace Nop.Services.Configuration
             if (overrideForStore || storeId == 0)
                 await SaveSettingAsync(settings, keySelector, storeId, clearCache);
             else
-                _data.Settings.TryRemove((GetSettingKey(keySelector), storeId), out _);
+                data.Settings.TryRemove((GetSettingKey(keySelector), storeId), out _);
         }
 
         public Task<bool> SettingExistsAsync<T, TPropType>(T settings, Expression<Func<T, TPropType>> keySelector, int storeId = 0)
             where T : ISettings, new()
         {
-            return Task.FromResult(_data.Settings.ContainsKey((GetSettingKey(keySelector), storeId)));
+            return Task.FromResult(data.Settings.ContainsKey((GetSettingKey(keySelector), storeId)));
         }
 
         public Task DeleteSettingAsync<T>() where T : ISettings, new()
         {
             var prefix = (typeof(T).Name + ".").ToLowerInvariant();
-            foreach (var key in _data.Settings.Keys.Where(key => key.Name.StartsWith(prefix)))
-                _data.Settings.TryRemove(key, out _);
+            foreach (var key in data.Settings.Keys.Where(key => key.Name.StartsWith(prefix)))
+                data.Settings.TryRemove(key, out _);
 
             return Task.CompletedTask;
         }
@@ -98,15 +94,11 @@ namespace Nop.Services.Configuration
 namespace Nop.Core.Caching
 {
     /// <summary>A process-wide cache whose keys are CacheKey patterns filled with their parameters.</summary>
-    public class MemoryCacheManager : IStaticCacheManager
+    public class MemoryCacheManager(IMemoryCache memoryCache) : IStaticCacheManager
     {
-        private readonly IMemoryCache _memoryCache;
-
-        public MemoryCacheManager(IMemoryCache memoryCache) => _memoryCache = memoryCache;
-
         public Task RemoveAsync(CacheKey cacheKey, params object[] cacheKeyParameters)
         {
-            _memoryCache.Remove(string.Format(cacheKey.Key, cacheKeyParameters ?? Array.Empty<object>()).ToLowerInvariant());
+            memoryCache.Remove(string.Format(cacheKey.Key, cacheKeyParameters ?? Array.Empty<object>()).ToLowerInvariant());
             return Task.CompletedTask;
         }
     }

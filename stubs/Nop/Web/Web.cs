@@ -74,22 +74,15 @@ namespace Nop.Web.Framework.Controllers
 
     /// <summary>Selects an action only when the posted form holds one of the named submit buttons.</summary>
     [AttributeUsage(AttributeTargets.Method)]
-    public class FormValueRequiredAttribute : ActionMethodSelectorAttribute
+    public class FormValueRequiredAttribute(params string[] submitButtonNames) : ActionMethodSelectorAttribute
     {
-        private readonly string[] _submitButtonNames;
-
-        public FormValueRequiredAttribute(params string[] submitButtonNames)
-        {
-            _submitButtonNames = submitButtonNames;
-        }
-
         public override bool IsValidForRequest(RouteContext routeContext, ActionDescriptor action)
         {
             var request = routeContext.HttpContext.Request;
             if (!HttpMethods.IsPost(request.Method) || !request.HasFormContentType)
                 return false;
 
-            return _submitButtonNames.Any(name => request.Form.Keys.Any(key => key.StartsWith(name, StringComparison.InvariantCultureIgnoreCase)));
+            return submitButtonNames.Any(name => request.Form.Keys.Any(key => key.StartsWith(name, StringComparison.InvariantCultureIgnoreCase)));
         }
     }
 }
@@ -203,25 +196,16 @@ namespace Nop.Web.Framework.Mvc.Routing
     }
 
     /// <summary>Builds URLs of named routes for the current request.</summary>
-    public class NopUrlHelper : INopUrlHelper
+    public class NopUrlHelper(IHttpContextAccessor httpContextAccessor, LinkGenerator linkGenerator) : INopUrlHelper
     {
-        private readonly IHttpContextAccessor _httpContextAccessor;
-        private readonly LinkGenerator _linkGenerator;
-
-        public NopUrlHelper(IHttpContextAccessor httpContextAccessor, LinkGenerator linkGenerator)
-        {
-            _httpContextAccessor = httpContextAccessor;
-            _linkGenerator = linkGenerator;
-        }
-
         public string RouteUrl(string routeName, object values = null, string protocol = null, string host = null, string fragment = null)
         {
-            var httpContext = _httpContextAccessor.HttpContext;
+            var httpContext = httpContextAccessor.HttpContext;
             var hash = string.IsNullOrEmpty(fragment) ? default : new FragmentString("#" + fragment);
             if (string.IsNullOrEmpty(protocol) && string.IsNullOrEmpty(host))
-                return _linkGenerator.GetPathByRouteValues(httpContext, routeName, values, fragment: hash);
+                return linkGenerator.GetPathByRouteValues(httpContext, routeName, values, fragment: hash);
 
-            return _linkGenerator.GetUriByRouteValues(httpContext, routeName, values, protocol, host == null ? null : new HostString(host), fragment: hash);
+            return linkGenerator.GetUriByRouteValues(httpContext, routeName, values, protocol, host == null ? null : new HostString(host), fragment: hash);
         }
     }
 }

@@ -224,7 +224,6 @@ namespace Nop.Core.Domain.Orders
     public class OrderSettings : ISettings
     {
         public bool AutoCancelEnabled { get; set; }
-        public bool RoundPricesDuringCalculation { get; set; } = true;
     }
 
     public class ShoppingCartSettings : ISettings

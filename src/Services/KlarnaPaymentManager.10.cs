@@ -37,7 +37,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
 
         var credentials = GetCredentials(settings, row);
         if (credentials == null)
-            await LogErrorAsync($"{(global::a.bol("", 63528))}{DescribeTransaction(row)}{(global::a.bol("", 62781))}{row.StoreId}{(global::a.bol("", 58489))}");
+            await logger.ErrorAsync($"{(global::a.bol("", 63528))}{DescribePurchase(row)}{(global::a.bol("", 62781))}{row.StoreId}{(global::a.bol("", 58489))}");
 
         return (settings, credentials);
     }
@@ -54,7 +54,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
         if (address != default)
         {
             const int addressMaxLength = KlarnaDefaults.AddressFieldMaxLength;
-            var ISO2 = await GetCountryIsoCodeAsync(address);
+            var ISO2 = await GetTwoLetterCountryCodeAsync(address);
             klarnaAddress = new KlarnaAddress
             {
                 GivenName = KlarnaTextHelper.Truncate(address.FirstName, addressMaxLength),
@@ -65,7 +65,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
                 StreetAddress2 = KlarnaTextHelper.Truncate(address.Address2, addressMaxLength),
                 PostalCode = KlarnaTextHelper.Truncate(address.ZipPostalCode, KlarnaDefaults.PostalCodeMaxLength),
                 City = KlarnaTextHelper.Truncate(address.City, addressMaxLength),
-                Region = await GetRegionNameAsync(address, ISO2),
+                Region = await BuildKlarnaStateAsync(address, ISO2),
                 Country = ISO2
             };
         }

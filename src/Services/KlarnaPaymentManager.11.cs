@@ -25,18 +25,18 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
     /// <param name="snapshot">The cart snapshot used for order lines.</param>
     /// <param name="summaryName">The name of the summary line.</param>
     /// <returns>A task containing the quote.</returns>
-    private async Task<KlarnaQuote> BuildQuoteAsync(Language language, decimal orderTotal, decimal rate, Currency currency, KlarnaMarket market, bool requiresShipping,
-        bool converted, KlarnaCheckoutSettings settings, KlarnaCartSnapshot snapshot, string summaryName)
+    private async Task<KlarnaQuote> ComputeQuoteAsync(KlarnaMarket market, decimal orderTotal, Currency currency, decimal rate, bool converted, Language language,
+        KlarnaCartSnapshot snapshot, KlarnaCheckoutSettings settings, string summaryName, bool requiresShipping)
     {
         int languageId = language?.Id ?? 0;
 
-        decimal amount = await RoundAmountAsync(orderTotal * rate, currency);
+        decimal amount = await RoundAsync(orderTotal * rate, currency);
         long amountMinor = KlarnaMoney.ToMinor(amount);
         if (amountMinor <= 0)
-            throw new NopException(await GetResourceAsync(KlarnaDefaults.Resources.MinimumAmount, languageId));
+            throw new NopException(await GetLocaleStringAsync(KlarnaDefaults.Resources.MinimumAmount, languageId));
 
         if (amountMinor > KlarnaDefaults.MaxAmountMinor)
-            throw new NopException(string.Format(await GetResourceAsync(KlarnaDefaults.Resources.MaximumAmount, languageId),
+            throw new NopException(string.Format(await GetLocaleStringAsync(KlarnaDefaults.Resources.MaximumAmount, languageId),
                 KlarnaDefaults.Resources.AmountBreakdown + KlarnaMoney.Format(amountMinor, market.Currency) + KlarnaDefaults.Resources.AmountBreakdownEnd));
 
         //'Language.LanguageCulture' may be null
@@ -64,7 +64,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
         if (settings.SendOrderLines && snapshot is not null)
             try
             {
-                string extraLineName = await GetResourceAsync(KlarnaDefaults.Resources.ExtraLineName, languageId);
+                string extraLineName = await GetLocaleStringAsync(KlarnaDefaults.Resources.ExtraLineName, languageId);
                 KlarnaLineTexts lineTexts = await GetLineTextsAsync(languageId);
                 List<KlarnaOrderLine> builtLines = KlarnaLineBuilder.Build(snapshot, rate, amountMinor, market.SalesTaxLine, lineTexts, extraLineName,
                     out long lineTaxMinor, out long roundingMinor);
@@ -73,16 +73,16 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
                 {
                     lines = builtLines;
                     taxMinor = lineTaxMinor;
-                    if (_debugMode && roundingMinor != 0)
+                    if (showDebugInfo && roundingMinor != 0)
                         await LogDebugAsync(KlarnaDefaults.Resources.DebugStart + snapshot.Label + KlarnaDefaults.Resources.DebugMiddle + KlarnaMoney.Format(roundingMinor, market.Currency)
                             + KlarnaDefaults.Resources.Start + KlarnaMoney.Format(amountMinor, market.Currency) + KlarnaDefaults.Resources.DebugClosing);
                 }
                 else
-                    await _logger.WarningAsync(KlarnaDefaults.Resources.WarningStart + snapshot.Label + KlarnaDefaults.Resources.WarningMiddle + rejection + KlarnaDefaults.Resources.WarningEnd);
+                    await logger.WarningAsync(KlarnaDefaults.Resources.WarningStart + snapshot.Label + KlarnaDefaults.Resources.WarningMiddle + rejection + KlarnaDefaults.Resources.WarningEnd);
             }
             catch (Exception exception)
             {
-                await _logger.WarningAsync(KlarnaDefaults.Resources.WarningStart + snapshot.Label + KlarnaDefaults.Resources.ErrorMiddle + exception.Message + KlarnaDefaults.Resources.WarningEnd, exception);
+                await logger.WarningAsync(KlarnaDefaults.Resources.WarningStart + snapshot.Label + KlarnaDefaults.Resources.ErrorMiddle + exception.Message + KlarnaDefaults.Resources.WarningEnd, exception);
             }
 
         if (lines == null)

@@ -108,7 +108,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
             && await _shoppingCartService.ShoppingCartRequiresShippingAsync(cart);
 
         //payment fee
-        var paymentAdditionalHandlingFee = await _paymentService.GetAdditionalHandlingFeeAsync(cart, PluginLog.SystemName);
+        var paymentAdditionalHandlingFee = await paymentService.GetAdditionalHandlingFeeAsync(cart, PluginLog.SystemName);
         var paymentAmount = paymentAdditionalHandlingFee;
 
         var (paymentFeeIncl, paymentFeeTaxRate) = await _taxService.GetPaymentMethodAdditionalFeeAsync(

@@ -75,13 +75,13 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
         }
 
         // Gift-card amounts redeemed against this order.
-        var giftCardUsages = await _giftCardService.GetGiftCardUsageHistoryAsync(order);
+        var giftCardUsages = await giftCardService.GetGiftCardUsageHistoryAsync(order);
         foreach (var usage in giftCardUsages)
             if (usage.UsedValue > 0)
                 snapshot.GiftCards.Add(usage.UsedValue);
 
         if (order.RedeemedRewardPointsEntryId is { } rewardPointsEntryId &&
-            await _rewardPointService.GetRewardPointsHistoryEntryByIdAsync(rewardPointsEntryId) is { UsedAmount: > 0 } rewardPointsHistoryEntry)
+            await rewardPointService.GetRewardPointsHistoryEntryByIdAsync(rewardPointsEntryId) is { UsedAmount: > 0 } rewardPointsHistoryEntry)
         {
             snapshot.RewardPointsAmount = rewardPointsHistoryEntry.UsedAmount;
         }
@@ -118,11 +118,15 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
             actions.Add("released remaining authorization");
         }
 
-        ApplyKlarnaOrderState(row, klarnaOrder);
+        ApplyOrderSnapshot(row, klarnaOrder);
         row.Status = KlarnaTransactionStatus.Orphan;
         row.Note = $"Orphaned after {KlarnaDefaults.OrphanAfterMinutes} minutes: {(actions.Any() ? string.Join("; ", actions) : "no action (status " + klarnaOrder.Status + ")")}.";
-        await _transactionService.UpdateAsync(row);
+        await transactionService.UpdateAsync(row);
 
-        await _logger.ErrorAsync($"Orphaned Klarna order {FormatKlarnaReference(row)} {FormatOrderReference(row)}, customer #{row.CustomerId}, order GUID {row.OrderGuid}: {row.Note}{FormatTransactionDetails(row)}");
+        await logger.ErrorAsync($"Orphaned Klarna order {DescribePurchase(row)} {FormatOrderReference(row)}, customer #{row.CustomerId}, order GUID {row.OrderGuid}: {row.Note}{AdminInfo(row)}");
     }
+
+    /// <summary>The shop order reference of a transaction; empty when it has none.</summary>
+    private static string FormatOrderReference(KlarnaTransaction row)
+        => string.IsNullOrWhiteSpace(row.OrderNumber) ? "" : "(shop order " + row.OrderNumber + ")";
 }

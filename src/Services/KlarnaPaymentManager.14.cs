@@ -20,14 +20,14 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
         var order = capturePaymentRequest.Order;
         try
         {
-            var (settings, transaction, credentials, orderId, errMsg) = await GetContextAsync(order);
+            var (settings, transaction, credentials, orderId, errMsg) = await GetOrderContextAsync(order);
             if (errMsg is not null) { result.AddError(errMsg); return result; }
 
             using var orderLock = await KlarnaOrderLock.LockAsync(order.OrderGuid, KlarnaDefaults.QuickLockWaitMs);
             if (!orderLock.Entered) { result.AddError("Klarna order is busy. Please try again."); return result; }
 
             var (success, captureId, failureMessage, klarnaOrder) =
-                await CaptureOrderFullAsync(credentials, orderId, order.CustomOrderNumber,
+                await AcceptAndCaptureAsync(credentials, orderId, order.CustomOrderNumber,
                     null, order.CustomerLanguageId);
             if (!success) { result.AddError(failureMessage); return result; }
 
@@ -37,25 +37,29 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
 
             if (transaction is not null)
             {
-                var fresh = await _klarnaTransactionRepository.GetByIdAsync(transaction.Id) ?? transaction;
+                var fresh = await transactionService.GetByIdAsync(transaction.Id) ?? transaction;
                 transaction = fresh;
-                UpdateTransaction(transaction, klarnaOrder);
+                ApplyOrderSnapshot(transaction, klarnaOrder);
                 transaction.CaptureId = captureId ?? transaction.CaptureId;
                 transaction.Status = KlarnaTransactionStatus.Captured;
-                await _klarnaTransactionRepository.UpdateAsync(transaction);
+                await transactionService.UpdateAsync(transaction);
             }
             await SaveOrderNoteAsync(order,
-                $"Captured payment using Klarna Order #{orderId}. Total amount captured {Helpers.KlarnaMoney.Format(klarnaOrder?.CapturedAmount ?? transaction?.AmountMinor ?? 0L, KlarnaCurrency(klarnaOrder, transaction))}. Capture ID: {captureId}. Settlement Status: {KlarnaOrderIsFullyCaptured(transaction)}");
+                $"Captured payment using Klarna Order #{orderId}. Total amount captured {Helpers.KlarnaMoney.Format(klarnaOrder?.CapturedAmount ?? transaction?.AmountMinor ?? 0L, ResolveCurrency(klarnaOrder, transaction))}. Capture ID: {captureId}. Settlement Status: {KlarnaOrderIsFullyCaptured(transaction)}");
 
-            if (_showDebugInfo)
+            if (showDebugInfo)
                 await LogDebugAsync($"Capture: order #{order.Id}, Klarna order {orderId}, capture {captureId}, status {klarnaOrder?.Status}");
         }
         catch (Exception exc)
         {
-            await _logger.ErrorAsync($"Klarna capture failed for order #{order?.Id}: {exc.Message}", exc);
+            await logger.ErrorAsync($"Klarna capture failed for order #{order?.Id}: {exc.Message}", exc);
             result.AddError(exc.InnerException?.Message ?? exc.Message);
         }
         return result;
     }
+
+    // Whether the row's whole amount is captured; false when there is no row.
+    private static bool KlarnaOrderIsFullyCaptured(KlarnaTransaction row)
+        => row != null && row.CapturedAmountMinor > 0 && row.CapturedAmountMinor >= row.AmountMinor;
     #endregion
 }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using MelveVo.Plugin.Payments.KlarnaCheckout.Domain;
 using MelveVo.Plugin.Payments.KlarnaCheckout.Domain.Api;
-using MelveVo.Plugin.Payments.KlarnaCheckout.Domain.Data;
 using MelveVo.Plugin.Payments.KlarnaCheckout.Helpers;
 using Microsoft.AspNetCore.Http;
 using Nop.Core;
@@ -35,32 +34,32 @@ namespace MelveVo.Plugin.Payments.KlarnaCheckout.Services
             KlarnaCredentials credentials,
             string klarnaOrderId,
             string reference,
-            int languageId,
-            KlarnaOrder klarnaOrder = null)
+            KlarnaOrder klarnaOrder = null,
+            int languageId = 0)
         {
             try
             {
-                klarnaOrder ??= await _api.GetOrderAsync(credentials, klarnaOrderId, KlarnaDefaults.RequestTimeoutSeconds).ConfigureAwait(false);
+                klarnaOrder ??= await _klarnaApiClient.GetOrderAsync(credentials, klarnaOrderId, KlarnaDefaults.RequestTimeoutSeconds).ConfigureAwait(false);
 
-                if (KlarnaStatus.Is(klarnaOrder.Status, KlarnaDefaults.OrderStatusCaptured))
+                if (KlarnaStatus.Is(klarnaOrder.Status, KlarnaStatus.Captured))
                 {
-                    return (true, GetFirstOrderNumber(klarnaOrder), null, klarnaOrder);
+                    return (true, GetLastCaptureId(klarnaOrder), null, klarnaOrder);
                 }
 
                 if (!string.IsNullOrWhiteSpace(klarnaOrder.FraudStatus)
-                    && !KlarnaStatus.Is(klarnaOrder.FraudStatus, KlarnaDefaults.FraudAccepted))
+                    && !KlarnaStatus.Is(klarnaOrder.FraudStatus, KlarnaStatus.FraudAccepted))
                 {
-                    var reason = KlarnaStatus.Is(klarnaOrder.FraudStatus, KlarnaDefaults.FraudRejected)
-                        ? await _localization.GetResourceAsync("Plugins.MelveVo.KlarnaCheckout.Error.FraudRejected", languageId).ConfigureAwait(false)
-                        : await _localization.GetResourceAsync("Plugins.MelveVo.KlarnaCheckout.Error.FraudPending", languageId).ConfigureAwait(false);
+                    var reason = KlarnaStatus.Is(klarnaOrder.FraudStatus, KlarnaStatus.FraudRejected)
+                        ? await GetLocaleStringAsync("Plugins.MelveVo.KlarnaCheckout.Error.FraudRejected", languageId).ConfigureAwait(false)
+                        : await GetLocaleStringAsync("Plugins.MelveVo.KlarnaCheckout.Error.FraudPending", languageId).ConfigureAwait(false);
 
                     return (false, null, reason, klarnaOrder);
                 }
 
-                if (KlarnaStatus.Is(klarnaOrder.Status, KlarnaDefaults.OrderStatusExpired)
-                    || KlarnaStatus.Is(klarnaOrder.Status, KlarnaDefaults.OrderStatusCancelled))
+                if (KlarnaStatus.Is(klarnaOrder.Status, KlarnaStatus.Expired)
+                    || KlarnaStatus.Is(klarnaOrder.Status, KlarnaStatus.Cancelled))
                 {
-                    var message = await _localization.GetResourceAsync("Plugins.MelveVo.KlarnaCheckout.Error.OrderExpired", languageId).ConfigureAwait(false);
+                    var message = await GetLocaleStringAsync("Plugins.MelveVo.KlarnaCheckout.Error.OrderExpired", languageId).ConfigureAwait(false);
 
                     return (
                         false,
@@ -73,11 +72,11 @@ namespace MelveVo.Plugin.Payments.KlarnaCheckout.Services
                 if (capturedAmount <= 0)
                 {
                     return klarnaOrder.CapturedAmount > 0
-                        ? (true, GetFirstOrderNumber(klarnaOrder), null, klarnaOrder)
+                        ? (true, GetLastCaptureId(klarnaOrder), null, klarnaOrder)
                         : (false, null, "The Klarna order has no remaining authorized amount to capture.", klarnaOrder);
                 }
 
-                var orderDesc = string.Format(await _localization.GetResourceAsync("Plugins.MelveVo.KlarnaCheckout.Order.Description", languageId).ConfigureAwait(false), reference);
+                var orderDesc = string.Format(await GetLocaleStringAsync("Plugins.MelveVo.KlarnaCheckout.Order.Description", languageId).ConfigureAwait(false), reference);
                             var captureRequest = new KlarnaCaptureRequest
                 {
                     CapturedAmount = capturedAmount,
@@ -86,16 +85,16 @@ namespace MelveVo.Plugin.Payments.KlarnaCheckout.Services
                 };
                 var captureIdempotencyKey = KlarnaTextHelper.IdempotencyKey($"{klarnaOrderId}:{klarnaOrder.CapturedAmount}:{capturedAmount}");
 
-                var captureLocation = await _api.CaptureAsync(credentials, klarnaOrderId, captureRequest, captureIdempotencyKey).ConfigureAwait(false);
-                var refreshedOrder = await _api.GetOrderAsync(credentials, klarnaOrderId, KlarnaDefaults.RequestTimeoutSeconds).ConfigureAwait(false);
+                var captureLocation = await _klarnaApiClient.CaptureAsync(credentials, klarnaOrderId, captureRequest, captureIdempotencyKey).ConfigureAwait(false);
+                var refreshedOrder = await _klarnaApiClient.GetOrderAsync(credentials, klarnaOrderId, KlarnaDefaults.RequestTimeoutSeconds).ConfigureAwait(false);
 
                 return (
                     true,
-                    captureLocation ?? GetFirstOrderNumber(refreshedOrder),
+                    captureLocation ?? GetLastCaptureId(refreshedOrder),
                     null,
                     refreshedOrder ?? klarnaOrder);
             }
-            catch (KlarnaException ex) when (ex.IsCode(KlarnaDefaults.InvalidStateErrorCode))
+            catch (KlarnaException ex) when (ex.IsCode(KlarnaStatus.ErrorCaptureNotAllowed))
             {
                 return (false, null, "Klarna payment could not be captured: " + ex.Message, klarnaOrder);
             }
@@ -106,13 +105,13 @@ namespace MelveVo.Plugin.Payments.KlarnaCheckout.Services
         }
 
 
-        public async Task<bool> IsPickupInStoreAsync(Customer customer, IList<ShoppingCartItem> cart, int storeId)
+        public async Task<bool> HasShippableItemAsync(IList<ShoppingCartItem> cart, Customer customer, int storeId)
         {
             var pickup = _shippingSettings.AllowPickupInStore
-                && await _genericAttribute.GetAttributeAsync<PickupPoint>(customer,
+                && await _genericAttributeService.GetAttributeAsync<PickupPoint>(customer,
                         NopCustomerDefaults.SelectedPickupPointAttribute, storeId) != null;
 
-            return !pickup && await _shippingService.ShoppingCartRequiresShippingAsync(cart);
+            return !pickup && await _shoppingCartService.ShoppingCartRequiresShippingAsync(cart);
         }
     }
 }

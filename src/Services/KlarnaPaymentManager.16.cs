@@ -10,7 +10,7 @@ namespace MelveVo.Plugin.Payments.KlarnaCheckout.Services;
 
 public partial class KlarnaPaymentManager : IKlarnaPaymentManager
 {
-    public async Task<KlarnaConfirmResult> SynchronizeAsync(Order order, KlarnaOrder klarnaOrder, KlarnaTransaction row, KlarnaCheckoutSettings settings, KlarnaCredentials credentials)
+    public async Task<KlarnaConfirmResult> FetchAndApplyAsync(Order order, KlarnaTransaction row, KlarnaOrder klarnaOrder, KlarnaCheckoutSettings settings, KlarnaCredentials credentials)
     {
         order = await _orderService.GetOrderByIdAsync(order.Id) ?? order;
 
@@ -29,7 +29,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
 
         var previousStatus = row.Status;
         var previousKlarnaStatus = row.KlarnaStatus;
-        ApplyAdminValuesFromKlarna(row, klarnaOrder);
+        ApplyOrderSnapshot(row, klarnaOrder);
 
         row.OrderId = order.Id;
         row.OrderGuid = order.OrderGuid;
@@ -39,28 +39,28 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
         var apiStatus = klarnaOrder?.Status;
         if (klarnaOrder != null && string.IsNullOrWhiteSpace(apiStatus))
         {
-            if (string.IsNullOrWhiteSpace(fraudStatus) || KlarnaStatus.Is(fraudStatus, KlarnaDefaults.FraudStatus.Accepted))
-                apiStatus = KlarnaDefaults.Status.Authorized;
+            if (string.IsNullOrWhiteSpace(fraudStatus) || KlarnaStatus.Is(fraudStatus, KlarnaStatus.FraudAccepted))
+                apiStatus = KlarnaStatus.Authorized;
         }
 
-        if (KlarnaStatus.Is(fraudStatus, KlarnaDefaults.FraudStatus.Pending))
+        if (KlarnaStatus.Is(fraudStatus, KlarnaStatus.FraudPending))
         {
             row.Status = KlarnaTransactionStatus.PendingFraud;
-            await _transactions.UpdateAsync(row);
+            await transactionService.UpdateAsync(row);
             order = await UpdateOrderFromTransactionAsync(order, row);
             if (previousStatus != KlarnaTransactionStatus.PendingFraud)
                 await SaveOrderNoteAsync(order, GetPaymentMethodName(row) + " booking is avvaktar manuella betrotelse" + AdminInfo(row), false);
             return KlarnaConfirmResult.Of(KlarnaConfirmState.Pending, order, null);
         }
 
-        if (KlarnaStatus.Is(fraudStatus, KlarnaDefaults.FraudStatus.Rejected))
+        if (KlarnaStatus.Is(fraudStatus, KlarnaStatus.FraudRejected))
         {
             row.Status = KlarnaTransactionStatus.Failed;
-            await _transactions.UpdateAsync(row);
+            await transactionService.UpdateAsync(row);
             if (previousStatus != KlarnaTransactionStatus.Failed)
             {
                 await SaveOrderNoteAsync(order, GetPaymentMethodName(row) + " booking was rejected by Klarna manual fraud check." + AdminInfo(row), true);
-                await _logger.WarningAsync($"Klarna order was rejected by Klarna manual fraud check ({order.CustomOrderNumber}, {GetTransactionLabel(row)}).");
+                await logger.WarningAsync($"Klarna order was rejected by Klarna manual fraud check ({order.CustomOrderNumber}, {GetTransactionLabel(row)}).");
             }
 
             order = await _orderService.GetOrderByIdAsync(order.Id) ?? order;
@@ -72,36 +72,36 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
             {
                 order.AuthorizationTransactionId = null;
                 order.AuthorizationTransactionCode = null;
-                order.AuthorizationTransactionResult = KlarnaDefaults.FraudStatus.Rejected;
+                order.AuthorizationTransactionResult = KlarnaStatus.FraudRejected;
                 await _orderService.UpdateOrderAsync(order);
             }
 
-            return KlarnaConfirmResult.Of(KlarnaConfirmState.Failed, order, KlarnaDefaults.FraudStatus.Rejected);
+            return KlarnaConfirmResult.Of(KlarnaConfirmState.Failed, order, KlarnaStatus.FraudRejected);
         }
 
-        if (KlarnaStatus.Is(apiStatus, KlarnaDefaults.Status.Capture) || KlarnaStatus.Is(apiStatus, KlarnaDefaults.Status.Captured))
+        if (KlarnaStatus.Is(apiStatus, KlarnaStatus.Captured) || KlarnaStatus.Is(apiStatus, KlarnaStatus.PartCaptured))
         {
             var settleCoupons = previousStatus != KlarnaTransactionStatus.Authorized && previousStatus != KlarnaTransactionStatus.Captured;
             // An already refunded transaction should stay refunded when payment is re-confirmed.
             if (row.Status != KlarnaTransactionStatus.Refunded)
                 row.Status = KlarnaTransactionStatus.Captured;
-            await _transactions.UpdateAsync(row);
+            await transactionService.UpdateAsync(row);
             order = await UpdateOrderFromTransactionAsync(order, row);
 
             if (order.PaymentStatus != PaymentStatus.Paid && _orderProcessingService.CanMarkOrderAsPaid(order))
             {
                 order.CaptureTransactionId = row.CaptureId ?? row.KlarnaOrderId;
-                order.CaptureTransactionResult = KlarnaDefaults.Status.Capture;
+                order.CaptureTransactionResult = KlarnaStatus.Captured;
                 await _orderService.UpdateOrderAsync(order);
                 await _orderProcessingService.MarkOrderAsPaidAsync(order);
 
-                var remaining = KlarnaStatus.Is(apiStatus, KlarnaDefaults.Status.Captured)
+                var remaining = KlarnaStatus.Is(apiStatus, KlarnaStatus.PartCaptured)
                     ? $" Dragit hittills: {KlarnaMoney.Format(klarnaOrder?.CapturedAmount ?? 0L, row.CurrencyCode)}. Återstående spärrat belopp: {KlarnaMoney.Format(klarnaOrder?.RemainingAuthorizedAmount ?? 0L, row.CurrencyCode)}."
                     : "";
                 await SaveOrderNoteAsync(order, $"{GetPaymentMethodName(row)} — kupanden har dragits: {KlarnaMoney.Format(row.CapturedAmountMinor, row.CurrencyCode)}.{remaining}" + AdminInfo(row), false);
 
                 if (settleCoupons)
-                    await SettleCouponUsageAsync(row.PaymentMethodType, order);
+                    await MarkPaidWithPayByAsync(row.PaymentMethodType, order);
             }
             else if (!KlarnaStatus.Is(previousKlarnaStatus, apiStatus) && !string.IsNullOrWhiteSpace(previousKlarnaStatus))
             {
@@ -113,11 +113,11 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
             return KlarnaConfirmResult.Of(KlarnaConfirmState.Paid, order, null);
         }
 
-        if (KlarnaStatus.Is(apiStatus, KlarnaDefaults.Status.Denied) || KlarnaStatus.Is(apiStatus, KlarnaDefaults.Status.Refused))
+        if (KlarnaStatus.Is(apiStatus, KlarnaStatus.Cancelled) || KlarnaStatus.Is(apiStatus, KlarnaStatus.Expired))
         {
-            var cancelled = KlarnaStatus.Is(apiStatus, KlarnaDefaults.Status.Refused);
+            var cancelled = KlarnaStatus.Is(apiStatus, KlarnaStatus.Expired);
             row.Status = cancelled ? KlarnaTransactionStatus.Expired : KlarnaTransactionStatus.Failed;
-            await _transactions.UpdateAsync(row);
+            await transactionService.UpdateAsync(row);
             if (!KlarnaStatus.Is(previousKlarnaStatus, apiStatus))
             {
                 var note = cancelled
@@ -133,16 +133,16 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
             return KlarnaConfirmResult.Of(KlarnaConfirmState.Failed, order, apiStatus);
         }
 
-        if (KlarnaStatus.Is(apiStatus, KlarnaDefaults.Status.Authorized))
+        if (KlarnaStatus.Is(apiStatus, KlarnaStatus.Authorized))
         {
             if (klarnaOrder != null &&
-                !((string.IsNullOrWhiteSpace(klarnaOrder.PurchaseCurrency) || SameCurrency(klarnaOrder.PurchaseCurrency, row.CurrencyCode))
+                !((string.IsNullOrWhiteSpace(klarnaOrder.PurchaseCurrency) || CurrencyCodesEqual(klarnaOrder.PurchaseCurrency, row.CurrencyCode))
                   && Math.Abs(klarnaOrder.OrderAmount - row.AmountMinor) <= KlarnaDefaults.AmountToleranceMinor))
             {
                 var authorizationAdded = row.Status != KlarnaTransactionStatus.Authorized;
                 row.Status = KlarnaTransactionStatus.Authorized;
-                row.Note = $"Klarna och betalningsmetoden är godkänd ({KlarnaMoney.Format(klarnaOrder.OrderAmount, klarnaOrder.PurchaseCurrency)}), men orderbeloppet är {FormatTransactionAmount(row)}.";
-                await _transactions.UpdateAsync(row);
+                row.Note = $"Klarna och betalningsmetoden är godkänd ({KlarnaMoney.Format(klarnaOrder.OrderAmount, klarnaOrder.PurchaseCurrency)}), men orderbeloppet är {DescribeAmount(row)}.";
+                await transactionService.UpdateAsync(row);
                 order = await UpdateOrderFromTransactionAsync(order, row);
 
                 if (authorizationAdded)
@@ -153,7 +153,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
 
             var pending = previousStatus != KlarnaTransactionStatus.Authorized && previousStatus != KlarnaTransactionStatus.Captured;
             row.Status = KlarnaTransactionStatus.Authorized;
-            await _transactions.UpdateAsync(row);
+            await transactionService.UpdateAsync(row);
             order = await UpdateOrderFromTransactionAsync(order, row);
 
             if (_orderProcessingService.CanMarkOrderAsAuthorized(order))
@@ -163,23 +163,23 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
             {
                 var validUntil = row.ExpiresOnUtc.HasValue ? $" (giltig till {row.ExpiresOnUtc.Value:yyyy-MM-dd} UTC)" : "";
                 await SaveOrderNoteAsync(order, $"{GetPaymentMethodName(row)} är godkänd{validUntil}. Beloppet dras när ordern levereras." + AdminInfo(row), false);
-                await SettleCouponUsageAsync(row.PaymentMethodType, order);
+                await MarkPaidWithPayByAsync(row.PaymentMethodType, order);
             }
 
             if (pending && settings.TransactMode == TransactMode.AuthorizeAndCapture)
             {
                 var (success, captureId, captureError, capturedOrder) =
-                    await CaptureOrderAsync(credentials, row.KlarnaOrderId, order.CustomOrderNumber, klarnaOrder, order.CustomerLanguageId);
+                    await AcceptAndCaptureAsync(credentials, row.KlarnaOrderId, order.CustomOrderNumber, klarnaOrder, order.CustomerLanguageId);
                 if (success)
                 {
                     row.Status = KlarnaTransactionStatus.Captured;
-                    ApplyAdminValuesFromKlarna(row, capturedOrder);
+                    ApplyOrderSnapshot(row, capturedOrder);
                     row.CaptureId = captureId ?? row.CaptureId;
-                    await _transactions.UpdateAsync(row);
+                    await transactionService.UpdateAsync(row);
 
                     order = await _orderService.GetOrderByIdAsync(order.Id) ?? order;
                     order.CaptureTransactionId = row.CaptureId ?? row.KlarnaOrderId;
-                    order.CaptureTransactionResult = KlarnaDefaults.Status.Capture;
+                    order.CaptureTransactionResult = KlarnaStatus.Captured;
                     await _orderService.UpdateOrderAsync(order);
                     if (_orderProcessingService.CanMarkOrderAsPaid(order))
                         await _orderProcessingService.MarkOrderAsPaidAsync(order);
@@ -195,7 +195,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
             return KlarnaConfirmResult.Of(KlarnaConfirmState.Authorized, order, null);
         }
 
-        await _transactions.UpdateAsync(row);
+        await transactionService.UpdateAsync(row);
 
         if (!KlarnaStatus.Is(previousKlarnaStatus, apiStatus))
             await SaveOrderNoteAsync(order, $"{GetPaymentMethodName(row)} status changes till {apiStatus}." + AdminInfo(row), false);
@@ -209,4 +209,8 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
             order,
             apiStatus);
     }
+
+    // Subject of the order notes above: Klarna and, once known, the payment method.
+    private static string GetPaymentMethodName(KlarnaTransaction row)
+        => string.IsNullOrWhiteSpace(row.PaymentMethodType) ? "Klarna" : "Klarna (" + row.PaymentMethodType + ")";
 }

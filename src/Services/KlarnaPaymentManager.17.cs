@@ -35,7 +35,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
         // Counted before the API call, so the attempt is included in the in-memory count even when
         // the call throws.
         row.Attempts++;
-        KlarnaOrderCreated created = await _api.CreateOrderAsync(credentials, row.AuthorizationToken, row.OrderRequestJson, timeoutSeconds);
+        KlarnaOrderCreated created = await _klarnaApiClient.CreateOrderAsync(credentials, row.AuthorizationToken, row.OrderRequestJson, timeoutSeconds);
         row.KlarnaOrderId = created.OrderId.Trim();
         row.FraudStatus = created.FraudStatus?.Trim();
         // Capped at 60 characters; the stored type is kept when the response has none.
@@ -45,7 +45,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
         row.AuthorizationToken = null;
         row.ClientToken = null;
         row.Note = null;
-        await _klarnaTransactionService.UpdateAsync(row);
+        await transactionService.UpdateAsync(row);
         return created;
     }
 
@@ -56,12 +56,12 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
     private async Task<(Currency CheckoutCurrency, decimal RateToBase, bool Converted)?> GetCheckoutCurrencyAsync(KlarnaMarket market, KlarnaCheckoutSettings settings)
     {
         Currency primary = await _currencyService.GetPrimaryStoreCurrencyAsync();
-        Currency working = await _workContext.GetWorkingCurrencyAsync();
+        Currency working = await workContext.GetWorkingCurrencyAsync();
 
-        if (working != null && Same(working.CurrencyCode, market.Currency))
-            return (working, Rate(working, primary), false);
+        if (working != null && CurrencyCodesEqual(working.CurrencyCode, market.Currency))
+            return (working, CurrencyRate(working, primary), false);
 
-        if (Same(primary.CurrencyCode, market.Currency))
+        if (CurrencyCodesEqual(primary.CurrencyCode, market.Currency))
             return (primary, 1, false);
 
         if (settings.ConvertToMarketCurrency)
@@ -69,7 +69,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
             Currency target = await _currencyService.GetCurrencyByCodeAsync(market.Currency);
             // A currency with a zero or negative rate is treated as unusable.
             if (target != null && target.Rate > 0)
-                return (target, Rate(target, primary), true);
+                return (target, CurrencyRate(target, primary), true);
         }
 
         return null;
@@ -80,7 +80,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
         if (address?.CountryId == null)
             return null;
 
-        Country country = await _countryService.GetCountryByIdAsync(address.CountryId.Value);
+        Country country = await countryService.GetCountryByIdAsync(address.CountryId.Value);
         string value = (country?.TwoLetterIsoCode ?? "").Trim().ToUpperInvariant();
 
         // Any value not exactly two characters, including an empty one, yields null.
@@ -92,9 +92,9 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
         Language language = null;
 
         if (languageId > 0)
-            language = await _languageService.GetLanguageByIdAsync(languageId);
+            language = await languageService.GetLanguageByIdAsync(languageId);
 
         // Ids of zero or less, or unknown ids, fall back to the working language.
-        return language ?? await _workContext.GetWorkingLanguageAsync();
+        return language ?? await workContext.GetWorkingLanguageAsync();
     }
 }

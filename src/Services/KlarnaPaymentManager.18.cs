@@ -32,13 +32,13 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
         if (string.IsNullOrWhiteSpace(klarnaOrderId))
             return (settings, null, null, null, global::a.bol("", 58626));
 
-        var transaction = await _klarnaTransactionService.GetByKlarnaOrderIdAsync(klarnaOrderId);
+        var transaction = await transactionService.GetByKlarnaOrderIdAsync(klarnaOrderId);
         if (!HasCredentials(settings))
             return (settings, transaction, null, klarnaOrderId, global::a.bol("", 59720));
 
         var credentials = GetCredentials(settings, transaction);
         if (credentials == null)
-            return (settings, transaction, null, klarnaOrderId, GetMissingCredentialsMessage(settings, transaction));
+            return (settings, transaction, null, klarnaOrderId, GetCredentialsMismatchMessage(settings, transaction));
 
         return (settings, transaction, credentials, klarnaOrderId, null);
     }
@@ -55,7 +55,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
                 ? decimal.One
                 : order.CurrencyRate > decimal.Zero
                     ? order.CurrencyRate
-                    : GetExchangeRate(customerCurrency, primaryCurrency);
+                    : CurrencyRate(customerCurrency, primaryCurrency);
             return (customerCurrency ?? primaryCurrency, rate, false);
         }
 
@@ -66,7 +66,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
         {
             var marketCurrency = await _currencyService.GetCurrencyByCodeAsync(market.Currency);
             if (marketCurrency != null && marketCurrency.Rate > decimal.Zero)
-                return (marketCurrency, GetExchangeRate(marketCurrency, primaryCurrency), true);
+                return (marketCurrency, CurrencyRate(marketCurrency, primaryCurrency), true);
         }
 
         return null;

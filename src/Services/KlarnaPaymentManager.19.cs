@@ -15,11 +15,11 @@ namespace MelveVo.Plugin.Payments.KlarnaCheckout.Services
     {
         private async Task LogAsync(string message)
         {
-            if (_loggingEnabled && _logger != null)
-                await _logger.LogMessageAsync(message);
+            if (showDebugInfo)
+                await zendatraLogger.LogMessageAsync(message);
         }
 
-        private async Task<Order> GetOrderForKlarnaOrderAsync(KlarnaTransaction row)
+        private async Task<Order> GetOrderForTransactionAsync(KlarnaTransaction row)
         {
             if (row.OrderId > 0)
             {
@@ -36,7 +36,7 @@ namespace MelveVo.Plugin.Payments.KlarnaCheckout.Services
 
         private async Task<Currency> GetPrimaryCurrencyAsync()
         {
-            return await _currencyService.GetCurrencyByIdAsync(_currencySettings.PrimaryStoreCurrencyId)
+            return await _currencyService.GetCurrencyByIdAsync(currencySettings.PrimaryStoreCurrencyId)
                 ?? throw new NopException("Primary store currency is not configured.");
         }
 
@@ -45,7 +45,7 @@ namespace MelveVo.Plugin.Payments.KlarnaCheckout.Services
             if (address?.StateProvinceId == null)
                 return null;
 
-            if (country != Constants.US && country != Constants.CA && country != Constants.AU)
+            if (country != "US" && country != "CA" && country != "AU")
                 return null;
 
             var province = await _stateProvinceService.GetStateProvinceByIdAsync(address.StateProvinceId.Value);

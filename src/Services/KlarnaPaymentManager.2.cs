@@ -28,9 +28,9 @@ namespace MelveVo.Plugin.Payments.KlarnaCheckout.Services
     /// </summary>
     public partial class KlarnaPaymentManager : IKlarnaPaymentManager
     {
-        private string RowLabel(KlarnaTransaction transaction)
+        private string GetTransactionLabel(KlarnaTransaction transaction)
         {
-            var label = KlarnaOrderLabel(transaction) + ", " + SettlementLabel(transaction);
+            var label = DescribePurchase(transaction) + ", " + DescribeAmount(transaction);
             if (!string.IsNullOrWhiteSpace(transaction.PaymentMethodType))
                 label = label + ", payment method: " + transaction.PaymentMethodType;
             if (!string.IsNullOrWhiteSpace(transaction.KlarnaReference))
@@ -47,10 +47,10 @@ namespace MelveVo.Plugin.Payments.KlarnaCheckout.Services
                 return;
 
             var transaction = !string.IsNullOrWhiteSpace(order.AuthorizationTransactionId)
-                ? await wj.GetByKlarnaOrderIdAsync(order.AuthorizationTransactionId)
+                ? await transactionService.GetByKlarnaOrderIdAsync(order.AuthorizationTransactionId)
                 : null;
-            transaction ??= (await wj.GetByOrderGuidAsync(order.OrderGuid))
-                .FirstOrDefault(r => r.Mode == KlarnaMode.Order && !string.IsNullOrWhiteSpace(r.KlarnaOrderId));
+            transaction ??= (await transactionService.GetByOrderGuidAsync(order.OrderGuid))
+                .FirstOrDefault(r => r.Mode == KlarnaIntegrationType.Widget && !string.IsNullOrWhiteSpace(r.KlarnaOrderId));
 
             if (transaction == null)
                 return;
@@ -60,7 +60,7 @@ namespace MelveVo.Plugin.Payments.KlarnaCheckout.Services
             transaction.OrderNumber = order.CustomOrderNumber;
             var pendingNote = transaction.Note;
             transaction.Note = null;
-            await wj.UpdateAsync(transaction);
+            await transactionService.UpdateAsync(transaction);
 
             var settings = await LoadSettingsAsync(order.StoreId);
             var credentials = GetCredentials(settings, transaction);
@@ -68,7 +68,7 @@ namespace MelveVo.Plugin.Payments.KlarnaCheckout.Services
             {
                 try
                 {
-                    await wi.UpdateMerchantReferencesAsync(credentials, transaction.KlarnaOrderId,
+                    await _klarnaApiClient.UpdateMerchantReferencesAsync(credentials, transaction.KlarnaOrderId,
                         new KlarnaMerchantReferences
                         {
                             MerchantReference1 = KlarnaTextHelper.Truncate(order.CustomOrderNumber, KlarnaDefaults.ReferenceMaxLength),
@@ -79,14 +79,14 @@ namespace MelveVo.Plugin.Payments.KlarnaCheckout.Services
                 {
                     // The order is already confirmed at Klarna; a reference update failure must not unravel
                     // the checkout.
-                    await LogErrorAsync($"Could not update Klarna merchant references for order {order.Id} ({KlarnaOrderLabel(transaction)}). {exception.Message}");
+                    await logger.ErrorAsync($"Could not update Klarna merchant references for order {order.Id} ({DescribePurchase(transaction)}). {exception.Message}");
                 }
 
-                var fetched = await FetchForReadAsync(credentials, transaction.KlarnaOrderId, KlarnaDefaults.QuickTimeoutSeconds);
+                var fetched = await TryGetKlarnaOrderAsync(credentials, transaction.KlarnaOrderId, KlarnaDefaults.QuickTimeoutSeconds);
                 if (fetched != null)
                 {
-                    ApplyFetched(transaction, fetched);
-                    await wj.UpdateAsync(transaction);
+                    ApplyOrderSnapshot(transaction, fetched);
+                    await transactionService.UpdateAsync(transaction);
                 }
             }
 
@@ -97,16 +97,16 @@ namespace MelveVo.Plugin.Payments.KlarnaCheckout.Services
                     : "Authorized" + (transaction.ExpiresOnUtc.HasValue ? $" until: {transaction.ExpiresOnUtc.Value:u}" : "") + ".";
 
             await SaveOrderNoteAsync(order,
-                $"{RowLabel(transaction)}, Klarna status: {transaction.FraudStatus}, Klarna locale: {transaction.Locale}, Klarna lines mode: {transaction.LinesMode}. {paymentLine}{CheckoutNote(transaction)}", false);
-            if (!SameCurrency(transaction.CurrencyCode, order.CustomerCurrencyCode))
+                $"{GetTransactionLabel(transaction)}, Klarna status: {transaction.FraudStatus}, Klarna locale: {transaction.Locale}, Klarna lines mode: {transaction.LinesMode}. {paymentLine}{AdminInfo(transaction)}", false);
+            if (!CurrencyCodesEqual(transaction.CurrencyCode, order.CustomerCurrencyCode))
             {
                 await SaveOrderNoteAsync(order,
-                    $"Klarna order: settlement in {SettlementLabel(transaction)} ({transaction.PurchaseCountry}), placed amount {order.OrderTotal:0.00}, exchange rate {transaction.CurrencyRate:0.######} (captured amount recorder uses settlement currency). Currency rate query does not include the {order.CustomerCurrencyCode} -> store currency conversion.", false);
+                    $"Klarna order: settlement in {DescribeAmount(transaction)} ({transaction.PurchaseCountry}), placed amount {order.OrderTotal:0.00}, exchange rate {transaction.CurrencyRate:0.######} (captured amount recorder uses settlement currency). Currency rate query does not include the {order.CustomerCurrencyCode} -> store currency conversion.", false);
             }
             if (!string.IsNullOrWhiteSpace(pendingNote))
                 await SaveOrderNoteAsync(order, pendingNote, true);
 
-            await ApplyGiftCardAttachmentAsync(transaction.PaymentMethodType, order);
+            await MarkPaidWithPayByAsync(transaction.PaymentMethodType, order);
         }
     }
 }

@@ -1,10 +1,8 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using MelveVo.Plugin.Payments.KlarnaCheckout.Api;
 using MelveVo.Plugin.Payments.KlarnaCheckout.Domain;
 using MelveVo.Plugin.Payments.KlarnaCheckout.Domain.Api;
-using MelveVo.Plugin.Payments.KlarnaCheckout.Domain.Reports;
 using MelveVo.Plugin.Payments.KlarnaCheckout.Helpers;
 using MelveVo.Plugin.Payments.KlarnaCheckout.Infrastructure;
 using Microsoft.Extensions.Primitives;
@@ -27,6 +25,7 @@ using Nop.Services.Discounts;
 using Nop.Services.Localization;
 using Nop.Services.Logging;
 using Nop.Services.Orders;
+using Nop.Services.Payments;
 using Nop.Services.Plugins;
 using Nop.Services.Security;
 using Nop.Services.Shipping;
@@ -39,11 +38,11 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
     public async Task ProcessCallbackAsync(Func<KlarnaTransaction, Task<(KlarnaCheckoutSettings cfg, KlarnaCredentials cred)>> environmentAsync, KlarnaTransaction row, DateTime now)
     {
         var (cfg, cred) = await environmentAsync(row);
-        var order = await FindOrderAsync(row);
+        var order = await GetOrderForTransactionAsync(row);
         if (cred == null || order == null)
         {
             // nothing to do, update next try time
-            await UpdateNextTryDateAsync(row, null);
+            await PushOutcomeAsync(row, null);
             return;
         }
 
@@ -51,16 +50,36 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
         if (!lockHandle.Entered)
             return;
 
-        var klarnaOrder = await _api.GetOrderAsync(cred, row.KlarnaOrderId, KlarnaDefaults.RequestTimeoutSeconds);
-        row = await _klarnaTransactionService.GetByIdAsync(row.Id) ?? row;
+        var klarnaOrder = await _klarnaApiClient.GetOrderAsync(cred, row.KlarnaOrderId, KlarnaDefaults.RequestTimeoutSeconds);
+        row = await transactionService.GetByIdAsync(row.Id) ?? row;
 
-        var result = await RecordCallbackAsync(order, row, klarnaOrder, cfg, cred);
-        await AddOrderNoteAsync(
-            $"Processed Klarna check (row #{DescribeTransaction(row)}): order status '{klarnaOrder.Status}', fraud '{klarnaOrder.FraudStatus}'. Result: {result.State}");
-        await UpdateNextTryDateAsync(row, now);
+        var result = await FetchAndApplyAsync(order, row, klarnaOrder, cfg, cred);
+        await SaveOrderNoteAsync(order,
+            $"Processed Klarna check (row #{DescribePurchase(row)}): order status '{klarnaOrder.Status}', fraud '{klarnaOrder.FraudStatus}'. Result: {result.State}");
+        await PushOutcomeAsync(row, now);
     }
 
-    private async Task<Order> UpdateAuthorizationInfoAsync(Order order, KlarnaTransaction row)
+    /// <summary>
+    /// Processes a Klarna order notification: the secret must match a row of the order that holds a Klarna order;
+    /// the Klarna order is then re-read and its state applied. An exception answers 500, so that Klarna retries.
+    /// </summary>
+    public virtual async Task<bool> ProcessNotificationAsync(Guid orderGuid, string secret, string body)
+    {
+        var rows = await transactionService.GetByOrderGuidAsync(orderGuid);
+        var row = rows.FirstOrDefault(r => IsCallbackSecretMatch(secret, r));
+        if (row == null)
+        {
+            // A retry cannot help an unknown order or a wrong secret
+            await LogAsync($"Klarna notification for unknown order {orderGuid} ignored: {body}");
+            return true;
+        }
+
+        var settingsByStore = new Dictionary<int, KlarnaCheckoutSettings>();
+        await ProcessCallbackAsync(r => LoadSettingsAndCredentialsAsync(settingsByStore, r), row, DateTime.UtcNow);
+        return true;
+    }
+
+    private async Task<Order> UpdateOrderFromTransactionAsync(Order order, KlarnaTransaction row)
     {
         order = await _orderService.GetOrderByIdAsync(order.Id) ?? order;
 
@@ -88,7 +107,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
         order = await _orderService.GetOrderByIdAsync(order.Id) ?? order;
         var customValues = new CustomValues();
         customValues.FillByXml(order.CustomValuesXml, false);
-        var customname = await LocalizedAsync("xmelvevo.shoppingcart.klarna.float", order.CustomerLanguageId);
+        var customname = await GetLocaleStringAsync("xmelvevo.shoppingcart.klarna.float", order.CustomerLanguageId);
         if (string.IsNullOrWhiteSpace(customname))
             customname = "Klarna Checkout";
 
@@ -100,12 +119,12 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
         await _orderService.UpdateOrderAsync(order);
     }
 
-    public async Task<string> GetResourceAsync(string resource)
+    public async Task<string> GetLocaleStringAsync(string resource)
     {
         return await _localizationService.GetResourceAsync(resource);
     }
 
-    public async Task<string> GetResourceAsync(string resource, int languageId)
+    public async Task<string> GetLocaleStringAsync(string resource, int languageId)
     {
         if (languageId > 0)
             return await _localizationService.GetResourceAsync(resource, languageId, true, "", false);
@@ -113,10 +132,20 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
         return await _localizationService.GetResourceAsync(resource);
     }
 
+    /// <summary>Localized text of a resource key, in the given language or else the working one, with optional format arguments.</summary>
+    private async Task<string> T(string resourceKey, int? languageId = null, params object[] args)
+    {
+        var text = languageId.HasValue
+            ? await GetLocaleStringAsync(resourceKey, languageId.Value)
+            : await GetLocaleStringAsync(resourceKey);
+
+        return args is { Length: > 0 } ? string.Format(text, args) : text;
+    }
+
     public async Task<decimal> RoundAsync(decimal amount, Currency currency)
     {
-        if (_orderSettings.RoundPricesDuringCalculation && currency != null)
-            amount = await _priceFormatter.RoundPriceAsync(amount, currency);
+        if (shoppingCartSettings.RoundPricesDuringCalculation && currency != null)
+            amount = await priceCalculationService.RoundPriceAsync(amount, currency);
 
         return Math.Round(amount, 2, MidpointRounding.AwayFromZero);
     }

@@ -12,13 +12,13 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
         {
             // Re-fetch rather than trusting the row handed in: the caller's copy can go stale if
             // anything else updated the row in between.
-            var latest = await transactions.GetByIdAsync(row.Id);
+            var latest = await transactionService.GetByIdAsync(row.Id);
 
             // Callers may pass a timestamp snapshot; if the row has been touched since,
             // bail rather than overwrite the fresher state.
             if (latest is not null && (!onlyIfBefore.HasValue || latest.UpdatedOnUtc < onlyIfBefore.Value))
             {
-                await transactions.UpdateAsync(latest);
+                await transactionService.UpdateAsync(latest);
             }
         }
         catch (Exception ex)

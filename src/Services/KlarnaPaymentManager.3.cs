@@ -29,33 +29,18 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
 {
     #region Fields
 
-    private readonly IKlarnaApiClient apiClient;
     private readonly IKlarnaTransactionService transactionService;
-    private readonly IAddressService addressService;
     private readonly ICountryService countryService;
-    private readonly IStateProvinceService stateProvinceService;
-    private readonly ICustomerService customerService;
-    private readonly IGenericAttributeService genericAttributeService;
-    private readonly IProductService productService;
-    private readonly IOrderService orderService;
-    private readonly ICurrencyService currencyService;
-    private readonly IShoppingCartService shoppingCartService;
-    private readonly IOrderTotalCalculationService orderTotalCalculationService;
-    private readonly IOrderProcessingService orderProcessingService;
     private readonly IPriceCalculationService priceCalculationService;
-    private readonly ITaxService taxService;
     private readonly IGiftCardService giftCardService;
     private readonly IRewardPointService rewardPointService;
     private readonly IPaymentService paymentService;
     private readonly ISettingService settingService;
-    private readonly ILocalizationService localizationService;
     private readonly ILanguageService languageService;
     private readonly IWorkContext workContext;
-    private readonly IStoreContext storeContext;
     private readonly IWebHelper webHelper;
     private readonly ILogger logger;
     private readonly CurrencySettings currencySettings;
-    private readonly ShippingSettings shippingSettings;
     private readonly ShoppingCartSettings shoppingCartSettings;
     private readonly bool showDebugInfo;
     private readonly ZENDATRALogger zendatraLogger;
@@ -91,8 +76,8 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
                 settingsByStore[row.StoreId] = settings;
             }
 
-            var credentials = KlarnaCredentials.FromSettings(settings);
-            return (settings, credentials.IsTest == row.IsTest && credentials.IsConfigured ? credentials : null);
+            var credentials = GetCredentials(settings, row);
+            return (settings, credentials);
         }
 
         foreach (var row in await transactionService.GetOrphanCandidatesAsync(
@@ -100,7 +85,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
         {
             try
             {
-                var existing = row.OrderGuid != Guid.Empty ? await orderService.GetOrderByGuidAsync(row.OrderGuid) : null;
+                var existing = row.OrderGuid != Guid.Empty ? await _orderService.GetOrderByGuidAsync(row.OrderGuid) : null;
                 if (existing != null && PluginLog.SystemName.Equals(
                         existing.PaymentMethodSystemName, StringComparison.OrdinalIgnoreCase) &&
                     string.Equals(existing.AuthorizationTransactionId?.Trim(), row.KlarnaOrderId, StringComparison.OrdinalIgnoreCase))
@@ -116,7 +101,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
                     continue;
                 }
 
-                await ReconcileHppAsync(row, credentials);
+                await VoidOrphanedKlarnaOrderAsync(credentials, row);
             }
             catch (Exception ex)
             {
@@ -140,10 +125,10 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
                 }
                 var order = await GetOrderForTransactionAsync(row);
 
-                if (row.Status == KlarnaTransactionStatus.Pending &&
+                if (row.Status == KlarnaTransactionStatus.Created &&
                     (order == null || order.Deleted || order.PaymentStatus != PaymentStatus.Pending || order.OrderStatus == OrderStatus.Cancelled))
                 {
-                    try { await apiClient.DisableHppSessionAsync(credentials, row.HppSessionId); }
+                    try { await _klarnaApiClient.DisableHppSessionAsync(credentials, row.HppSessionId); }
                     catch (KlarnaException ex) { await LogDebugAsync($"Klarna could not disable expired HPP session {row.HppSessionId} ({ex.Message})."); }
 
                     row.Status = KlarnaTransactionStatus.Abandoned;
@@ -193,7 +178,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
                     continue;
 
                 var order = await GetOrderForTransactionAsync(row);
-                var message = $"{OrderReference(row)}: Klarna-auktoriseringen utlöper {row.ExpiresOnUtc:yyyy-MM-dd}. Kontrollera och reservera om det behövs.{TestNote(row)}";
+                var message = $"{DescribePurchase(row)}: Klarna-auktoriseringen utlöper {row.ExpiresOnUtc:yyyy-MM-dd}. Kontrollera och reservera om det behövs.{AdminInfo(row)}";
                 if (order != null)
                     await SaveOrderNoteAsync(order, message, false);
 
@@ -231,12 +216,20 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
         await RenewLockAsync(row);
     }
 
+    // The shop order is already paid: the row is settled and leaves the authorized and pending-fraud checks.
+    private static void FinalizePaidTransaction(KlarnaTransaction row)
+    {
+        if (row.Status != KlarnaTransactionStatus.Refunded)
+            row.Status = KlarnaTransactionStatus.Captured;
+        row.AuthorizationToken = null;
+        row.ClientToken = null;
+    }
+
     private async Task RenewLockAsync(KlarnaTransaction row, DateTime? onlyIfBefore = null)
     {
         try
         {
-            var extended = row.LockedUntilUtc?.AddMinutes(KlarnaDefaults.ReconcileLockMinutes) ?? DateTime.UtcNow;
-            await transactionService.RenewProcessingLockAsync(row.Id, extended, onlyIfBefore);
+            await PushOutcomeAsync(row, onlyIfBefore);
         }
         catch (Exception ex)
         {
@@ -281,33 +274,33 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
         KlarnaCheckoutSettings klarnaCheckoutSettings,
         ZENDATRALogger zendatraLogger)
     {
-        this.apiClient = apiClient;
+        _klarnaApiClient = apiClient;
         this.transactionService = transactionService;
-        this.addressService = addressService;
+        _addressService = addressService;
         this.countryService = countryService;
-        this.stateProvinceService = stateProvinceService;
-        this.customerService = customerService;
-        this.genericAttributeService = genericAttributeService;
-        this.productService = productService;
-        this.orderService = orderService;
-        this.currencyService = currencyService;
-        this.shoppingCartService = shoppingCartService;
-        this.orderTotalCalculationService = orderTotalCalculationService;
-        this.orderProcessingService = orderProcessingService;
+        _stateProvinceService = stateProvinceService;
+        _customerService = customerService;
+        _genericAttributeService = genericAttributeService;
+        _productService = productService;
+        _orderService = orderService;
+        _currencyService = currencyService;
+        _shoppingCartService = shoppingCartService;
+        _orderTotalCalculationService = orderTotalCalculationService;
+        _orderProcessingService = orderProcessingService;
         this.priceCalculationService = priceCalculationService;
-        this.taxService = taxService;
+        _taxService = taxService;
         this.giftCardService = giftCardService;
         this.rewardPointService = rewardPointService;
         this.paymentService = paymentService;
         this.settingService = settingService;
-        this.localizationService = localizationService;
+        _localizationService = localizationService;
         this.languageService = languageService;
         this.workContext = workContext;
-        this.storeContext = storeContext;
+        _storeContext = storeContext;
         this.webHelper = webHelper;
         this.logger = logger;
         this.currencySettings = currencySettings;
-        this.shippingSettings = shippingSettings;
+        _shippingSettings = shippingSettings;
         this.shoppingCartSettings = shoppingCartSettings;
         showDebugInfo = klarnaCheckoutSettings.showDebugInfo;
         this.zendatraLogger = zendatraLogger;
@@ -319,7 +312,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
 
     private async Task LogDebugAsync(string message)
     {
-        await zendatraLogger.LogDebugAsync(message);
+        await zendatraLogger.LogMessageAsync(message);
         if (showDebugInfo) await logger.InformationAsync($"{PluginLog.SystemName}: {message}");
     }
 
@@ -328,13 +321,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
 
     #region Resource and comparison helpers
 
-    private async Task<string> GetResourceAsync(string resource)
-        => await localizationService.GetResourceAsync(resource);
-
-    private async Task<string> GetResourceAsync(string resource, int languageId)
-        => await localizationService.GetResourceAsync(resource, languageId);
-
-    private string StoreBaseUrl()
+    private string GetStoreUrl()
     {
         var value = webHelper.GetStoreLocation();
         return value.EndsWith("/", StringComparison.Ordinal) ? value : value + "/";
@@ -342,9 +329,9 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
 
     private async Task<Currency> DisplayCurrencyAsync()
         => await workContext.GetWorkingCurrencyAsync()
-           ?? await currencyService.GetCurrencyByIdAsync(currencySettings.PrimaryStoreCurrencyId);
+           ?? await _currencyService.GetCurrencyByIdAsync(currencySettings.PrimaryStoreCurrencyId);
 
-    private static bool HexEquals(string left, string right)
+    private static bool CurrencyCodesEqual(string left, string right)
         => string.Equals((left ?? "").Trim(), (right ?? "").Trim(), StringComparison.OrdinalIgnoreCase);
 
     private static decimal CurrencyRate(Currency source, Currency target)
@@ -357,7 +344,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
 
     private async Task<decimal> ConvertFromPrimaryAsync(decimal amount, Currency currency)
     {
-        var primary = await currencyService.GetCurrencyByIdAsync(currencySettings.PrimaryStoreCurrencyId);
+        var primary = await _currencyService.GetCurrencyByIdAsync(currencySettings.PrimaryStoreCurrencyId);
         return amount * CurrencyRate(primary, currency);
     }
 
@@ -380,7 +367,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
            ?? await workContext.GetWorkingLanguageAsync()
            ?? (await languageService.GetAllLanguagesAsync()).FirstOrDefault();
 
-    private static string TestNote(KlarnaTransaction row)
+    private static string AdminInfo(KlarnaTransaction row)
         => row is { IsTest: true } ? "\nKlarna testmiljö." : "";
 
     private static string DescribeAmount(KlarnaTransaction row)

@@ -18,12 +18,6 @@ namespace MelveVo.Plugin.Payments.KlarnaCheckout.Services;
 
 public partial class KlarnaPaymentManager : IKlarnaPaymentManager
 {
-    private readonly IKlarnaApiClient _apiClient;
-    private readonly ICustomerService _customerService;
-    private readonly IOrderService _orderService;
-    private readonly ISettingService _settingService;
-    private readonly ILogger _logger;
-
     private static string GetCredentialsMismatchMessage(KlarnaCheckoutSettings settings, KlarnaTransaction row)
     {
         return $"The Klarna transaction was created in {(row.IsTest ? "test" : "live")} mode for region {row.Region}, " +
@@ -33,7 +27,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
 
     public virtual async Task<KlarnaCheckoutSettings> LoadSettingsAsync(int storeId)
     {
-        return await _settingService.LoadSettingAsync<KlarnaCheckoutSettings>(storeId);
+        return await settingService.LoadSettingAsync<KlarnaCheckoutSettings>(storeId);
     }
 
     public virtual bool HasCredentials(KlarnaCheckoutSettings settings)
@@ -80,7 +74,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
             OrderLines = KlarnaLineBuilder.BuildSummary("Ruukkut", 10000)
         };
 
-        var response = await _apiClient.CreateSessionAsync(credentials, request, KlarnaDefaults.RequestTimeoutSeconds);
+        var response = await _klarnaApiClient.CreateSessionAsync(credentials, request, KlarnaDefaults.RequestTimeoutSeconds);
 
         var methodNames = (response.PaymentMethodCategories ?? new List<KlarnaPaymentMethodCategory>())
             .Where(c => c != null)
@@ -93,43 +87,10 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
 
     public virtual async Task<KlarnaMarket> GetMarketAsync(Address billingAddress, KlarnaCheckoutSettings settings)
     {
-        var countries = await GetCountryCodesAsync(billingAddress);
+        var countries = await GetTwoLetterCountryCodeAsync(billingAddress);
         var market = KlarnaMarkets.Get(countries);
 
         return KlarnaMarkets.IsAvailable(market, settings.Region, settings.PurchaseCountries) ? market : null;
-    }
-
-    // The currency to settle in for the market. Returns null if no currency can be used.
-    private async Task<(Currency Currency, decimal Rate, bool IsCurrentCurrency)?> ResolveMarketCurrencyAsync(KlarnaMarket market, KlarnaCheckoutSettings settings)
-    {
-        return await ResolveMarketCurrencyAsync(await _workContext.GetWorkingCurrencyAsync(), market, settings);
-    }
-
-    // Same as above but for the currency a specific order was placed in.
-    private async Task<(Currency Currency, decimal Rate, bool IsCurrentCurrency)?> ResolveMarketCurrencyAsync(Order order, KlarnaMarket market, KlarnaCheckoutSettings settings)
-    {
-        return await ResolveMarketCurrencyAsync(await _currencyService.GetCurrencyByCurrencyCodeAsync(order.CustomerCurrencyCode), market, settings);
-    }
-
-    private async Task<(Currency Currency, decimal Rate, bool IsCurrentCurrency)?> ResolveMarketCurrencyAsync(Currency currentCurrency, KlarnaMarket market, KlarnaCheckoutSettings settings)
-    {
-        var marketCurrencies = await _currencyService.GetAllCurrenciesAsync();
-        var isCurrentCurrency = IsUsableCurrency(currentCurrency, market, settings);
-
-        var selectedCurrency = isCurrentCurrency
-            ? currentCurrency
-            : marketCurrencies.Where(c => IsUsableCurrency(c, market, settings))
-                              .OrderBy(c => c.DisplayOrder)
-                              .FirstOrDefault();
-
-        if (selectedCurrency == null)
-            return null;
-
-        var selectedRate = selectedCurrency.CurrencyCode.Equals(currentCurrency.CurrencyCode, StringComparison.OrdinalIgnoreCase)
-            ? currentCurrency.Rate
-            : (await _currencyService.ConvertCurrencyAsync(1, currentCurrency, selectedCurrency)) * currentCurrency.Rate;
-
-        return (selectedCurrency, selectedRate, isCurrentCurrency);
     }
 
     public virtual async Task<KlarnaAvailability> CheckAvailabilityAsync(Customer customer, KlarnaCheckoutSettings settings)
@@ -145,7 +106,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
         if (market == null)
             return KlarnaAvailability.CountryNotSupported;
 
-        var marketCurrency = await ResolveMarketCurrencyAsync(market, settings);
+        var marketCurrency = await GetCheckoutCurrencyAsync(market, settings);
         if (marketCurrency == null)
             return KlarnaAvailability.CurrencyNotSupported;
 
@@ -189,42 +150,13 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
             : $"{country}-{abbreviation}";
     }
 
-    private async Task<KlarnaAddress> MapAddressAsync(Address address, string fallbackEmail)
-    {
-        var country = await GetCountryCodeAsync(address);
-
-        return new KlarnaAddress
-        {
-            Attention = KlarnaTextHelper.CleanAddressText(KlarnaTextHelper.JoinName(address.FirstName, address.LastName), 128),
-            Email = KlarnaTextHelper.CleanAddressText(address.Email ?? fallbackEmail, 128),
-            Phone = KlarnaTextHelper.CleanAddressText(KlarnaTextHelper.CleanPhone(address.PhoneNumber), 12),
-            Street = KlarnaTextHelper.CleanAddressText(address.Address1, 128),
-            StreetNumber = KlarnaTextHelper.CleanAddressText(address.Address2, 128),
-            City = KlarnaTextHelper.CleanAddressText(address.City, 128),
-            PostalCode = KlarnaTextHelper.CleanAddressText(address.ZipPostalCode, 128),
-            Country = country,
-            Organization = KlarnaTextHelper.CleanAddressText(address.Company, 128),
-            StateProvince = KlarnaTextHelper.CleanAddressText(await GetStateProvinceIsoAsync(address, country), 256)
-        };
-    }
-
-    private async Task<KlarnaAuthorizeData> MapAuthorizeDataAsync(Address billingAddress, Address shippingAddress, string email)
-    {
-        return new KlarnaAuthorizeData
-        {
-            CustomerDateOfBirth = (await _customerService.GetCustomerByEmailAsync(email))?.DateOfBirth?.ToString("yyyy-MM-dd"),
-            CustomerBillingAddress = billingAddress != null ? await MapAddressAsync(billingAddress, email) : null,
-            CustomerShippingAddress = shippingAddress != null ? await MapAddressAsync(shippingAddress, email) : null
-        };
-    }
-
     public virtual async Task SaveOrderNoteAsync(Order order, string note, bool error = false)
     {
         if (order == null || string.IsNullOrWhiteSpace(note))
             return;
 
         if (error)
-            await _logger.ErrorAsync($"Klarna payment note for order {order.CustomOrderNumber} ({order.Id}): {note}");
+            await logger.ErrorAsync($"Klarna payment note for order {order.CustomOrderNumber} ({order.Id}): {note}");
 
         await _orderService.InsertOrderNoteAsync(new OrderNote
         {
@@ -245,7 +177,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
         await _orderService.UpdateOrderAsync(order);
     }
 
-    private static string AppendQueryParameter(string url, string parameter)
+    private static string AppendQuery(string url, string parameter)
     {
         return url + (url.Contains('?') ? "&" : "?") + parameter;
     }
@@ -257,14 +189,5 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
             KlarnaStatus.Is(paymentMethodType, KlarnaDefaults.MethodTypeInvoice) ||
             KlarnaStatus.Is(paymentMethodType, KlarnaDefaults.MethodTypePaywith) ||
             KlarnaStatus.Is(paymentMethodType, KlarnaDefaults.MethodTypeSepaDirectDebit);
-    }
-
-    private async Task<Order> GetOrderAsync(KlarnaTransaction row)
-    {
-        if (row == null || row.OrderId == 0)
-            return null;
-
-        var order = await _orderService.GetOrderByIdAsync(row.OrderId);
-        return order != null && order.StoreId == (await _storeContext.GetCurrentStoreAsync()).Id ? order : null;
     }
 }

@@ -19,7 +19,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
 
         var settings = await LoadSettingsAsync(order.StoreId);
         if (!HasCredentials(settings))
-            throw new NopException(await GetResourceAsync("Text.Payment.MissingSettings", order.CustomerLanguageId));
+            throw new NopException(await GetLocaleStringAsync("Text.Payment.MissingSettings", order.CustomerLanguageId));
 
         var credentials = GetCredentials(settings);
 
@@ -27,11 +27,11 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
         // One flow per Order Guid.
         using var orderLock = await KlarnaOrderLock.LockAsync(order.OrderGuid, KlarnaDefaults.OrderLockWaitMs);
         if (!orderLock.Entered)
-            throw new NopException(await GetResourceAsync("Error.Payment.CheckoutBusy", order.CustomerLanguageId));
+            throw new NopException(await GetLocaleStringAsync("Error.Payment.CheckoutBusy", order.CustomerLanguageId));
 
         var quote = await BuildOrderQuoteAsync(order, settings);
 
-        var rows = await _transactionService.GetByOrderGuidAsync(order.OrderGuid);
+        var rows = await transactionService.GetByOrderGuidAsync(order.OrderGuid);
         var newest = rows.FirstOrDefault(r => r.Mode == KlarnaIntegrationType.HostedPaymentPage);
         if (newest != null &&
             newest.Status == KlarnaTransactionStatus.Created &&
@@ -56,9 +56,9 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
             {
                 try
                 {
-                    await _apiClient.DisableHppSessionAsync(oldCredentials, old.HppSessionId);
+                    await _klarnaApiClient.DisableHppSessionAsync(oldCredentials, old.HppSessionId);
                     if (!string.IsNullOrWhiteSpace(old.AuthorizationToken))
-                        await _apiClient.CancelAuthorizationAsync(oldCredentials, old.AuthorizationToken);
+                        await _klarnaApiClient.CancelAuthorizationAsync(oldCredentials, old.AuthorizationToken);
                 }
                 catch (KlarnaException e)
                 {
@@ -69,7 +69,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
             old.Status = KlarnaTransactionStatus.Abandoned;
             old.AuthorizationToken = null;
             old.Note = "Superseded by a newer Klarna HPP session.";
-            await _transactionService.UpdateAsync(old);
+            await transactionService.UpdateAsync(old);
         }
 
         var secret = KlarnaTextHelper.NewSecret();
@@ -82,7 +82,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
             var shippingAddress = quote.RequiresShipping && order.ShippingAddressId.HasValue
                 ? await _addressService.GetAddressByIdAsync(order.ShippingAddressId.Value)
                 : null;
-            addresses = await BuildAddressesAsync(billingAddress, shippingAddress, customer?.Email);
+            addresses = await CreateAuthorizeDataAsync(billingAddress, shippingAddress, customer?.Email);
         }
 
         var orderReference = KlarnaTextHelper.Truncate(order.CustomOrderNumber, KlarnaDefaults.ReferenceMaxLength) ?? order.Id.ToString(CultureInfo.InvariantCulture);
@@ -97,8 +97,8 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
         sessionRequest.BillingAddress = addresses?.BillingAddress;
         sessionRequest.ShippingAddress = addresses?.ShippingAddress;
 
-        var session = await _apiClient.CreateSessionAsync(credentials, sessionRequest, KlarnaDefaults.RequestTimeoutSeconds);
-        var orderRequestJson = RewriteOrderRequestForStoredOrder(quote.RequestJson, orderReference, orderIdText, notificationUrl, addresses);
+        var session = await _klarnaApiClient.CreateSessionAsync(credentials, sessionRequest, KlarnaDefaults.RequestTimeoutSeconds);
+        var orderRequestJson = InjectOrderRequestData(quote.RequestJson, orderReference, orderIdText, notificationUrl, addresses);
 
         var statusUrl = GetHppStatusUrl(order.OrderGuid, secret);
         var store = await _storeContext.GetCurrentStoreAsync();
@@ -123,7 +123,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
             }
         };
 
-        var hpp = await _apiClient.CreateHppSessionAsync(credentials, hppRequest);
+        var hpp = await _klarnaApiClient.CreateHppSessionAsync(credentials, hppRequest);
         if (!Uri.TryCreate(hpp.RedirectUrl.Trim(), UriKind.Absolute, out var redirect) ||
             redirect.Scheme != Uri.UriSchemeHttps)
         {
@@ -143,7 +143,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
             IsTest = credentials.IsTest,
             Region = credentials.Region,
             SessionId = session.SessionId,
-            CategoriesJson = BuildCategoriesJson(session),
+            CategoriesJson = SerializePaymentCategories(session),
             HppSessionId = hpp.SessionId,
             RedirectUrl = redirect.ToString(),
             SessionExpiresOnUtc = KlarnaTextHelper.ParseUtc(hpp.ExpiresAt) ??
@@ -153,12 +153,12 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
             OrderRequestJson = orderRequestJson
         };
 
-        ApplyQuote(row, quote);
-        await _transactionService.InsertAsync(row);
+        ApplyQuoteToTransaction(row, quote);
+        await transactionService.InsertAsync(row);
 
-        await SaveOrderNoteAsync(order, "Klarna Hosted Payment Page started for " + DescribeTransaction(row) + ", locale=" + quote.Locale + ", lines=" + quote.LinesMode + ", HPP session=" + hpp.SessionId + "." + (quote.ConversionNote != null ? " Conversion: " + quote.ConversionNote : "") + (hppRequest.MerchantUrls.StatusUpdate == null ? " The payment has been manually accepted (order status: Processing); authorization is then confirmed via the Push request, and Settings > Allow safe storage of card details > Captured are marked for verification." : "") + DescribeCallbacks(row), false);
-        if (_verboseLogging)
-            await LogAsync($"Order={order.Id} started HPP, session={session.SessionId}, hpp={hpp.SessionId}, tx={DescribeTransaction(row)}, expires={row.SessionExpiresOnUtc:O}, statusUpdate={(hppRequest.MerchantUrls.StatusUpdate != null)}, notificationUrl={(sessionRequest.MerchantUrls != null)}");
+        await SaveOrderNoteAsync(order, "Klarna Hosted Payment Page started for " + DescribePurchase(row) + ", locale=" + quote.Locale + ", lines=" + quote.LinesMode + ", HPP session=" + hpp.SessionId + "." + (quote.ConversionNote != null ? " Conversion: " + quote.ConversionNote : "") + (hppRequest.MerchantUrls.StatusUpdate == null ? " The payment has been manually accepted (order status: Processing); authorization is then confirmed via the Push request, and Settings > Allow safe storage of card details > Captured are marked for verification." : "") + AdminInfo(row), false);
+        if (showDebugInfo)
+            await LogAsync($"Order={order.Id} started HPP, session={session.SessionId}, hpp={hpp.SessionId}, tx={DescribePurchase(row)}, expires={row.SessionExpiresOnUtc:O}, statusUpdate={(hppRequest.MerchantUrls.StatusUpdate != null)}, notificationUrl={(sessionRequest.MerchantUrls != null)}");
 
         return row.RedirectUrl;
     }
@@ -170,7 +170,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
 
         if (!string.IsNullOrWhiteSpace(hppSessionId))
         {
-            var bySession = await _transactionService.GetByHppSessionIdAsync(hppSessionId);
+            var bySession = await transactionService.GetByHppSessionIdAsync(hppSessionId);
             if (bySession != null &&
                 bySession.OrderGuid == orderGuid &&
                 KlarnaTextHelper.FixedTimeEquals(secret, bySession.CallbackSecret))
@@ -179,7 +179,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
             }
         }
 
-        var rows = await _transactionService.GetByOrderGuidAsync(orderGuid);
+        var rows = await transactionService.GetByOrderGuidAsync(orderGuid);
         return rows.FirstOrDefault(r =>
             r.Mode == KlarnaIntegrationType.HostedPaymentPage &&
             KlarnaTextHelper.FixedTimeEquals(secret, r.CallbackSecret));

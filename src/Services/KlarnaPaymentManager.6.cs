@@ -34,9 +34,9 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
         }
 
         //re-read under the lock: the other caller may already have created the Klarna order
-        row = await _txService.GetByIdAsync(row.Id) ?? row;
+        row = await transactionService.GetByIdAsync(row.Id) ?? row;
 
-        var order = await GetOrderAsync(row);
+        var order = await GetOrderForTransactionAsync(row);
         if (order is null || order.Deleted)
         {
             return KlarnaConfirmResult.Of(KlarnaConfirmState.Failed, null, "Klarna.Missing");
@@ -46,8 +46,8 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
         var credentials = GetCredentials(settings, row);
         if (credentials is null)
         {
-            await LogAsync("Klarna HPP order " + OrderRef(row) + ": " + CredentialLookup(settings, row));
-            return KlarnaConfirmResult.Of(KlarnaConfirmState.Pending, order, CredentialLookup(settings, row));
+            await LogAsync("Klarna HPP order " + DescribePurchase(row) + ": " + GetCredentialsMismatchMessage(settings, row));
+            return KlarnaConfirmResult.Of(KlarnaConfirmState.Pending, order, GetCredentialsMismatchMessage(settings, row));
         }
 
         var timeout = quick ? KlarnaDefaults.QuickTimeoutSeconds : KlarnaDefaults.RequestTimeoutSeconds;
@@ -55,7 +55,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
         //already confirmed (by another flow or an earlier callback) - just verify the state
         if (!string.IsNullOrWhiteSpace(row.KlarnaOrderId))
         {
-            return await FetchAndApplyAsync(order, row, await FetchKlarnaOrderAsync(credentials, row.KlarnaOrderId, timeout), settings, credentials);
+            return await FetchAndApplyAsync(order, row, await TryGetKlarnaOrderAsync(credentials, row.KlarnaOrderId, timeout), settings, credentials);
         }
 
         if (string.IsNullOrWhiteSpace(row.AuthorizationToken))
@@ -65,13 +65,13 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
 
             try
             {
-                session = await _api.GetHppSessionAsync(credentials, row.HppSessionId, timeout);
+                session = await _klarnaApiClient.GetHppSessionAsync(credentials, row.HppSessionId, timeout);
             }
             catch (KlarnaException ex) when (ex.IsTransient)
             {
                 //may be a transport failure even when the purchase completed - fall back to the return URL token
                 transport = true;
-                await LogAsync($"Klarna HPP order {OrderRef(row)}: lookup HPP session selhal ({ex.Message})");
+                await LogAsync($"Klarna HPP order {DescribePurchase(row)}: lookup HPP session selhal ({ex.Message})");
             }
 
             string token = null;
@@ -94,12 +94,12 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
                     row.Note = session is null
                         ? "Nepodařilo se získat stav platební relace."
                         : $"Relace ukončena ještě před autorizací (status: {session.Status}). Odeslaný košík zůstává aktivní, zákazník se může zkusit platit znovu.";
-                    await _txService.UpdateAsync(row);
+                    await transactionService.UpdateAsync(row);
                 }
 
-                if (_verboseLogging)
+                if (showDebugInfo)
                 {
-                    await LogAsync($"Klarna HPP order {OrderRef(row)}: autorizace zatím nepřišla (status: {session?.Status}, transport: {transport})");
+                    await LogAsync($"Klarna HPP order {DescribePurchase(row)}: autorizace zatím nepřišla (status: {session?.Status}, transport: {transport})");
                 }
 
                 return KlarnaConfirmResult.Of(transport ? KlarnaConfirmState.Pending : KlarnaConfirmState.Failed, order, session?.Status);
@@ -109,7 +109,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
             row.AuthorizedOnUtc = DateTime.UtcNow;
             row.Status = KlarnaTransactionStatus.TokenReceived;
             row.KlarnaReference = KlarnaTextHelper.Truncate(session?.KlarnaReference, 50) ?? row.KlarnaReference;
-            await _txService.UpdateAsync(row);
+            await transactionService.UpdateAsync(row);
         }
 
         //re-read the order: a buyer cancel may have changed it while the session completed in the background
@@ -120,11 +120,11 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
             //too late - release the authorization
             try
             {
-                await _api.CancelAuthorizationAsync(credentials, row.AuthorizationToken);
+                await _klarnaApiClient.CancelAuthorizationAsync(credentials, row.AuthorizationToken);
             }
             catch (KlarnaException ex)
             {
-                await LogAsync($"Klarna HPP order {OrderRef(row)}: uvolnění autorizace po zrušení orderu selhalo ({ex.Message})");
+                await LogAsync($"Klarna HPP order {DescribePurchase(row)}: uvolnění autorizace po zrušení orderu selhalo ({ex.Message})");
             }
 
             var cancelled = order.OrderStatus == Nop.Core.Domain.Orders.OrderStatus.Cancelled;
@@ -132,21 +132,21 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
             row.Status = KlarnaTransactionStatus.Abandoned;
             row.AuthorizationToken = null;
             row.Note = "Order mezitím zrušen - autorizace uvolněna.";
-            await _txService.UpdateAsync(row);
-            await SaveOrderNoteAsync(order, $"Klarna HPP: order {NoteReference(row)} mezitím {(cancelled ? "zrušen" : "uzavřen")} – autorizace uvolněna bez založení platby (session {row.HppSessionId}){NoteSuffix(row)}", true);
+            await transactionService.UpdateAsync(row);
+            await SaveOrderNoteAsync(order, $"Klarna HPP: order {DescribePurchase(row)} mezitím {(cancelled ? "zrušen" : "uzavřen")} – autorizace uvolněna bez založení platby (session {row.HppSessionId}){AdminInfo(row)}", true);
 
             return KlarnaConfirmResult.Of(order.PaymentStatus == Nop.Core.Domain.Payments.PaymentStatus.Paid
                 ? KlarnaConfirmState.Paid
                 : order.PaymentStatus == Nop.Core.Domain.Payments.PaymentStatus.Authorized
                     ? KlarnaConfirmState.Authorized
-                    : KlarnaConfirmState.Void, order, null);
+                    : KlarnaConfirmState.NotPaid, order, null);
         }
 
         KlarnaException confirmError = null;
 
         try
         {
-            await ConfirmOrderAsync(row, credentials, timeout);
+            await CreateOrderFromAuthorizationAsync(row, credentials, timeout);
         }
         catch (KlarnaException ex)
         {
@@ -159,8 +159,8 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
             {
                 //transient failure - let the callback retry
                 row.Note = confirmError.Message;
-                await _txService.UpdateAsync(row);
-                await LogAsync($"Klarna HPP order {OrderRef(row)}: založení objednávky u Klarny selhalo, zkusí se znovu ({confirmError.Message})");
+                await transactionService.UpdateAsync(row);
+                await LogAsync($"Klarna HPP order {DescribePurchase(row)}: založení objednávky u Klarny selhalo, zkusí se znovu ({confirmError.Message})");
 
                 return KlarnaConfirmResult.Of(KlarnaConfirmState.Pending, order, confirmError.Message);
             }
@@ -168,13 +168,13 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
             row.Status = KlarnaTransactionStatus.Failed;
             row.AuthorizationToken = null;
             row.Note = confirmError.Message;
-            await _txService.UpdateAsync(row);
-            await SaveOrderNoteAsync(order, $"Klarna HPP: založení objednávky u Klarny selhalo, order {NoteReference(row)}: {confirmError.Message}. Platba nebyla provedena.{NoteSuffix(row)}", true);
+            await transactionService.UpdateAsync(row);
+            await SaveOrderNoteAsync(order, $"Klarna HPP: založení objednávky u Klarny selhalo, order {DescribePurchase(row)}: {confirmError.Message}. Platba nebyla provedena.{AdminInfo(row)}", true);
 
             return KlarnaConfirmResult.Of(KlarnaConfirmState.Failed, order, confirmError.Message);
         }
 
-        return await FetchAndApplyAsync(order, row, await FetchKlarnaOrderAsync(credentials, row.KlarnaOrderId, timeout), settings, credentials);
+        return await FetchAndApplyAsync(order, row, await TryGetKlarnaOrderAsync(credentials, row.KlarnaOrderId, timeout), settings, credentials);
     }
 
     /// <summary>
@@ -191,12 +191,12 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
             return;
         }
 
-        await LogAsync($"Callback {OrderRef(row)} (event '{callback?.EventId}'): stav {callback?.Session?.Status}");
+        await LogAsync($"Callback {DescribePurchase(row)} (event '{callback?.EventId}'): stav {callback?.Session?.Status}");
 
         if (KlarnaStatus.Is(callback?.Session?.Status, "COMPLETED"))
         {
             var result = await CompleteHppAsync(row, null, true);
-            await LogAsync($"Callback {OrderRef(row)}: {result.State}, {result.Message}");
+            await LogAsync($"Callback {DescribePurchase(row)}: {result.State}, {result.Message}");
         }
     }
 
@@ -213,11 +213,11 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
         }
 
         var settings = await LoadSettingsAsync(order.StoreId);
-        var transactions = await _txService.GetByOrderGuidAsync(order.OrderGuid);
+        var transactions = await transactionService.GetByOrderGuidAsync(order.OrderGuid);
 
         foreach (var row in transactions.Where(r =>
                      r.Mode == KlarnaIntegrationType.HostedPaymentPage
-                     && (r.Status == KlarnaTransactionStatus.Redirected || r.Status == KlarnaTransactionStatus.TokenReceived)
+                     && (r.Status == KlarnaTransactionStatus.Created || r.Status == KlarnaTransactionStatus.TokenReceived)
                      && string.IsNullOrWhiteSpace(r.KlarnaOrderId)))
         {
             var credentials = GetCredentials(settings, row);
@@ -226,11 +226,11 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
             {
                 try
                 {
-                    await _api.DisableHppSessionAsync(credentials, row.HppSessionId);
+                    await _klarnaApiClient.DisableHppSessionAsync(credentials, row.HppSessionId);
 
                     if (!string.IsNullOrWhiteSpace(row.AuthorizationToken))
                     {
-                        await _api.CancelAuthorizationAsync(credentials, row.AuthorizationToken);
+                        await _klarnaApiClient.CancelAuthorizationAsync(credentials, row.AuthorizationToken);
                     }
                 }
                 catch (KlarnaException ex)
@@ -242,7 +242,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
             row.Status = KlarnaTransactionStatus.Abandoned;
             row.AuthorizationToken = null;
             row.Note = "Order zrušen – platební relace deaktivována.";
-            await _txService.UpdateAsync(row);
+            await transactionService.UpdateAsync(row);
         }
 
         if (!string.IsNullOrWhiteSpace(order.AuthorizationTransactionId)
@@ -257,7 +257,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
     /// Snaps an amount to the nearest order total when it lies within 0.5 of it;
     /// otherwise the amount is returned unchanged.
     /// </summary>
-    private static decimal NormalizeKlarnaAmount(decimal amount, IList<decimal> orderTotals)
+    private static decimal UnifyTaxRate(decimal amount, IList<decimal> orderTotals)
     {
         var derived = amount;
 
@@ -269,5 +269,17 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
         var nearest = orderTotals.OrderBy(r => Math.Abs(r - derived)).First();
 
         return Math.Abs(nearest - derived) <= 0.5m ? nearest : derived;
+    }
+
+    /// <summary>
+    /// True for the HPP session statuses that end a session without an authorization.
+    /// </summary>
+    private static bool IsCancelStatus(string hppSessionStatus)
+    {
+        return KlarnaStatus.Is(hppSessionStatus, KlarnaStatus.HppCancelled)
+            || KlarnaStatus.Is(hppSessionStatus, KlarnaStatus.HppFailed)
+            || KlarnaStatus.Is(hppSessionStatus, KlarnaStatus.HppDisabled)
+            || KlarnaStatus.Is(hppSessionStatus, KlarnaStatus.HppError)
+            || KlarnaStatus.Is(hppSessionStatus, KlarnaStatus.HppTimeout);
     }
 }

@@ -39,43 +39,43 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
 
         settings ??= await LoadSettingsAsync(store.Id);
 
-        var billingAddress = await wn.GetCustomerBillingAddressAsync(customer);
+        var billingAddress = await _customerService.GetCustomerBillingAddressAsync(customer);
         if (billingAddress == null)
             throw new NopException(await GetLocaleStringAsync(PluginLoggingLocales.NoBillingAddress));
 
         var market = await GetMarketAsync(billingAddress, settings)
                      ?? throw new NopException(await GetLocaleStringAsync(PluginLoggingLocales.NoMarket));
-        var charge = await ResolveWorkingCurrencyAsync(market, settings)
+        var charge = await GetCheckoutCurrencyAsync(market, settings)
                      ?? throw new NopException(await GetLocaleStringAsync(PluginLoggingLocales.NoCurrency));
 
         // Persist the plugin as the customer's selected payment method.
-        var selected = await wo.GetAttributeAsync<string>(
+        var selected = await _genericAttributeService.GetAttributeAsync<string>(
             customer, NopCustomerDefaults.SelectedPaymentMethodAttribute, store.Id);
         if (!string.Equals(selected, PluginLog.SystemName, StringComparison.OrdinalIgnoreCase))
         {
-            await wo.SaveAttributeAsync(
+            await _genericAttributeService.SaveAttributeAsync(
                 customer, NopCustomerDefaults.SelectedPaymentMethodAttribute, PluginLog.SystemName, store.Id);
         }
 
         // Order total including the payment method fee.
-        var (orderTotal, _, _, _, _, _) = await wt.GetShoppingCartTotalAsync(
+        var (orderTotal, _, _, _, _, _) = await _orderTotalCalculationService.GetShoppingCartTotalAsync(
             cart, usePaymentMethodAdditionalFee: true);
         if (orderTotal is not > decimal.Zero)
             throw new NopException(await GetLocaleStringAsync(PluginLoggingLocales.ZeroTotal));
 
-        var language = await xd.GetWorkingLanguageAsync();
+        var language = await workContext.GetWorkingLanguageAsync();
 
         KlarnaCartSnapshot? snapshot = null;
         if (settings.SendOrderLines)
         {
             try
             {
-                snapshot = await BuildSnapshotFromCartAsync(
+                snapshot = await BuildCartSnapshotAsync(
                     cart, customer, store, language?.Id ?? 0);
             }
             catch (Exception ex)
             {
-                await xg.WarningAsync(
+                await logger.WarningAsync(
                     $"{PluginLog.LogPrefix} cart snapshot for customer {customer.Id} failed: {ex.Message}. "
                     + "Falling back to amount-only.", ex);
             }
@@ -97,7 +97,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
             await GetLocaleStringAsync(PluginLoggingLocales.SummaryLine),
             requiresShipping);
 
-        if (xk)
+        if (showDebugInfo)
         {
             await LogDebugAsync(
                 $"{PluginLog.LogPrefix} quote[cart] customer={customer.Id} store={store.Id} orderTotal(original)={orderTotal.Value} "
@@ -121,7 +121,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
         var languageId = order.CustomerLanguageId;
 
         // Market from the order's billing address.
-        var billingAddress = await wk.GetAddressByIdAsync(order.BillingAddressId)
+        var billingAddress = await _addressService.GetAddressByIdAsync(order.BillingAddressId)
             ?? throw new NopException(await GetLocaleStringAsync(PluginLoggingLocales.NoBillingAddress, languageId));
 
         var market = await GetMarketAsync(billingAddress, settings)
@@ -130,18 +130,18 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
         var charge = await ResolveOrderCurrencyAsync(order, market, settings)
                      ?? throw new NopException(await GetLocaleStringAsync(PluginLoggingLocales.NoCurrency, languageId));
 
-        var language = await GetLanguageAsync(languageId);
+        var language = await GetAddressLanguageAsync(languageId);
 
         KlarnaCartSnapshot? snapshot = null;
         if (settings.SendOrderLines)
         {
             try
             {
-                snapshot = await BuildSnapshotFromOrderAsync(order);
+                snapshot = await BuildOrderSnapshotAsync(order);
             }
             catch (Exception ex)
             {
-                await xg.WarningAsync(
+                await logger.WarningAsync(
                     $"{PluginLog.LogPrefix} snapshot for order {order.Id} failed: {ex.Message}. Falling back to amount-only.", ex);
             }
         }
@@ -163,7 +163,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
             paymentNoteLabel,
             requiresShipping);
 
-        if (xk)
+        if (showDebugInfo)
         {
             await LogDebugAsync(
                 $"{PluginLog.LogPrefix} quote[order] id={order.Id} orderTotal(original)={order.OrderTotal} "

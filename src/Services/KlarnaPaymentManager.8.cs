@@ -45,7 +45,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
         return new KlarnaSessionRequest
         {
             AcquiringChannel = KlarnaDefaults.AcquiringChannel,
-            Intent = KlarnaDefaults.Intent,
+            Intent = KlarnaDefaults.IntentBuy,
             PurchaseCountry = quote.Request.PurchaseCountry,
             PurchaseCurrency = quote.Request.PurchaseCurrency,
             Locale = quote.Request.Locale,
@@ -114,7 +114,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
 
         try
         {
-            var (_, row, credentials, klarnaOrderId, resolveError) = await ResolveOrderContextAsync(order);
+            var (_, row, credentials, klarnaOrderId, resolveError) = await GetOrderContextAsync(order);
             if (resolveError != null)
             {
                 result.AddError(resolveError);
@@ -130,7 +130,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
 
             // Always refresh Klarna state - whether refund is possible is Klarna's decision
             var klarnaOrder = await _klarnaApiClient.GetOrderAsync(credentials, klarnaOrderId, KlarnaDefaults.RequestTimeoutSeconds);
-            var currency = ResolveCurrencyCode(klarnaOrder, row);
+            var currency = ResolveCurrency(klarnaOrder, row);
             var refundable = klarnaOrder.CapturedAmount - klarnaOrder.RefundedAmount;
             if (refundable <= 0)
             {
@@ -181,21 +181,21 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
             // Re-read current row state before finalizing so callback/reconcile updates are not overwritten
             if (row != null)
             {
-                row = await _klarnaTransactionService.GetByIdAsync(row.Id) ?? row;
-                ApplyOrderStatusToTransaction(row, klarnaOrder);
+                row = await transactionService.GetByIdAsync(row.Id) ?? row;
+                ApplyOrderSnapshot(row, klarnaOrder);
                 row.RefundedAmountMinor = klarnaOrder.RefundedAmount + amount;
                 if (row.RefundedAmountMinor >= row.CapturedAmountMinor)
                 {
                     row.Status = KlarnaTransactionStatus.Refunded;
                 }
-                await _klarnaTransactionService.UpdateAsync(row);
+                await transactionService.UpdateAsync(row);
             }
 
             await SaveOrderNoteAsync(order,
-                $"Klarna refund {klarnaOrderId}: {KlarnaMoney.Format(amount, currency)} ({(refundPaymentRequest.IsPartialRefund ? "partial" : "full")} refund of {refundPaymentRequest.AmountToRefund}). Refund id: {refundId}. Refunded total {KlarnaMoney.Format(klarnaOrder.RefundedAmount + amount, currency)} of captured {KlarnaMoney.Format(klarnaOrder.CapturedAmount, currency)}. Status: {DescribeTransaction(row)}.", false);
-            if (_logOperations)
+                $"Klarna refund {klarnaOrderId}: {KlarnaMoney.Format(amount, currency)} ({(refundPaymentRequest.IsPartialRefund ? "partial" : "full")} refund of {refundPaymentRequest.AmountToRefund}). Refund id: {refundId}. Refunded total {KlarnaMoney.Format(klarnaOrder.RefundedAmount + amount, currency)} of captured {KlarnaMoney.Format(klarnaOrder.CapturedAmount, currency)}. Status: {DescribePurchase(row)}.", false);
+            if (showDebugInfo)
             {
-                await LogInfoAsync($"Klarna refund for order {order?.Id}: klarnaOrderId={klarnaOrderId}, amountMinor={amount}, capturedMinor={refundable}, isPartial={refundPaymentRequest.IsPartialRefund}, refundId={refundId}");
+                await LogDebugAsync($"Klarna refund for order {order?.Id}: klarnaOrderId={klarnaOrderId}, amountMinor={amount}, capturedMinor={refundable}, isPartial={refundPaymentRequest.IsPartialRefund}, refundId={refundId}");
             }
         }
         catch (KlarnaException ex) when (ex.IsCode("INSUFFICIENT_CAPTURED_AMOUNT"))
@@ -208,7 +208,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
         }
         catch (Exception ex)
         {
-            await _logger.ErrorAsync($"Klarna refund error for order {order?.Id}: {ex.Message}", ex);
+            await logger.ErrorAsync($"Klarna refund error for order {order?.Id}: {ex.Message}", ex);
             result.AddError(ex.InnerException?.Message ?? ex.Message);
         }
 
@@ -281,7 +281,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
     public virtual async Task<KlarnaWidgetData> PrepareWidgetAsync(IList<ShoppingCartItem> cart, Customer customer, Store store, KlarnaCheckoutSettings settings)
     {
         var quote = await BuildCartQuoteAsync(cart, customer, store, settings);
-        var openRow = await _klarnaTransactionService.GetOpenWidgetTransactionAsync(customer.Id, store.Id, settings.UseSandbox, (int)settings.Region);
+        var openRow = await transactionService.GetOpenWidgetTransactionAsync(customer.Id, store.Id, settings.UseSandbox, (int)settings.Region);
         var row = await PrepareWidgetTransactionAsync(quote, customer, store, settings, openRow);
 
         // Prefill is optional
@@ -292,13 +292,13 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
             var shipping = quote.RequiresShipping
                 ? await _customerService.GetCustomerShippingAddressAsync(customer)
                 : null;
-            authorizeDataJson = KlarnaJson.Serialize(await BuildAuthorizeDataAsync(billing, shipping, customer.Email));
+            authorizeDataJson = KlarnaJson.Serialize(await CreateAuthorizeDataAsync(billing, shipping, customer.Email));
         }
 
         if (!string.Equals(row.AddressJson, authorizeDataJson, StringComparison.Ordinal))
         {
             row.AddressJson = authorizeDataJson;
-            await _klarnaTransactionService.UpdateAsync(row);
+            await transactionService.UpdateAsync(row);
         }
 
         return new KlarnaWidgetData
@@ -309,6 +309,80 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
             Fingerprint = row.CartFingerprint,
             AlreadyAuthorized = TokenUsable(row)
         };
+    }
+
+    /// <summary>
+    /// Gets the widget transaction for a quote: the open one while the cart is unchanged, the open one on its
+    /// updated Klarna session when the cart changed, otherwise a new one on a new Klarna session
+    /// </summary>
+    /// <param name="quote">Quote of the current cart</param>
+    /// <param name="customer">Customer</param>
+    /// <param name="store">Store</param>
+    /// <param name="settings">Klarna settings</param>
+    /// <param name="openRow">Open widget transaction of the customer, if any</param>
+    /// <returns>Widget transaction</returns>
+    private async Task<KlarnaTransaction> PrepareWidgetTransactionAsync(KlarnaQuote quote, Customer customer, Store store, KlarnaCheckoutSettings settings, KlarnaTransaction openRow)
+    {
+        var credentials = GetCredentials(settings);
+        if (openRow != null && string.Equals(openRow.CartFingerprint, quote.Fingerprint, StringComparison.Ordinal))
+            return openRow;
+
+        if (openRow != null)
+        {
+            try
+            {
+                await _klarnaApiClient.UpdateSessionAsync(credentials, openRow.SessionId, BuildSessionRequest(quote), KlarnaDefaults.RequestTimeoutSeconds);
+            }
+            catch (KlarnaException ex)
+            {
+                // The session can no longer be updated (it expired, for one): a new session replaces it
+                await LogAsync($"Klarna session {openRow.SessionId} of customer {customer.Id} could not be updated: {ex.Message}");
+                openRow = null;
+            }
+        }
+
+        if (openRow != null)
+        {
+            // An authorization given for the previous cart must not be used for the new one
+            if (!string.IsNullOrWhiteSpace(openRow.AuthorizationToken))
+            {
+                try
+                {
+                    await _klarnaApiClient.CancelAuthorizationAsync(credentials, openRow.AuthorizationToken);
+                }
+                catch (KlarnaException ex)
+                {
+                    await LogAsync($"Could not cancel the Klarna authorization of session {openRow.SessionId}: {ex.Message}");
+                }
+            }
+
+            ResetWidgetTransaction(openRow);
+            ApplyQuoteToTransaction(openRow, quote);
+            await transactionService.UpdateAsync(openRow);
+            return openRow;
+        }
+
+        var session = await _klarnaApiClient.CreateSessionAsync(credentials, BuildSessionRequest(quote), KlarnaDefaults.RequestTimeoutSeconds);
+        var row = new KlarnaTransaction
+        {
+            StoreId = store.Id,
+            CustomerId = customer.Id,
+            Mode = KlarnaIntegrationType.Widget,
+            Status = KlarnaTransactionStatus.Created,
+            IsTest = credentials.IsTest,
+            Region = credentials.Region,
+            SessionId = session.SessionId,
+            ClientToken = session.ClientToken,
+            CategoriesJson = SerializePaymentCategories(session),
+            CallbackSecret = KlarnaTextHelper.NewSecret()
+        };
+        ApplyQuoteToTransaction(row, quote);
+        await transactionService.InsertAsync(row);
+
+        // Only one open widget transaction per customer and store
+        await transactionService.AbandonOpenWidgetTransactionsAsync(customer.Id, store.Id, row.Id);
+
+        return row;
     }
 
     #endregion

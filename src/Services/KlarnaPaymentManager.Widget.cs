@@ -27,13 +27,13 @@ public partial class KlarnaPaymentManager
     
         var result = new ProcessPaymentResult();
     
-        var customer = await customerService.GetCustomerByIdAsync(request.CustomerId);
+        var customer = await _customerService.GetCustomerByIdAsync(request.CustomerId);
     
         var settings = await LoadSettingsAsync(request.StoreId);
     
         if (!HasCredentials(settings))
         {
-            result.AddError(await GetLocaleAsync("Payment.ConfigurationError"));
+            result.AddError(await GetLocaleStringAsync("Payment.ConfigurationError"));
             return result;
         }
     
@@ -44,12 +44,12 @@ public partial class KlarnaPaymentManager
             : await transactionService.GetOpenWidgetTransactionAsync(
                 customer.Id, request.StoreId, settings.UseSandbox, (int)settings.Region);
 
-        if (!HasFinalizeableWidgetTransaction(row))
+        if (!TokenUsable(row))
         {
             await LogAsync(
                 $"Customer {request.CustomerId}, order {request.OrderGuid}: Klarna transaction missing or no longer finalizable. " +
                 $"TransactionId={row?.Id}, Status={row?.Status}. The shopper likely ended the Klarna session before confirming the order.");
-            result.AddError(await GetLocaleAsync("Payment.WidgetSessionExpired"));
+            result.AddError(await GetLocaleStringAsync("Payment.WidgetSessionExpired"));
             return result;
         }
     
@@ -57,26 +57,26 @@ public partial class KlarnaPaymentManager
     
         if (!orderLock.Entered)
         {
-            result.AddError(await GetLocaleAsync("Payment.ConfigurationError"));
+            result.AddError(await GetLocaleStringAsync("Payment.ConfigurationError"));
             return result;
         }
 
         row = await transactionService.GetByIdAsync(row!.Id) ?? row;
 
-        if (!HasFinalizeableWidgetTransaction(row))
+        if (!TokenUsable(row))
         {
-            result.AddError(await GetLocaleAsync("Payment.WidgetSessionExpired"));
+            result.AddError(await GetLocaleStringAsync("Payment.WidgetSessionExpired"));
             return result;
         }
 
-        var currency = await currencyService.GetCurrencyByCodeAsync(row.CurrencyCode);
+        var currency = await _currencyService.GetCurrencyByCodeAsync(row.CurrencyCode);
         var expectedMinor = KlarnaMoney.ToMinor(
-            await ConvertToStoreCurrencyAsync(request.OrderTotal * row.CurrencyRate, currency));
+            await RoundAsync(request.OrderTotal * row.CurrencyRate, currency));
         
         if (Math.Abs(expectedMinor - row.AmountMinor) > KlarnaDefaults.AmountToleranceMinor)
         {
             var token = row.AuthorizationToken;
-            FinalizeTransaction(row);
+            ResetWidgetTransaction(row);
             
             row.Note =
                 $"Order total changed: expected {KlarnaMoney.Format(expectedMinor, row.CurrencyCode)}, actual {KlarnaMoney.Format(row.AmountMinor, row.CurrencyCode)}";
@@ -85,7 +85,7 @@ public partial class KlarnaPaymentManager
     
             try
             {
-                await klarnaApiClient.CancelAuthorizationAsync(credentials, token!);
+                await _klarnaApiClient.CancelAuthorizationAsync(credentials, token!);
             }
             catch (KlarnaException error)
             {
@@ -95,7 +95,7 @@ public partial class KlarnaPaymentManager
             await logger.WarningAsync(
                 $"Klarna total mismatch for customer {request.CustomerId}, order {request.OrderGuid}. Auth: {row.Note}");
             
-            result.AddError(await GetLocaleAsync("Payment.OrderTotalChanged"));
+            result.AddError(await GetLocaleStringAsync("Payment.OrderTotalChanged"));
             
             return result;
         }
@@ -103,7 +103,7 @@ public partial class KlarnaPaymentManager
         // Persist the order request (with our order id and notification URL) for order management
         if (string.IsNullOrWhiteSpace(row.OrderRequestJson))
         {
-            row.OrderRequestJson = BuildOrderRequestJson(
+            row.OrderRequestJson = InjectOrderRequestData(
                 row.RequestJson, null, request.OrderGuid.ToString(),
                 GetNotificationUrl(request.OrderGuid, row.CallbackSecret),
                 KlarnaJson.TryDeserialize<KlarnaAuthorizeData>(row.AddressJson));
@@ -117,7 +117,7 @@ public partial class KlarnaPaymentManager
     
         try
         {
-            created = await CreateWithResyncAsync(row, credentials, KlarnaDefaults.RequestTimeoutSeconds);
+            created = await CreateOrderFromAuthorizationAsync(row, credentials, KlarnaDefaults.RequestTimeoutSeconds);
         }
         catch (KlarnaException error)
         {
@@ -131,36 +131,36 @@ public partial class KlarnaPaymentManager
     
             if (error.IsNotFound)
             {
-                FinalizeTransaction(row);
-                message = await GetLocaleAsync("Payment.WidgetSessionExpired");
+                ResetWidgetTransaction(row);
+                message = await GetLocaleStringAsync("Payment.WidgetSessionExpired");
             }
-            else if (error.Mentions(KlarnaDefaults.StatusRejected))
+            else if (error.Mentions(KlarnaStatus.FraudRejected))
             {
                 row.Status = KlarnaTransactionStatus.Failed;
                 row.AuthorizationToken = null;
-                message = await GetLocaleAsync("Payment.RejectedByKlarna");
+                message = await GetLocaleStringAsync("Payment.RejectedByKlarna");
             }
             else if (error.IsTransient)
             {
-                message = await GetLocaleAsync("Payment.ConfigurationError");
+                message = await GetLocaleStringAsync("Payment.ConfigurationError");
             }
             else if (error.Status == 400 || error.IsConflict || error.IsCode("checkout_incomplete"))
             {
                 var staleToken = row.AuthorizationToken;
-                FinalizeTransaction(row);
+                ResetWidgetTransaction(row);
                 try
                 {
-                    await klarnaApiClient.CancelAuthorizationAsync(credentials, staleToken!);
+                    await _klarnaApiClient.CancelAuthorizationAsync(credentials, staleToken!);
                 }
                 catch (KlarnaException cancelError)
                 {
                     await LogAsync($"Could not cancel Klarna authorization: {cancelError.Message}");
                 }
-                message = await GetLocaleAsync("Payment.OrderTotalChanged");
+                message = await GetLocaleStringAsync("Payment.OrderTotalChanged");
             }
             else
             {
-                message = string.Format(await GetLocaleAsync("Payment.ConfigurationErrorWithMessage"), error.Message);
+                message = string.Format(await GetLocaleStringAsync("Payment.ConfigurationErrorWithMessage"), error.Message);
             }
 
             row.Note = error.Message;
@@ -179,19 +179,19 @@ public partial class KlarnaPaymentManager
         result.AuthorizationTransactionCode = KlarnaTextHelper.Truncate(created.AuthorizedPaymentMethod?.Type, 200);
         result.AuthorizationTransactionResult = KlarnaTextHelper.Truncate(created.FraudStatus, 200);
     
-        if (KlarnaStatus.Is(created.FraudStatus, KlarnaDefaults.StatusRejected))
+        if (KlarnaStatus.Is(created.FraudStatus, KlarnaStatus.FraudRejected))
         {
             row.Status = KlarnaTransactionStatus.Failed;
             row.Note = "Klarna denied the transaction (fraud).";
     
             await transactionService.UpdateAsync(row);
     
-            result.AddError(await GetLocaleAsync("Payment.RejectedByKlarna"));
+            result.AddError(await GetLocaleStringAsync("Payment.RejectedByKlarna"));
     
             return result;
         }
 
-        if (KlarnaStatus.Is(created.FraudStatus, KlarnaDefaults.StatusPending))
+        if (KlarnaStatus.Is(created.FraudStatus, KlarnaStatus.FraudPending))
         {
             // Klarna holds the transaction for manual review.
             result.NewPaymentStatus = PaymentStatus.Pending;
@@ -205,12 +205,12 @@ public partial class KlarnaPaymentManager
             if (settings.TransactMode == TransactMode.AuthorizeAndCapture)
             {
                 var (captured, captureId, failureReason, order) =
-                    await TryCaptureUntilRemainingAmountAsync(credentials, created.OrderId, request.OrderGuid.ToString(), null);
+                    await AcceptAndCaptureAsync(credentials, created.OrderId, request.OrderGuid.ToString(), null);
     
                 if (captured)
                 {
                     result.CaptureTransactionId = captureId ?? created.OrderId;
-                    result.CaptureTransactionResult = KlarnaDefaults.StatusCaptured;
+                    result.CaptureTransactionResult = KlarnaStatus.Captured;
                     result.NewPaymentStatus = PaymentStatus.Paid;
     
                     row.Status = KlarnaTransactionStatus.Captured;
@@ -218,7 +218,7 @@ public partial class KlarnaPaymentManager
     
                     if (order != null)
                     {
-                        ApplyCapture(row, order);
+                        ApplyOrderSnapshot(row, order);
                     }
                     if (row.CapturedAmountMinor <= 0)
                     {
@@ -234,7 +234,7 @@ public partial class KlarnaPaymentManager
     
         await transactionService.UpdateAsync(row);
 
-        if (LogTransactions)
+        if (showDebugInfo)
         {
             await LogAsync($"Customer {request.CustomerId}, order {request.OrderGuid}, Klarna {created.OrderId}, " +
                            $"Fraud={created.FraudStatus}, Method={created.AuthorizedPaymentMethod?.Type}, Status={result.NewPaymentStatus}: " +

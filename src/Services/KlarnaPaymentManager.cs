@@ -1,6 +1,5 @@
 using MelveVo.Plugin.Payments.KlarnaCheckout.Domain;
 using MelveVo.Plugin.Payments.KlarnaCheckout.Domain.Api;
-using MelveVo.Plugin.Payments.KlarnaCheckout.Domain.Requests;
 using MelveVo.Plugin.Payments.KlarnaCheckout.Helpers;
 using Nop.Core;
 using Nop.Core.Domain.Directory;
@@ -27,9 +26,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
     #region Fields
     
     private readonly IKlarnaApiClient _klarnaApiClient;
-    private readonly IKlarnaTransactionService _klarnaTransactionService;
     private readonly IAddressService _addressService;
-    private readonly ICountryService _countryService;
     private readonly IStateProvinceService _stateProvinceService;
     private readonly ICustomerService _customerService;
     private readonly IGenericAttributeService _genericAttributeService;
@@ -39,23 +36,10 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
     private readonly IShoppingCartService _shoppingCartService;
     private readonly IOrderTotalCalculationService _orderTotalCalculationService;
     private readonly IOrderProcessingService _orderProcessingService;
-    private readonly IPriceCalculationService _priceCalculationService;
     private readonly ITaxService _taxService;
-    private readonly IGiftCardService _giftCardService;
-    private readonly IRewardPointService _rewardPointService;
-    private readonly IPaymentService _paymentService;
-    private readonly ISettingService _settingService;
     private readonly ILocalizationService _localizationService;
-    private readonly ILanguageService _languageService;
-    private readonly IWorkContext _workContext;
     private readonly IStoreContext _storeContext;
-    private readonly IWebHelper _webHelper;
-    private readonly ILogger _logger;
-    private readonly CurrencySettings _currencySettings;
     private readonly ShippingSettings _shippingSettings;
-    private readonly ShoppingCartSettings _shoppingCartSettings;
-    private readonly bool _klarnaDebugLogging;
-    private readonly ZENDATRALogger _klarnaZENDATRALogger;
 
     #endregion
 
@@ -69,23 +53,23 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
         string Error)> ResolveSyncContextAsync(Order order)
     {
         var settings = await LoadSettingsAsync(order.StoreId);
-        var transaction = await GetTransactionByOrderAsync(order);
+        var transaction = (await transactionService.GetByOrderIdAsync(order.Id)).FirstOrDefault();
 
         var klarnaOrderId = transaction?.KlarnaOrderId ?? order.AuthorizationTransactionCode;
         if (string.IsNullOrWhiteSpace(klarnaOrderId))
         {
             return (settings, transaction, null, null,
-                T("Nop.Plugin.Payments.KlarnaCheckout.Services.PaymentManager.Manage.OrderNotOwned"));
+                await T("Nop.Plugin.Payments.KlarnaCheckout.Services.PaymentManager.Manage.OrderNotOwned"));
         }
 
         if (transaction != null)
             klarnaOrderId = transaction.KlarnaOrderId;
 
-        var credentials = await KlarnaSetupPresets.BuildCredentialsAsync(_settingService, settings);
-        if (credentials == null || !credentials.IsValid())
+        var credentials = GetCredentials(settings, transaction);
+        if (credentials == null)
         {
             return (settings, transaction, null, klarnaOrderId,
-                T("Nop.Plugin.Payments.KlarnaCheckout.Services.PaymentManager.CaptureAsync.Error.CredentialsNotConfigured"));
+                await T("Nop.Plugin.Payments.KlarnaCheckout.Services.PaymentManager.CaptureAsync.Error.CredentialsNotConfigured"));
         }
 
         return (settings, transaction, credentials, klarnaOrderId, null);
@@ -119,7 +103,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
 
         if (credentials == null || string.IsNullOrWhiteSpace(klarnaOrderId) || klarnaOrder == null)
         {
-            var notUpdatedMessage = T(
+            var notUpdatedMessage = await T(
                 "Nop.Plugin.Payments.KlarnaCheckout.Services.PaymentManager.StatusCheck.NotUpdated",
                 languageId);
             return (false, status, notUpdatedMessage, klarnaOrder);
@@ -128,7 +112,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
         status = klarnaOrder.Status?.Trim();
         if (string.IsNullOrWhiteSpace(klarnaOrderId))
         {
-            var notUpdatedMessage = T(
+            var notUpdatedMessage = await T(
                 "Nop.Plugin.Payments.KlarnaCheckout.Services.PaymentManager.StatusCheck.NotUpdated",
                 languageId);
             return (false, status, notUpdatedMessage, klarnaOrder);
@@ -142,173 +126,6 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
 
     #region Payment lifecycle callbacks
 
-    public virtual async Task<CapturePaymentResult> CaptureAsync(CapturePaymentRequest capturePaymentRequest)
-    {
-        var result = new CapturePaymentResult();
-        var order = capturePaymentRequest.Order;
-
-        try
-        {
-            var settings = await LoadSettingsAsync(order.StoreId);
-            var transaction = await GetTransactionByOrderAsync(order);
-
-            var klarnaOrderId = transaction?.KlarnaOrderId ?? order.AuthorizationTransactionCode;
-            if (string.IsNullOrWhiteSpace(klarnaOrderId))
-            {
-                result.AddError(T("Nop.Plugin.Payments.KlarnaCheckout.Services.PaymentManager.Manage.OrderNotOwned"));
-                return result;
-            }
-
-            if (transaction != null && settings.LocalCancelOnly)
-            {
-                result.AddError(T("Nop.Plugin.Payments.KlarnaCheckout.Services.PaymentManager.Manage.LocalCancelOnly"));
-                return result;
-            }
-
-            var credentials = await KlarnaSetupPresets.BuildCredentialsAsync(_settingService, settings);
-            if (credentials == null || !credentials.IsValid())
-            {
-                result.AddError(T("Nop.Plugin.Payments.KlarnaCheckout.Services.PaymentManager.CaptureAsync.Error.CredentialsNotConfigured"));
-                return result;
-            }
-
-            var amountMinor = transaction?.AuthorizedAmountMinor ?? KlarnaMoney.ToMinorUnits(order.OrderTotal);
-
-            using (var orderLock = await KlarnaOrderLock.LockAsync(order.OrderGuid, KlarnaDefaults.CaptureLockWaitMs))
-            {
-                if (!orderLock.Entered)
-                {
-                    result.AddError(T("Nop.Plugin.Payments.KlarnaCheckout.Services.PaymentManager.Manage.LockBusy"));
-                    return result;
-                }
-
-                var klarnaOrder = await _klarnaApiClient.GetOrderAsync(credentials, klarnaOrderId, KlarnaDefaults.RequestTimeoutSeconds);
-                if (KlarnaStatus.Is(klarnaOrder.Status, PaymentStatusMapper.Captured))
-                {
-                    result.NewPaymentStatus = PaymentStatus.Paid;
-                    result.CaptureTransactionId = GetLastCaptureId(klarnaOrder) ?? order.CaptureTransactionId;
-                    result.AddError(T(
-                        "Nop.Plugin.Payments.KlarnaCheckout.Services.PaymentManager.CaptureAsync.AlreadyCaptured",
-                        order.CustomerLanguageId,
-                        klarnaOrderId));
-
-                    if (transaction != null)
-                    {
-                        transaction = await _klarnaTransactionService.GetByIdAsync(transaction.Id) ?? transaction;
-                        if (!string.IsNullOrWhiteSpace(result.CaptureTransactionId))
-                            transaction.CaptureId = result.CaptureTransactionId;
-                        ApplyOrderSnapshot(transaction, klarnaOrder);
-                        transaction.KlarnaStatus = PaymentStatusMapper.Captured;
-                        transaction.Status = KlarnaTransactionStatus.Captured;
-                        await _klarnaTransactionService.UpdateAsync(transaction);
-                    }
-
-                    await SaveOrderNoteAsync(order, result.Errors[0] + BuildNoteSuffix(transaction), false);
-                    return result;
-                }
-
-                var authorizedMinor = KlarnaMoney.ToMinorUnits(order.OrderTotal);
-                if (amountMinor <= 0 && authorizedMinor > 0)
-                    amountMinor = authorizedMinor;
-
-                if (amountMinor <= 0)
-                    amountMinor = klarnaOrder.OrderAmount;
-
-                if (klarnaOrder.OrderAmount > 0 && authorizedMinor > 0 && klarnaOrder.OrderAmount != authorizedMinor)
-                    amountMinor = authorizedMinor;
-
-                if (amountMinor <= 0)
-                    amountMinor = authorizedMinor;
-
-                var request = new KlarnaCaptureRequest
-                {
-                    CaptureAmount = amountMinor,
-                    OrderLines = KlarnaCartBuilder.BuildOrderLines(
-                        order.OrderItems,
-                        order.OrderTotal,
-                        ResolveCurrency(klarnaOrder, transaction)),
-                    Description = T(
-                        "Nop.Plugin.Payments.KlarnaCheckout.Services.PaymentManager.CaptureAsync.Description",
-                        order.CustomerLanguageId,
-                        order.CustomOrderNumber)
-                };
-
-                var idempotencyKey = KlarnaTextHelper.IdempotencyKey(
-                    (settings.Mode == KlarnaMode.Fake ? "fake-" : "nop-") + "capture-" + klarnaOrderId);
-
-                await _klarnaApiClient.CaptureOrderAsync(credentials, klarnaOrderId, request, idempotencyKey);
-
-                var (refreshOk, _, refreshError, refreshedOrder) = await RefreshOrderStatusAsync(
-                    credentials,
-                    klarnaOrderId,
-                    order.AuthorizationTransactionCode,
-                    klarnaOrder,
-                    order.CustomerLanguageId);
-
-                if (!refreshOk)
-                {
-                    result.AddError(refreshError);
-                    return result;
-                }
-
-                result.NewPaymentStatus = PaymentStatus.Paid;
-                result.CaptureTransactionId = GetLastCaptureId(refreshedOrder) ?? idempotencyKey;
-
-                if (transaction != null)
-                {
-                    transaction = await _klarnaTransactionService.GetByIdAsync(transaction.Id) ?? transaction;
-                    transaction.CaptureId = result.CaptureTransactionId;
-                    ApplyOrderSnapshot(transaction, refreshedOrder);
-                    transaction.KlarnaStatus = PaymentStatusMapper.Captured;
-                    transaction.Status = KlarnaTransactionStatus.Captured;
-                    await _klarnaTransactionService.UpdateAsync(transaction);
-                }
-
-                await SaveOrderNoteAsync(
-                    order,
-                    T("Nop.Plugin.Payments.KlarnaCheckout.Services.PaymentManager.CaptureAsync.Success", order.CustomerLanguageId) +
-                    BuildNoteSuffix(transaction),
-                    false);
-
-                if (_klarnaDebugLogging)
-                {
-                    _ = _klarnaZENDATRALogger.LogOrderBrowserPaymentAsync(
-                        "Capture",
-                        order.Id,
-                        klarnaOrderId,
-                        $"Klarna capture OK status={refreshedOrder?.Status} fraud={refreshedOrder?.FraudStatus} captureId={result.CaptureTransactionId} for order {order.Id} klarnaOrderId={klarnaOrderId}");
-                }
-            }
-
-            return result;
-        }
-        catch (KlarnaException exception) when (exception.IsCode(KlarnaError.CaptureNotAllowed, KlarnaError.OrderLocked))
-        {
-            result.AddError(T(
-                "Nop.Plugin.Payments.KlarnaCheckout.Services.PaymentManager.CaptureAsync.Pending",
-                order.CustomerLanguageId) + " " + exception.Message);
-        }
-        catch (KlarnaException exception)
-        {
-            result.AddError(T(
-                "Nop.Plugin.Payments.KlarnaCheckout.Services.PaymentManager.CaptureAsync.Error.KlarnaContext",
-                order.CustomerLanguageId) + " " + exception.Message);
-        }
-        catch (Exception exception)
-        {
-            await _logger.ErrorAsync(
-                T(
-                    "Nop.Plugin.Payments.KlarnaCheckout.Services.PaymentManager.CaptureAsync.Error.Log",
-                    null,
-                    order?.Id,
-                    exception.Message),
-                exception);
-            result.AddError(exception.InnerException != null ? exception.InnerException.Message : exception.Message);
-        }
-
-        return result;
-    }
-
     public virtual async Task<VoidPaymentResult> VoidAsync(VoidPaymentRequest voidPaymentRequest)
     {
         var result = new VoidPaymentResult();
@@ -316,7 +133,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
 
         try
         {
-            var (settings, transaction, credentials, klarnaOrderId, syncError) = await ResolveSyncContextAsync(order);
+            var (settings, transaction, credentials, klarnaOrderId, syncError) = await GetOrderContextAsync(order);
             if (syncError != null)
             {
                 result.AddError(syncError);
@@ -326,30 +143,30 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
             using var orderLock = await KlarnaOrderLock.LockAsync(order.OrderGuid, KlarnaDefaults.QuickLockWaitMs);
             if (!orderLock.Entered)
             {
-                result.AddError(T("Nop.Plugin.Payments.KlarnaCheckout.Services.PaymentManager.Manage.LockBusy", order.CustomerLanguageId));
+                result.AddError(await T("Nop.Plugin.Payments.KlarnaCheckout.Services.PaymentManager.Manage.LockBusy", order.CustomerLanguageId));
                 return result;
             }
 
             var klarnaOrder = await _klarnaApiClient.GetOrderAsync(credentials, klarnaOrderId, KlarnaDefaults.RequestTimeoutSeconds);
             string note;
 
-            if (KlarnaStatus.Is(klarnaOrder.Status, PaymentStatusMapper.Authorized))
+            if (KlarnaStatus.Is(klarnaOrder.Status, KlarnaStatus.Authorized))
             {
                 await _klarnaApiClient.CancelOrderAsync(
                     credentials,
                     klarnaOrderId,
                     KlarnaTextHelper.IdempotencyKey("void-" + klarnaOrderId));
 
-                note = T(
+                note = await T(
                     "Nop.Plugin.Payments.KlarnaCheckout.Services.PaymentManager.VoidAsync.Success",
                     order.CustomerLanguageId,
                     klarnaOrderId,
                     KlarnaMoney.Format(klarnaOrder.OrderAmount, ResolveCurrency(klarnaOrder, transaction)));
             }
-            else if (KlarnaStatus.Is(klarnaOrder.Status, PaymentStatusMapper.Cancelled) ||
-                     KlarnaStatus.Is(klarnaOrder.Status, PaymentStatusMapper.Expired))
+            else if (KlarnaStatus.Is(klarnaOrder.Status, KlarnaStatus.Cancelled) ||
+                     KlarnaStatus.Is(klarnaOrder.Status, KlarnaStatus.Expired))
             {
-                note = T(
+                note = await T(
                     "Nop.Plugin.Payments.KlarnaCheckout.Services.PaymentManager.VoidAsync.AlreadyCaptured",
                     order.CustomerLanguageId,
                     klarnaOrderId,
@@ -357,37 +174,37 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
             }
             else
             {
-                if (KlarnaStatus.Is(klarnaOrder.Status, PaymentStatusMapper.PartCaptured))
+                if (KlarnaStatus.Is(klarnaOrder.Status, KlarnaStatus.PartCaptured))
                 {
                     await _klarnaApiClient.ReleaseRemainingAuthorizationAsync(
                         credentials,
                         klarnaOrderId,
                         KlarnaTextHelper.IdempotencyKey("void-release-" + klarnaOrderId));
 
-                    var releaseMessage = T(
+                    var releaseMessage = await T(
                         "Nop.Plugin.Payments.KlarnaCheckout.Services.PaymentManager.VoidAsync.PartiallyCaptured",
                         order.CustomerLanguageId,
                         KlarnaMoney.Format(klarnaOrder.CapturedAmount, ResolveCurrency(klarnaOrder, transaction)));
 
                     await SaveOrderNoteAsync(
                         order,
-                        T("Nop.Plugin.Payments.KlarnaCheckout.Services.PaymentManager.StatusCheck.OrderId", order.CustomerLanguageId, klarnaOrderId) +
-                        " " + releaseMessage + BuildNoteSuffix(transaction),
+                        await T("Nop.Plugin.Payments.KlarnaCheckout.Services.PaymentManager.StatusCheck.OrderId", order.CustomerLanguageId, klarnaOrderId) +
+                        " " + releaseMessage + AdminInfo(transaction),
                         false);
 
                     result.AddError(releaseMessage);
                     return result;
                 }
 
-                if (KlarnaStatus.Is(klarnaOrder.Status, PaymentStatusMapper.Captured))
+                if (KlarnaStatus.Is(klarnaOrder.Status, KlarnaStatus.Captured))
                 {
-                    result.AddError(T(
+                    result.AddError(await T(
                         "Nop.Plugin.Payments.KlarnaCheckout.Services.PaymentManager.VoidAsync.CannotCancelAlreadyCaptured",
                         order.CustomerLanguageId));
                     return result;
                 }
 
-                result.AddError(T(
+                result.AddError(await T(
                     "Nop.Plugin.Payments.KlarnaCheckout.Services.PaymentManager.VoidAsync.CannotCancelUnexpected",
                     order.CustomerLanguageId,
                     klarnaOrder.Status));
@@ -398,37 +215,37 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
 
             if (transaction != null)
             {
-                transaction = await _klarnaTransactionService.GetByIdAsync(transaction.Id) ?? transaction;
+                transaction = await transactionService.GetByIdAsync(transaction.Id) ?? transaction;
                 ApplyOrderSnapshot(transaction, klarnaOrder);
-                transaction.KlarnaStatus = KlarnaStatus.Is(klarnaOrder.Status, PaymentStatusMapper.Expired)
-                    ? PaymentStatusMapper.Expired
-                    : PaymentStatusMapper.Cancelled;
-                transaction.Status = KlarnaStatus.Is(klarnaOrder.Status, PaymentStatusMapper.Expired)
+                transaction.KlarnaStatus = KlarnaStatus.Is(klarnaOrder.Status, KlarnaStatus.Expired)
+                    ? KlarnaStatus.Expired
+                    : KlarnaStatus.Cancelled;
+                transaction.Status = KlarnaStatus.Is(klarnaOrder.Status, KlarnaStatus.Expired)
                     ? KlarnaTransactionStatus.Expired
-                    : KlarnaTransactionStatus.Voided;
-                await _klarnaTransactionService.UpdateAsync(transaction);
+                    : KlarnaTransactionStatus.Cancelled;
+                await transactionService.UpdateAsync(transaction);
             }
 
-            await SaveOrderNoteAsync(order, note + BuildNoteSuffix(transaction), false);
+            await SaveOrderNoteAsync(order, note + AdminInfo(transaction), false);
 
-            if (_klarnaDebugLogging)
+            if (showDebugInfo)
             {
                 await LogDebugAsync(
                     $"Klarna void/cancel OK for order {order.Id} klarnaOrderId={klarnaOrderId} klarnaStatus={klarnaOrder.Status}");
             }
         }
-        catch (KlarnaException exception) when (exception.IsCode(KlarnaError.CancelNotAllowed))
+        catch (KlarnaException exception) when (exception.IsCode(KlarnaStatus.ErrorCancelNotAllowed))
         {
-            result.AddError(T("Nop.Plugin.Payments.KlarnaCheckout.Services.PaymentManager.VoidAsync.CancelNotAllowed", order.CustomerLanguageId) + " " + exception.Message);
+            result.AddError(await T("Nop.Plugin.Payments.KlarnaCheckout.Services.PaymentManager.VoidAsync.CancelNotAllowed", order.CustomerLanguageId) + " " + exception.Message);
         }
         catch (KlarnaException exception)
         {
-            result.AddError(T("Nop.Plugin.Payments.KlarnaCheckout.Services.PaymentManager.VoidAsync.Failed", order.CustomerLanguageId) + " " + exception.Message);
+            result.AddError(await T("Nop.Plugin.Payments.KlarnaCheckout.Services.PaymentManager.VoidAsync.Failed", order.CustomerLanguageId) + " " + exception.Message);
         }
         catch (Exception exception)
         {
-            await _logger.ErrorAsync(
-                T(
+            await logger.ErrorAsync(
+                await T(
                     "Nop.Plugin.Payments.KlarnaCheckout.Services.PaymentManager.VoidAsync.Error.Log",
                     null,
                     order?.Id,
@@ -450,7 +267,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
             return;
 
         var settings = await LoadSettingsAsync(order.StoreId);
-        if (settings.TransactMode != KlarnaTransactMode.Authorize || !settings.CaptureWhenShipped)
+        if (settings.TransactMode != TransactMode.Authorize || !settings.CaptureWhenShipped)
             return;
 
         if (order.PaymentStatus != PaymentStatus.Authorized || order.ShippingStatus != ShippingStatus.Shipped)
@@ -461,7 +278,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
         {
             await SaveOrderNoteAsync(
                 order,
-                T(
+                await T(
                     "Nop.Plugin.Payments.KlarnaCheckout.Services.PaymentManager.HandleShipmentSentAsync.Failure",
                     order.CustomerLanguageId,
                     string.Join(" | ", errors)),
@@ -470,7 +287,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
         }
 
         await LogDebugAsync(
-            T(
+            await T(
                 "Nop.Plugin.Payments.KlarnaCheckout.Services.PaymentManager.HandleShipmentSentAsync.FailureLog",
                 order.CustomerLanguageId,
                 order.Id));
@@ -479,57 +296,6 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
     #endregion
 
     #region Helpers
-
-    private async Task<KlarnaOrderCreated> ExecuteCreateOrderAsync(
-        KlarnaTransaction row,
-        KlarnaCredentials credentials,
-        int timeoutSeconds)
-    {
-        if (row.Status == KlarnaTransactionStatus.Completed && !string.IsNullOrWhiteSpace(row.KlarnaOrderId))
-        {
-            var orderAmount = row.AuthorizedAmountMinor > 0
-                ? row.AuthorizedAmountMinor
-                : KlarnaMoney.ToMinorUnits(
-                    (decimal?)JsonHelper.Deserialize<KlarnaCreateOrderRequest>(row.RequestJson)?.OrderAmount);
-
-            return new KlarnaOrderCreated
-            {
-                OrderId = row.KlarnaOrderId,
-                FraudStatus = string.IsNullOrWhiteSpace(row.FraudStatus) ? null : row.FraudStatus,
-                RedirectUrl = row.RedirectUrl,
-                OrderAmount = orderAmount
-            };
-        }
-
-        if (!string.IsNullOrWhiteSpace(row.KlarnaOrderId))
-        {
-            try
-            {
-                var existingOrder = await _klarnaApiClient.GetOrderAsync(credentials, row.KlarnaOrderId, timeoutSeconds);
-                if (existingOrder != null && string.IsNullOrWhiteSpace(existingOrder.OrderId))
-                    existingOrder.OrderId = row.KlarnaOrderId;
-
-                if (existingOrder != null)
-                    return existingOrder;
-            }
-            catch
-            {
-            }
-        }
-
-        row.Status = KlarnaTransactionStatus.Sent;
-        row.SentOnUtc = DateTime.UtcNow;
-        await _klarnaTransactionService.UpdateAsync(row);
-
-        var created = await _klarnaApiClient.CreateOrderAsync(
-            credentials,
-            row.Request(),
-            row.OperationReference,
-            timeoutSeconds);
-
-        KlarnaGuards.AssertCreatedSessionMatch(row, created);
-        return created;
-    }
 
     private async Task<KlarnaOrder> GetOrderAsync(
         KlarnaCredentials credentials,

@@ -94,7 +94,9 @@ public sealed partial class KlarnaStandIn : IAsyncDisposable
         });
         standIn.MapApi(app);
         standIn.MapBuyerPages(app);
-        app.MapFallback(context => WriteAsync(context, Error(404, NotFound, "No such resource.")));
+        app.MapFallback(context => WriteAsync(context, standIn.HasCredentials(context.Request)
+            ? Error(404, NotFound, "No such resource.")
+            : Unauthorized()));
 
         await app.StartAsync();
         var bound = new Uri(app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First());
@@ -180,6 +182,11 @@ public sealed partial class KlarnaStandIn : IAsyncDisposable
         }
     }
 
+    private static Answer Unauthorized() => Error(401, KlarnaStatus.ErrorUnauthorized, "The API credentials are missing or wrong.");
+
+    private bool HasCredentials(HttpRequest request)
+        => request.Headers.Authorization.ToString() == "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(Username + ":" + Password));
+
     private static string RouteId(HttpContext context) => context.Request.RouteValues.Values.FirstOrDefault()?.ToString();
 
     /// <summary>
@@ -191,10 +198,9 @@ public sealed partial class KlarnaStandIn : IAsyncDisposable
         routes.MapMethods(template, [method], async context =>
         {
             var body = await new StreamReader(context.Request.Body).ReadToEndAsync();
-            var credentials = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(Username + ":" + Password));
             Answer answer;
-            if (context.Request.Headers.Authorization.ToString() != credentials)
-                answer = Error(401, KlarnaStatus.ErrorUnauthorized, "The API credentials are missing or wrong.");
+            if (!HasCredentials(context.Request))
+                answer = Unauthorized();
             else
                 lock (_gate)
                 {

@@ -307,7 +307,8 @@ public sealed partial class KlarnaStandIn
         return new Answer(204);
     }
 
-    /// <summary>The buyer's choice on the HPP page; returns the merchant URL to send the buyer to, or null.</summary>
+    /// <summary>The buyer's choice on the HPP page; returns the merchant URL to send the buyer to ("" if the merchant gave
+    /// none for that step), or null if the session is closed.</summary>
     private string FinishHpp(HppSession hpp, string action, string categoryId)
     {
         if (hpp == null || !KlarnaStatus.Is(hpp.Status.Status, KlarnaStatus.HppInProgress) && !KlarnaStatus.Is(hpp.Status.Status, KlarnaStatus.HppWaiting))
@@ -329,7 +330,7 @@ public sealed partial class KlarnaStandIn
             hpp.Status.KlarnaReference = authorization.KlarnaReference;
         }
         hpp.Status.Status = status;
-        return target;
+        return target ?? "";
     }
 
     #endregion

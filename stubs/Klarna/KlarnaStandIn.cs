@@ -270,14 +270,14 @@ public sealed partial class KlarnaStandIn : IAsyncDisposable
             string target;
             lock (_gate)
                 target = FinishHpp(FindHpp(RouteId(context)), form["action"].ToString(), form["category"].ToString());
-            if (string.IsNullOrEmpty(target))
+            if (target == null)
             {
                 context.Response.StatusCode = 409;
                 context.Response.ContentType = "text/html; charset=utf-8";
-                await context.Response.WriteAsync("<!DOCTYPE html><p>This payment session is closed or has no merchant URL for that step.</p>");
+                await context.Response.WriteAsync("<!DOCTYPE html><p>This payment session is closed.</p>");
             }
             else
-                context.Response.Redirect(target);
+                context.Response.Redirect(target.Length > 0 ? target : context.Request.Path);
         });
     }
 

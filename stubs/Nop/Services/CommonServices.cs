@@ -83,9 +83,6 @@ namespace Nop.Services.Customers
     {
         public Task<Customer> GetCustomerByIdAsync(int customerId) => Task.FromResult(data.Find(data.Customers, customerId));
 
-        public Task<Customer> GetCustomerByEmailAsync(string email) =>
-            Task.FromResult(data.Where(data.Customers, c => string.Equals(c.Email, email?.Trim(), StringComparison.OrdinalIgnoreCase)).FirstOrDefault());
-
         public Task<Address> GetCustomerBillingAddressAsync(Customer customer) =>
             Task.FromResult(customer?.BillingAddressId is int id ? data.Find(data.Addresses, id) : null);
 
@@ -142,7 +139,6 @@ namespace Nop.Services.Directory
             Task.FromResult(data.Find(data.StateProvinces, stateProvinceId));
     }
 
-    /// <summary>Currencies with rates against one exchange base (the primary currency has rate 1).</summary>
     public class CurrencyService(NopStandInData data, CurrencySettings currencySettings) : ICurrencyService
     {
         public Task<Currency> GetCurrencyByIdAsync(int currencyId) => Task.FromResult(data.Find(data.Currencies, currencyId));
@@ -150,22 +146,6 @@ namespace Nop.Services.Directory
         public Task<Currency> GetCurrencyByCodeAsync(string currencyCode) =>
             Task.FromResult(data.Where(data.Currencies, c => string.Equals(c.CurrencyCode, currencyCode, StringComparison.OrdinalIgnoreCase))
                 .FirstOrDefault());
-
-        public Task<Currency> GetCurrencyByCurrencyCodeAsync(string currencyCode) => GetCurrencyByCodeAsync(currencyCode);
-
-        public Task<IList<Currency>> GetAllCurrenciesAsync()
-        {
-            IList<Currency> currencies = data.Where(data.Currencies, _ => true).OrderBy(c => c.DisplayOrder).ToList();
-            return Task.FromResult(currencies);
-        }
-
-        public Task<decimal> ConvertCurrencyAsync(decimal amount, Currency sourceCurrency, Currency targetCurrency)
-        {
-            if (sourceCurrency.Id == targetCurrency.Id || amount == decimal.Zero)
-                return Task.FromResult(amount);
-
-            return Task.FromResult(amount / sourceCurrency.Rate * targetCurrency.Rate);
-        }
 
         public Task<Currency> GetPrimaryStoreCurrencyAsync() => GetCurrencyByIdAsync(currencySettings.PrimaryStoreCurrencyId);
     }

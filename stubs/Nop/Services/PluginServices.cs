@@ -91,12 +91,6 @@ namespace Nop.Services.ScheduleTasks
         public Task<ScheduleTask> GetTaskByTypeAsync(string type) =>
             Task.FromResult(data.Where(data.ScheduleTasks, t => string.Equals(t.Type, type?.Trim(), StringComparison.OrdinalIgnoreCase)).FirstOrDefault());
 
-        public Task<IList<ScheduleTask>> GetAllTasksAsync()
-        {
-            IList<ScheduleTask> tasks = data.Where(data.ScheduleTasks, _ => true);
-            return Task.FromResult(tasks);
-        }
-
         public Task InsertTaskAsync(ScheduleTask task)
         {
             data.Insert(data.ScheduleTasks, task);

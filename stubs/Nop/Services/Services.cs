@@ -71,7 +71,6 @@ namespace Nop.Services.Customers
     public interface ICustomerService
     {
         Task<Customer> GetCustomerByIdAsync(int customerId);
-        Task<Customer> GetCustomerByEmailAsync(string email);
         Task<Address> GetCustomerBillingAddressAsync(Customer customer);
         Task<Address> GetCustomerShippingAddressAsync(Customer customer);
     }
@@ -89,9 +88,6 @@ namespace Nop.Services.Directory
     {
         Task<Currency> GetCurrencyByIdAsync(int currencyId);
         Task<Currency> GetCurrencyByCodeAsync(string currencyCode);
-        Task<Currency> GetCurrencyByCurrencyCodeAsync(string currencyCode);
-        Task<IList<Currency>> GetAllCurrenciesAsync();
-        Task<decimal> ConvertCurrencyAsync(decimal amount, Currency sourceCurrency, Currency targetCurrency);
         Task<Currency> GetPrimaryStoreCurrencyAsync();
     }
 
@@ -308,7 +304,6 @@ namespace Nop.Services.ScheduleTasks
     public interface IScheduleTaskService
     {
         Task<ScheduleTask> GetTaskByTypeAsync(string type);
-        Task<IList<ScheduleTask>> GetAllTasksAsync();
         Task InsertTaskAsync(ScheduleTask task);
         Task DeleteTaskAsync(ScheduleTask task);
     }

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Headers;
 using System.Text;
+using System.Text.RegularExpressions;
 using MelveVo.Plugin.Payments.KlarnaCheckout.Domain;
 using MelveVo.Plugin.Payments.KlarnaCheckout.Domain.Api;
 using MelveVo.Plugin.Payments.KlarnaCheckout.Helpers;
@@ -214,10 +215,18 @@ public class KlarnaApiClient : IKlarnaApiClient
         return Uri.EscapeDataString((value ?? string.Empty).Trim());
     }
 
+    /// <summary>
+    /// Places a resource id into an API path: in place of its {…} placeholder, else as its last segment
+    /// </summary>
+    public static string ResourcePath(string path, string id)
+    {
+        return path.Contains('{') ? Regex.Replace(path, @"\{[^}]*\}", id) : path.TrimEnd('/') + "/" + id;
+    }
+
     private static string OrderPath(string orderId, string suffix = "")
     {
         // Keep order-management route construction in one place.
-        return string.Format(KlarnaDefaults.OrderPath, EscapeSegment(orderId)) + suffix;
+        return ResourcePath(KlarnaDefaults.OrderPath, EscapeSegment(orderId)) + suffix;
     }
 
     #endregion
@@ -255,7 +264,7 @@ public class KlarnaApiClient : IKlarnaApiClient
     {
         ArgumentNullException.ThrowIfNull(request);
 
-        await SendWithRetryAsync(HttpMethod.Post, credentials, string.Format(KlarnaDefaults.SessionPath, EscapeSegment(sessionId)), KlarnaJson.Serialize(request), timeoutSeconds, null, retry: true);
+        await SendWithRetryAsync(HttpMethod.Post, credentials, ResourcePath(KlarnaDefaults.SessionPath, EscapeSegment(sessionId)), KlarnaJson.Serialize(request), timeoutSeconds, null, retry: true);
     }
 
     /// <summary>
@@ -270,7 +279,7 @@ public class KlarnaApiClient : IKlarnaApiClient
         if (string.IsNullOrWhiteSpace(authorizationToken))
             throw new KlarnaException(400, "A Klarna authorization token is required.", ["The ID provider did not return a Klarna authorization_token."]);
 
-        var response = await SendWithRetryAsync(HttpMethod.Post, credentials, string.Format(KlarnaDefaults.CreateOrderPath, EscapeSegment(authorizationToken)), bodyJson ?? "{}", timeoutSeconds, null, retry: true);
+        var response = await SendWithRetryAsync(HttpMethod.Post, credentials, ResourcePath(KlarnaDefaults.CreateOrderPath, EscapeSegment(authorizationToken)), bodyJson ?? "{}", timeoutSeconds, null, retry: true);
         var order = Deserialize<KlarnaOrderCreated>(response);
 
         if (string.IsNullOrWhiteSpace(order?.OrderId))
@@ -289,7 +298,7 @@ public class KlarnaApiClient : IKlarnaApiClient
         if (string.IsNullOrWhiteSpace(authorizationToken))
             return;
 
-        await SendWithRetryAsync(HttpMethod.Delete, credentials, string.Format(KlarnaDefaults.AuthorizationPath, EscapeSegment(authorizationToken)), null, KlarnaDefaults.QuickTimeoutSeconds, null, retry: false);
+        await SendWithRetryAsync(HttpMethod.Delete, credentials, ResourcePath(KlarnaDefaults.AuthorizationPath, EscapeSegment(authorizationToken)), null, KlarnaDefaults.QuickTimeoutSeconds, null, retry: false);
     }
 
     /// <summary>
@@ -316,7 +325,7 @@ public class KlarnaApiClient : IKlarnaApiClient
     {
         try
         {
-            return Deserialize<KlarnaHppSessionStatus>(await SendWithRetryAsync(HttpMethod.Get, credentials, string.Format(KlarnaDefaults.HppSessionPath, EscapeSegment(sessionId)), null, timeoutSeconds, null, retry: true));
+            return Deserialize<KlarnaHppSessionStatus>(await SendWithRetryAsync(HttpMethod.Get, credentials, ResourcePath(KlarnaDefaults.HppSessionPath, EscapeSegment(sessionId)), null, timeoutSeconds, null, retry: true));
         }
         catch (KlarnaException exception) when (exception.IsNotFound)
         {
@@ -333,7 +342,7 @@ public class KlarnaApiClient : IKlarnaApiClient
         if (string.IsNullOrWhiteSpace(sessionId))
             return;
 
-        await SendWithRetryAsync(HttpMethod.Delete, credentials, string.Format(KlarnaDefaults.HppSessionPath, EscapeSegment(sessionId)), null, KlarnaDefaults.QuickTimeoutSeconds, null, retry: false);
+        await SendWithRetryAsync(HttpMethod.Delete, credentials, ResourcePath(KlarnaDefaults.HppSessionPath, EscapeSegment(sessionId)), null, KlarnaDefaults.QuickTimeoutSeconds, null, retry: false);
     }
 
     /// <summary>

@@ -105,14 +105,14 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
 
         var hppRequest = new KlarnaHppRequest
         {
-            PaymentSessionUrl = credentials.BaseUrl + string.Format(KlarnaDefaults.SessionPath, session.SessionId),
+            PaymentSessionUrl = credentials.BaseUrl + KlarnaApiClient.ResourcePath(KlarnaDefaults.SessionPath, session.SessionId),
             MerchantUrls = new KlarnaHppMerchantUrls
             {
-                Success = AppendQuery(returnUrl, "result=success&secret=" + secret),
-                Cancel = AppendQuery(cancelUrl, "result=cancel&secret=" + secret),
-                Back = AppendQuery(cancelUrl, "result=back&secret=" + secret),
-                Failure = AppendQuery(cancelUrl, "result=failure&secret=" + secret),
-                Error = AppendQuery(cancelUrl, "result=error&secret=" + secret),
+                Success = AppendQuery(returnUrl, "k=" + secret),
+                Cancel = AppendQuery(cancelUrl, "r=" + KlarnaDefaults.CancelReasonAborted + "&k=" + secret),
+                Back = AppendQuery(cancelUrl, "r=" + KlarnaDefaults.CancelReasonAborted + "&k=" + secret),
+                Failure = AppendQuery(cancelUrl, "r=" + KlarnaDefaults.CancelReasonFailed + "&k=" + secret),
+                Error = AppendQuery(cancelUrl, "r=" + KlarnaDefaults.CancelReasonFailed + "&k=" + secret),
                 StatusUpdate = IsPublicUrl(statusUrl) ? statusUrl : null
             },
             Options = new KlarnaHppOptions

@@ -273,7 +273,7 @@ public class KlarnaCheckoutProcessor : BasePlugin, IPaymentMethod
 
         // Subsequent recurring payments are not supported
         var result = new ProcessPaymentResult();
-        result.AddError("MelveVo.Klarna.Debug.RecurringPaymentNotSupported");
+        result.AddError(await _localizationService.GetResourceAsync("MelveVo.Klarna.Debug.RecurringPaymentNotSupported"));
         return result;
     }
 
@@ -282,11 +282,11 @@ public class KlarnaCheckoutProcessor : BasePlugin, IPaymentMethod
     /// </summary>
     /// <param name="cancelPaymentRequest">Request</param>
     /// <returns>A task that represents the asynchronous operation</returns>
-    public Task<CancelRecurringPaymentResult> CancelRecurringPaymentAsync(CancelRecurringPaymentRequest cancelPaymentRequest)
+    public async Task<CancelRecurringPaymentResult> CancelRecurringPaymentAsync(CancelRecurringPaymentRequest cancelPaymentRequest)
     {
         var result = new CancelRecurringPaymentResult();
-        result.AddError("MelveVo.Klarna.Debug.RecurringPaymentNotSupported");
-        return Task.FromResult(result);
+        result.AddError(await _localizationService.GetResourceAsync("MelveVo.Klarna.Debug.RecurringPaymentNotSupported"));
+        return result;
     }
 
     /// <summary>
@@ -351,7 +351,7 @@ public class KlarnaCheckoutProcessor : BasePlugin, IPaymentMethod
     /// </summary>
     public override string GetConfigurationPageUrl()
     {
-        return _webHelper.GetStoreLocation() + "Admin/KlarnaCheckout/Configure";
+        return _webHelper.GetStoreLocation() + "Admin/KlarnaCheckoutSettings/Configure";
     }
 
     /// <summary>

@@ -249,8 +249,7 @@ public static class KlarnaDefaults
     /// <summary>
     /// Schedule task type, name and period
     /// </summary>
-    public static string TaskType => System.Text.Encoding.UTF8.GetString(
-        System.Convert.FromBase64String(@"Rm94TmV0U29mdC5QbHVnaW4uUGF5bWVudHMuS2xhcm5hQ2hlY2tvdXQuS2xhcm5hU3luY1Rhc2s="));
+    public static string TaskType => typeof(KlarnaSyncTask).FullName + ", " + typeof(KlarnaSyncTask).Assembly.GetName().Name;
 
     public static string TaskName => System.Text.Encoding.UTF8.GetString(
         System.Convert.FromBase64String(@"S2xhcm5hIGNoZWNrb3V0IHN5bmNocm9uaXphdGlvbg=="));

@@ -541,7 +541,7 @@ public class KlarnaCheckoutSettingsController : BaseAdminController
                 }
             }
         } else {
-            Success("MelveVo.KlarnaCheckout.Settings.TrialPeriodSuccessfullyExtended");
+            Success(await Localize("MelveVo.KlarnaCheckout.Settings.TrialPeriodSuccessfullyExtended"));
         }
         return Back();
     }

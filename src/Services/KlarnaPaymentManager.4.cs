@@ -120,18 +120,18 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
 
     public virtual string GetNotificationUrl(Guid orderGuid, string secret = null)
     {
-        var url = GetStoreUrl() + KlarnaDefaults.NotificationPath + orderGuid.ToString("N");
+        var url = GetStoreUrl() + KlarnaDefaults.NotificationUrl + "?orderGuid=" + orderGuid.ToString("N");
         if (!string.IsNullOrEmpty(secret))
-            url = url + "?s=" + Uri.EscapeDataString(secret);
+            url = url + "&k=" + Uri.EscapeDataString(secret);
 
         return url;
     }
 
     public virtual string GetHppStatusUrl(Guid orderGuid, string secret = null)
     {
-        var url = GetStoreUrl() + KlarnaDefaults.HppStatusPath + orderGuid.ToString("N");
+        var url = GetStoreUrl() + KlarnaDefaults.HppStatusUrl + "?orderGuid=" + orderGuid.ToString("N");
         if (!string.IsNullOrEmpty(secret))
-            url = url + "?s=" + Uri.EscapeDataString(secret);
+            url = url + "&k=" + Uri.EscapeDataString(secret);
 
         return url;
     }

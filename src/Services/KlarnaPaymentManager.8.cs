@@ -124,7 +124,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
             using var orderLock = await KlarnaOrderLock.LockAsync(order.OrderGuid, KlarnaDefaults.QuickLockWaitMs);
             if (!orderLock.Entered)
             {
-                result.AddError("Plugins.MelveVo.KlarnaCheckout.OrderBusy");
+                result.AddError(await T("Plugins.MelveVo.KlarnaCheckout.OrderBusy"));
                 return result;
             }
 
@@ -134,13 +134,13 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
             var refundable = klarnaOrder.CapturedAmount - klarnaOrder.RefundedAmount;
             if (refundable <= 0)
             {
-                result.AddError("Plugins.MelveVo.KlarnaCheckout.RefundNothing");
+                result.AddError(await T("Plugins.MelveVo.KlarnaCheckout.RefundNothing"));
                 return result;
             }
 
             if (order.OrderTotal <= decimal.Zero)
             {
-                result.AddError("Plugins.MelveVo.KlarnaCheckout.RefundNegligible");
+                result.AddError(await T("Plugins.MelveVo.KlarnaCheckout.RefundNegligible"));
                 return result;
             }
 
@@ -154,12 +154,12 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
 
             if (amount <= 0)
             {
-                result.AddError("Plugins.MelveVo.KlarnaCheckout.RefundNegligible");
+                result.AddError(await T("Plugins.MelveVo.KlarnaCheckout.RefundNegligible"));
                 return result;
             }
             if (amount > refundable)
             {
-                result.AddError($"Plugins.MelveVo.KlarnaCheckout.RefundTooMuch {KlarnaMoney.Format(amount, currency)}. Plugins.MelveVo.KlarnaCheckout.RefundableLeft {KlarnaMoney.Format(refundable, currency)}.");
+                result.AddError($"{await T("Plugins.MelveVo.KlarnaCheckout.RefundTooMuch")} {KlarnaMoney.Format(amount, currency)}. {await T("Plugins.MelveVo.KlarnaCheckout.RefundableLeft")} {KlarnaMoney.Format(refundable, currency)}.");
                 return result;
             }
 
@@ -200,11 +200,11 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
         }
         catch (KlarnaException ex) when (ex.IsCode("INSUFFICIENT_CAPTURED_AMOUNT"))
         {
-            result.AddError("Plugins.MelveVo.KlarnaCheckout.RefundInsufficient" + ex.Message);
+            result.AddError(await T("Plugins.MelveVo.KlarnaCheckout.RefundInsufficient") + ex.Message);
         }
         catch (KlarnaException ex)
         {
-            result.AddError("Plugins.MelveVo.KlarnaCheckout.RefundFailed" + ex.Message);
+            result.AddError(await T("Plugins.MelveVo.KlarnaCheckout.RefundFailed") + ex.Message);
         }
         catch (Exception ex)
         {

@@ -106,7 +106,7 @@ public class KlarnaCheckoutSettingsController : BaseAdminController
 
     private string GetFilePath(string s)
     {
-        return PluginLog.Folder + @"\" + s + @".txt";
+        return PluginLog.Folder + "/Views/" + s;
     }
 
     #endregion

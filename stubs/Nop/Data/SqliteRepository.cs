@@ -150,13 +150,18 @@ public class MigrationManager
 
     public MigrationManager(DataSettings dataSettings) => _dataSettings = dataSettings;
 
-    public void ApplyUpMigrations(Assembly assembly)
+    public void ApplyUpMigrations(Assembly assembly) => Run(assembly, runner => runner.MigrateUp());
+
+    /// <summary>Rolls back the assembly's applied migrations (a plug-in's uninstall).</summary>
+    public void ApplyDownMigrations(Assembly assembly) => Run(assembly, runner => runner.MigrateDown(0));
+
+    private void Run(Assembly assembly, Action<IMigrationRunner> migrate)
     {
         using var provider = new ServiceCollection()
             .AddFluentMigratorCore()
             .ConfigureRunner(runner => runner.AddSQLite().WithGlobalConnectionString(_dataSettings.ConnectionString).ScanIn(assembly).For.Migrations())
             .BuildServiceProvider(false);
         using var scope = provider.CreateScope();
-        scope.ServiceProvider.GetRequiredService<IMigrationRunner>().MigrateUp();
+        migrate(scope.ServiceProvider.GetRequiredService<IMigrationRunner>());
     }
 }

@@ -105,10 +105,10 @@ public static class StoredValue
     {
         if (type == typeof(string))
             return value;
+        if (type == typeof(List<string>))
+            return (value ?? string.Empty).Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
         if (string.IsNullOrEmpty(value))
             return type.IsValueType ? Activator.CreateInstance(type) : null;
-        if (type == typeof(List<string>))
-            return value.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
 
         var converter = TypeDescriptor.GetConverter(type);
         return converter.CanConvertFrom(typeof(string))

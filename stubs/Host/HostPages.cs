@@ -127,8 +127,7 @@ public class CheckoutController(NopStandInData data, IWorkContext workContext, I
         if (await OwnOrderAsync(orderId) is not { } order)
             return NotFound();
 
-        var method = await paymentPluginManager.LoadPluginBySystemNameAsync(order.PaymentMethodSystemName);
-        return Json(new { order = OrderJson(data, order), canRePostProcessPayment = method != null && await method.CanRePostProcessPaymentAsync(order) });
+        return Json(new { order = OrderJson(data, order), canRePostProcessPayment = await CanRePostProcessPaymentAsync(order) });
     }
 
     /// <summary>"Complete payment" on the order details page: post-processes the payment again.</summary>
@@ -138,11 +137,18 @@ public class CheckoutController(NopStandInData data, IWorkContext workContext, I
         if (await OwnOrderAsync(orderId) is not { } order)
             return NotFound();
 
-        var method = await paymentPluginManager.LoadPluginBySystemNameAsync(order.PaymentMethodSystemName);
-        if (method == null || !await method.CanRePostProcessPaymentAsync(order))
+        if (!await CanRePostProcessPaymentAsync(order))
             return RedirectToRoute("OrderDetails", new { orderId });
 
         return await PostProcessAsync(order, "OrderDetails");
+    }
+
+    /// <summary>A redirecting method may post-process a pending, not cancelled order again when it allows it.</summary>
+    private async Task<bool> CanRePostProcessPaymentAsync(Order order)
+    {
+        var method = await paymentPluginManager.LoadPluginBySystemNameAsync(order.PaymentMethodSystemName);
+        return method?.PaymentMethodType == PaymentMethodType.Redirection && order.OrderStatus != OrderStatus.Cancelled
+            && order.PaymentStatus == Nop.Core.Domain.Payments.PaymentStatus.Pending && await method.CanRePostProcessPaymentAsync(order);
     }
 
     private async Task<IActionResult> PostProcessAsync(Order order, string routeName)

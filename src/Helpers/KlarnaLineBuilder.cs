@@ -111,7 +111,7 @@ namespace MelveVo.Plugin.Payments.KlarnaCheckout.Helpers
             long attributesM = M((showIncl ? snapshot.SubTotalInclTax : snapshot.SubTotalExclTax) - usedSubtotal);
             if (attributesM > 0L)
             {
-                lines.Add(Service("fee", Name(texts.CheckoutAttributes, "Checkout attributes"),
+                lines.Add(Service(KlarnaStatus.LineSurcharge, Name(texts.CheckoutAttributes, "Checkout attributes"),
                     attributesM, 0, 0));
             }
 
@@ -135,7 +135,7 @@ namespace MelveVo.Plugin.Payments.KlarnaCheckout.Helpers
             if (feeM > 0L)
             {
                 long feeBp = showIncl ? RateBp(snapshot.PaymentFeeTaxRate) : 0;
-                lines.Add(Service("fee", Name(texts.PaymentFee, "payment"),
+                lines.Add(Service(KlarnaStatus.LineSurcharge, Name(texts.PaymentFee, "payment"),
                     feeM, feeBp, showIncl ? Tax(feeM, feeBp) : 0));
             }
 
@@ -146,7 +146,7 @@ namespace MelveVo.Plugin.Payments.KlarnaCheckout.Helpers
             {
                 taxLineMinor = M(snapshot.OrderTax);
                 if (taxLineMinor > 0L)
-                    lines.Add(Service("tax", Name(texts.Tax, "Tax"), taxLineMinor, 0, 0));
+                    lines.Add(Service(KlarnaStatus.LineSalesTax, Name(texts.Tax, "Tax"), taxLineMinor, 0, 0));
                 else
                     taxLineMinor = 0L;
             }
@@ -180,7 +180,7 @@ namespace MelveVo.Plugin.Payments.KlarnaCheckout.Helpers
                 int maxCents = Math.Max(10, 2 * lines.Count);
                 if (Math.Abs(roundingMinor) > maxCents)
                     throw new InvalidOperationException($"Summan av orderraderna ({lines.Sum(l => l.TotalAmount)}) avviker från Klarna-beloppet {targetTotalMinor} med {roundingMinor} minor-enheter (>{maxCents}).");
-                lines.Add(Service(roundingMinor > 0 ? "fee" : KlarnaStatus.LineDiscount,
+                lines.Add(Service(roundingMinor > 0 ? KlarnaStatus.LineSurcharge : KlarnaStatus.LineDiscount,
                     Name(texts.Rounding, "Off-delta"), roundingMinor, 0, 0));
             }
 
@@ -232,10 +232,10 @@ namespace MelveVo.Plugin.Payments.KlarnaCheckout.Helpers
                 return $"Order lines {sum} differs from order_amount {orderAmount}.";
 
             // Finns momsrader räknas deras belopp plus momsen på övriga rader; annars summan av radmomsen.
-            var goods = lines.Where(l => KlarnaStatus.Is(l.Type, "tax")).ToList();
+            var goods = lines.Where(l => KlarnaStatus.Is(l.Type, KlarnaStatus.LineSalesTax)).ToList();
             long goodsTax = goods.Count == 0
                 ? lines.Sum(l => l.TotalTaxAmount)
-                : goods.Sum(l => l.TotalAmount) + lines.Where(l => !KlarnaStatus.Is(l.Type, "tax")).Sum(l => l.TotalTaxAmount);
+                : goods.Sum(l => l.TotalAmount) + lines.Where(l => !KlarnaStatus.Is(l.Type, KlarnaStatus.LineSalesTax)).Sum(l => l.TotalTaxAmount);
             if (goodsTax < 0) return $"Order lines with summing moms_amount are negative ({goodsTax}).";
 
             return orderTax != goodsTax ? $"The known order_tax {orderTax} differs from order_lines moms sum {goodsTax}." : null;

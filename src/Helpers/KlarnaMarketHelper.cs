@@ -48,7 +48,7 @@ public static class KlarnaMarkets
         new KlarnaMarket("FI", "EUR", KlarnaRegion.Europe, false, "fi-FI", "sv-FI", "en-FI"),
         new KlarnaMarket("FR", "EUR", KlarnaRegion.Europe, false, "fr-FR", "en-FR"),
         new KlarnaMarket("GB", "GBP", KlarnaRegion.Europe, false, "en-GB"),
-        new KlarnaMarket("GR", "EUR", KlarnaRegion.Europe, false, "en-GR", "en-GR"),
+        new KlarnaMarket("GR", "EUR", KlarnaRegion.Europe, false, "el-GR", "en-GR"),
         new KlarnaMarket("HU", "HUF", KlarnaRegion.Europe, false, "hu-HU", "en-HU"),
         new KlarnaMarket("IE", "EUR", KlarnaRegion.Europe, false, "en-IE"),
         new KlarnaMarket("IT", "EUR", KlarnaRegion.Europe, false, "it-IT", "en-IT"),

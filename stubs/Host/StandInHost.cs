@@ -26,6 +26,7 @@ using Nop.Data;
 using Nop.Services;
 using Nop.Services.Common;
 using Nop.Services.Configuration;
+using Nop.Services.Localization;
 using Nop.Services.Plugins;
 using Nop.Web.Framework.Infrastructure;
 using Nop.Web.Framework.Mvc.Routing;
@@ -159,6 +160,12 @@ public static class StandInHost
         var currency = data.Insert(data.Currencies, new Currency { CurrencyCode = "SEK" });
         await services.GetRequiredService<ISettingService>().SaveSettingAsync(new CurrencySettings { PrimaryStoreCurrencyId = currency.Id });
         var country = data.Insert(data.Countries, new Country { Name = "Sweden", TwoLetterIsoCode = "SE" });
+        //nopCommerce's own texts that the plug-in's settings page shows
+        await services.GetRequiredService<ILocalizationService>().AddOrUpdateLocaleResourceAsync(new Dictionary<string, string>
+        {
+            ["Admin.Plugins.Saved"] = "The settings have been saved.",
+            ["Admin.Common.Logging.TruncateLog.Success"] = "The log has been cleared."
+        });
 
         Address NewAddress() => data.Insert(data.Addresses, new Address
         {

@@ -1,9 +1,5 @@
 namespace MelveVo.Plugin.Payments.KlarnaCheckout;
-
-/// <summary>
-/// Resolves a view path relative to the plug-in's folder
-/// </summary>
 public static class ResolveViewPathHelper
 {
-    public static Task<string> GetViewPathAsync(string relativePath) => Task.FromResult(PluginLog.Folder + "/" + relativePath);
+    public static Task<string> GetViewPathAsync(string relativePath) => Task.FromResult(PluginLog.Folder + "/" + (relativePath.EndsWith('/') ? relativePath + "Default.cshtml" : relativePath));
 }

@@ -47,7 +47,13 @@ public static class StandInHost
     /// </summary>
     public static async Task<WebApplication> StartAsync(string[] args, Action<WebApplicationBuilder> configure = null)
     {
-        var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
+        //the host's own assembly holds its pages and views, also when another program (a test) starts it
+        var builder = WebApplication.CreateBuilder(new WebApplicationOptions
+        {
+            Args = args,
+            ApplicationName = typeof(StandInHost).Assembly.GetName().Name,
+            ContentRootPath = AppContext.BaseDirectory
+        });
         configure?.Invoke(builder);
         var configuration = builder.Configuration;
 

@@ -35,9 +35,7 @@ public sealed class JobHost : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        //the host's own pages are found through its application name, as when it runs as its own program
-        App = await StandInHost.StartAsync(["--Urls=http://127.0.0.1:0", "--KlarnaStandIn:Port=0", "--Host:DatabaseFile=" + Database,
-            "--applicationName=Host", "--Logging:LogLevel:Default=Warning"]);
+        App = await StandInHost.StartAsync(["--Urls=http://127.0.0.1:0", "--KlarnaStandIn:Port=0", "--Host:DatabaseFile=" + Database, "--Logging:LogLevel:Default=Warning"]);
         Klarna = App.Services.GetRequiredService<KlarnaStandIn>();
         var thumbprint = Klarna.Certificate.GetCertHashString();
         var cookies = new System.Net.CookieContainer();

@@ -35,10 +35,15 @@ public class AdminJobTests(JobHost host)
             TableExists()
         ];
 
-        await host.PostAsync("admin/plugin/uninstall");
-        Assert.All(await InstalledPartsAsync(), Assert.False);
-
-        await host.PostAsync("admin/plugin/install");
+        try
+        {
+            await host.PostAsync("admin/plugin/uninstall");
+            Assert.All(await InstalledPartsAsync(), Assert.False);
+        }
+        finally
+        {
+            await host.PostAsync("admin/plugin/install");
+        }
         Assert.All(await InstalledPartsAsync(), Assert.True);
         Assert.Equal(KlarnaIntegrationType.Widget, (await SettingsAsync()).IntegrationType);
     }

@@ -403,6 +403,10 @@ public class KlarnaCheckoutProcessor : BasePlugin, IPaymentMethod
         };
         await _settingService.SaveSettingAsync(settings);
 
+        // The trial starts with the first install; uninstalling keeps its start
+        if (await _settingService.GetSettingByKeyAsync<DateTime?>(KlarnaDefaults.TrialStartSettingKey) == null)
+            await _settingService.SetSettingAsync(KlarnaDefaults.TrialStartSettingKey, DateTime.UtcNow);
+
         // Enable the plugin by default
         var paymentSettings = EngineContext.Current.Resolve<PaymentSettings>();
         if (!paymentSettings.ActivePaymentMethodSystemNames.Contains(PluginDescriptor.SystemName))

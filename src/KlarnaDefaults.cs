@@ -531,4 +531,28 @@ public static class KlarnaDefaults
         public const string ErrorMiddle = " could not be built (";
         public const string WarningEnd = "); one summary line is sent instead.";
     }
+
+    #region Licence
+
+    /// <summary>
+    /// Length of the trial period that starts when the plug-in is first installed
+    /// </summary>
+    public const int TrialPeriodDays = 30;
+
+    /// <summary>
+    /// Setting that keeps the trial's start (UTC); outside KlarnaCheckoutSettings, so uninstalling does not reset it
+    /// </summary>
+    public const string TrialStartSettingKey = "MelveVo.KlarnaCheckout.Licence.TrialStartUtc";
+
+    /// <summary>
+    /// The host's setting that names the licence server's address
+    /// </summary>
+    public const string LicenceServerSetting = "Licence:ServerUrl";
+
+    /// <summary>
+    /// Prefix of the licence messages' resource keys; the status name follows
+    /// </summary>
+    public const string LicenceMessageResourcePrefix = "MelveVo.KlarnaCheckout.Licence.";
+
+    #endregion
 }

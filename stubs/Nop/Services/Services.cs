@@ -58,6 +58,8 @@ namespace Nop.Services.Configuration
             where T : ISettings, new();
         Task DeleteSettingAsync<T>() where T : ISettings, new();
         Task ClearCacheAsync();
+        Task<T> GetSettingByKeyAsync<T>(string key, T defaultValue = default, int storeId = 0);
+        Task SetSettingAsync<T>(string key, T value, int storeId = 0);
     }
 
     public static class NopSettingsDefaults

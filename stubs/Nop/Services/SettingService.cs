@@ -31,6 +31,18 @@ namespace Nop.Services.Configuration
             data.Settings[(key, storeId)] = new Setting(key, value ?? string.Empty, storeId);
         }
 
+        public Task<T> GetSettingByKeyAsync<T>(string key, T defaultValue = default, int storeId = 0)
+        {
+            var setting = GetSetting(key, storeId);
+            return Task.FromResult(setting == null ? defaultValue : (T)StoredValue.To(setting.Value, typeof(T)));
+        }
+
+        public Task SetSettingAsync<T>(string key, T value, int storeId = 0)
+        {
+            SetSetting(key, StoredValue.From(value, typeof(T)), storeId);
+            return Task.CompletedTask;
+        }
+
         public Task<T> LoadSettingAsync<T>(int storeId = 0) where T : ISettings, new()
         {
             var settings = new T();

@@ -1,7 +1,8 @@
 // The host example: does nopCommerce's part in starting the plug-in, and no more. It registers the nopCommerce
 // stand-in's services (stubs/Nop), runs the plug-in's NopStartup, maps the plug-in's RouteProvider routes, the admin
 // area route and the host's own pages (HostPages.cs), starts the Klarna stand-in (stubs/Klarna) and points
-// nopCommerce's HTTP client at it, runs the plug-in's migration on a SQLite file, installs the plug-in and seeds one
+// nopCommerce's HTTP client at it, starts the licence server stand-in (stubs/Licence) and points the plug-in's licence
+// check at it, runs the plug-in's migration on a SQLite file, installs the plug-in and seeds one
 // store, a customer with addresses and a cart, and an admin. Not nopCommerce's code.
 using System.Reflection;
 using System.Text.Json;
@@ -31,6 +32,7 @@ using Nop.Services.Plugins;
 using Nop.Web.Framework.Infrastructure;
 using Nop.Web.Framework.Mvc.Routing;
 using Stubs.Klarna;
+using Stubs.Licence;
 
 namespace Stubs.Host;
 
@@ -43,7 +45,7 @@ public static class StandInHost
     /// Builds and starts the host with the settings of appsettings.json, the environment and <paramref name="args"/>
     /// (section "Start the host example" of README.md), then installs the plug-in and seeds the shop.
     /// <paramref name="configure"/> may change the builder (settings, services) before the app is built. The
-    /// stand-ins are services of the returned app: KlarnaStandIn and NopStandInData; app.Urls holds the store's address.
+    /// stand-ins are services of the returned app: KlarnaStandIn, LicenceStandIn and NopStandInData; app.Urls holds the store's address.
     /// </summary>
     public static async Task<WebApplication> StartAsync(string[] args, Action<WebApplicationBuilder> configure = null)
     {
@@ -61,6 +63,12 @@ public static class StandInHost
         var klarna = await KlarnaStandIn.StartAsync(klarnaSettings["ListenAddress"], klarnaSettings.GetValue<int>("Port"),
             klarnaSettings["Username"], klarnaSettings["Password"]);
         builder.Services.AddSingleton(_ => klarna);
+
+        //the plug-in's licence check asks the licence server the setting names: the stand-in, unless the setting is given
+        var licenceSettings = configuration.GetSection("LicenceStandIn");
+        var licence = await LicenceStandIn.StartAsync(licenceSettings["ListenAddress"], licenceSettings.GetValue<int>("Port"));
+        builder.Services.AddSingleton(_ => licence);
+        configuration[KlarnaDefaults.LicenceServerSetting] ??= licence.BaseAddress.ToString();
 
         //the shop's own data lives in memory (NopStandInData), so the plug-in's table starts empty with it
         var databaseFile = Path.GetFullPath(configuration["Host:DatabaseFile"], builder.Environment.ContentRootPath);

@@ -35,7 +35,7 @@ public sealed class JobHost : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        App = await StandInHost.StartAsync(["--Urls=http://127.0.0.1:0", "--KlarnaStandIn:Port=0", "--Host:DatabaseFile=" + Database, "--Logging:LogLevel:Default=Warning"]);
+        App = await StandInHost.StartAsync(["--Urls=http://127.0.0.1:0", "--KlarnaStandIn:Port=0", "--LicenceStandIn:Port=0", "--Host:DatabaseFile=" + Database, "--Logging:LogLevel:Default=Warning"]);
         Klarna = App.Services.GetRequiredService<KlarnaStandIn>();
         var thumbprint = Klarna.Certificate.GetCertHashString();
         var cookies = new System.Net.CookieContainer();

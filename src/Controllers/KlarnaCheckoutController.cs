@@ -238,7 +238,7 @@ public class KlarnaCheckoutController : BasePaymentController
 
             case KlarnaConfirmState.Pending:
             case KlarnaConfirmState.Busy:
-                var pendingMessage = await GetResourceAsync("MelveVo.Payments.KlarnaCheckout.Message.PaymentConfirmedNoOrder");
+                var pendingMessage = await GetResourceAsync("MelveVo.Payments.KlarnaCheckout.Message.PaymentPending");
                 return await AddErrorsAndReturnViewAsync(pendingMessage, backUrl, backText);
 
             default:
@@ -276,7 +276,7 @@ public class KlarnaCheckoutController : BasePaymentController
 
         var currentCustomer = await _workContext.GetCurrentCustomerAsync();
         var differentCustomer = currentCustomer == null || currentCustomer.Id != row.CustomerId;
-        var message = await GetResourceAsync(reason == KlarnaDefaults.CancelReasonAborted || reason == KlarnaDefaults.CancelReasonFailed ? "MelveVo.Payments.KlarnaCheckout.Message.PaymentCancelledAborted" : "MelveVo.Payments.KlarnaCheckout.Message.PaymentCancelledFailed");
+        var message = await GetResourceAsync(reason == KlarnaDefaults.CancelReasonAborted ? "MelveVo.Payments.KlarnaCheckout.Message.PaymentCancelledAborted" : "MelveVo.Payments.KlarnaCheckout.Message.PaymentCancelledFailed");
         var backUrl = differentCustomer || orderByGuid == null ? null : GetOrderDetailsUrl(orderByGuid.Id);
         var backText = await GetResourceAsync("MelveVo.Payments.KlarnaCheckout.Button.BackToOrderDetails");
         return await AddErrorsAndReturnViewAsync(message, backUrl, backText);

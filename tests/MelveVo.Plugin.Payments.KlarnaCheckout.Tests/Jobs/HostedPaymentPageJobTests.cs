@@ -1,6 +1,7 @@
 using System.Text;
 using System.Web;
 using MelveVo.Plugin.Payments.KlarnaCheckout.Domain;
+using MelveVo.Plugin.Payments.KlarnaCheckout.Helpers;
 using MelveVo.Plugin.Payments.KlarnaCheckout.Services;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -31,6 +32,18 @@ public class HostedPaymentPageJobTests(JobHost host)
         Assert.Equal($"/checkout/completed/{order.GetProperty("id")}", completed.RequestMessage.RequestUri.AbsolutePath);
         Assert.Equal("Authorized", (await JobHost.JsonAsync(completed)).GetProperty("paymentStatus").GetString());
         Assert.Equal("AUTHORIZED", (await host.KlarnaOrderAsync(await host.LatestOrderAsync())).GetProperty("status").GetString());
+    }
+
+    [Fact]
+    public async Task Buyer_whose_payment_Klarna_still_checks_is_told_it_is_pending()
+    {
+        host.Klarna.NextFraudStatus = KlarnaStatus.FraudPending;
+        var hpp = await host.StartHppAsync();
+
+        var page = await host.Browser.GetStringAsync(await host.OnHppAsync(hpp, "pay"));
+
+        Assert.Contains("Klarna has not confirmed the payment yet", page);
+        Assert.Equal("Pending", (await host.LatestOrderAsync()).GetProperty("paymentStatus").GetString());
     }
 
     [Fact]

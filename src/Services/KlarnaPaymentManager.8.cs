@@ -209,7 +209,9 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
         catch (Exception ex)
         {
             await logger.ErrorAsync($"Klarna refund error for order {order?.Id}: {ex.Message}", ex);
-            result.AddError(ex.InnerException?.Message ?? ex.Message);
+            // Once Klarna has refunded (the new status is set), a failure of the bookkeeping after it is only logged
+            if (result.NewPaymentStatus == PaymentStatus.Pending)
+                result.AddError(ex.InnerException?.Message ?? ex.Message);
         }
 
         return result;

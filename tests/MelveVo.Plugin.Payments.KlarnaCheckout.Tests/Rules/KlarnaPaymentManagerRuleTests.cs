@@ -1,8 +1,11 @@
+using MelveVo.Plugin.Payments.KlarnaCheckout.Data;
 using MelveVo.Plugin.Payments.KlarnaCheckout.Domain;
 using MelveVo.Plugin.Payments.KlarnaCheckout.Domain.Api;
 using MelveVo.Plugin.Payments.KlarnaCheckout.Helpers;
 using MelveVo.Plugin.Payments.KlarnaCheckout.Services;
+using Microsoft.Data.Sqlite;
 using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.Payments;
 using Nop.Services.Configuration;
 using Nop.Services.Payments;
 
@@ -15,12 +18,17 @@ public class KlarnaPaymentManagerRuleTests : IDisposable
     private readonly IKlarnaPaymentManager _manager;
     private readonly Order _order = new() { OrderGuid = Guid.NewGuid(), AuthorizationTransactionId = "k-1", CustomOrderNumber = "1001", OrderTotal = 100m };
     private string _klarnaOrder;
+    private Action _afterPost;
 
     public KlarnaPaymentManagerRuleTests()
     {
-        _host = new RuleHost(request => request.Method == HttpMethod.Get
-            ? FakeKlarnaHttp.Answer(200, _klarnaOrder)
-            : new HttpResponseMessage(System.Net.HttpStatusCode.Created) { Headers = { { "Capture-Id", "cap-2" } } });
+        _host = new RuleHost(request =>
+        {
+            if (request.Method == HttpMethod.Get)
+                return FakeKlarnaHttp.Answer(200, _klarnaOrder);
+            _afterPost?.Invoke();
+            return new HttpResponseMessage(System.Net.HttpStatusCode.Created) { Headers = { { "Capture-Id", "cap-2" } } };
+        });
         _host.Get<ISettingService>().SaveSettingAsync(new KlarnaCheckoutSettings
         {
             ApiUsername = "merchant", ApiPassword = "secret", UseSandbox = true, Region = KlarnaRegion.Europe
@@ -80,6 +88,25 @@ public class KlarnaPaymentManagerRuleTests : IDisposable
 
         Assert.Equal(sent > 0, result.Success);
         Assert.Equal(sent > 0 ? new[] { sent } : [], Posts().Select(body => KlarnaJson.Deserialize<KlarnaRefundRequest>(body).RefundedAmount));
+    }
+
+    [Fact]
+    public async Task A_refund_made_at_Klarna_is_reported_done_when_the_shop_fails_to_record_it()
+    {
+        await RowAsync();
+        _klarnaOrder = "{\"order_id\":\"k-1\",\"status\":\"CAPTURED\",\"order_amount\":10000,\"captured_amount\":10000}";
+        _afterPost = () =>
+        {
+            // the shop's database fails once Klarna has refunded
+            using var connection = new SqliteConnection(_host.ConnectionString);
+            connection.Open();
+            new SqliteCommand("DROP TABLE " + new NameCompatibility().TableNames[typeof(KlarnaTransaction)], connection).ExecuteNonQuery();
+        };
+
+        var result = await _manager.RefundAsync(new RefundPaymentRequest { Order = _order, AmountToRefund = 100m });
+
+        Assert.True(result.Success);
+        Assert.Equal(PaymentStatus.Refunded, result.NewPaymentStatus);
     }
 
     [Fact]

@@ -30,6 +30,8 @@ public sealed class RuleHost : IDisposable
 
     public FakeKlarnaHttp Http { get; }
 
+    public string ConnectionString => $"Data Source={_file}";
+
     public T Get<T>() => _scope.ServiceProvider.GetRequiredService<T>();
 
     public void Dispose()

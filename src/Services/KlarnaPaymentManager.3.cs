@@ -345,7 +345,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
     private async Task<decimal> ConvertFromPrimaryAsync(decimal amount, Currency currency)
     {
         var primary = await _currencyService.GetCurrencyByIdAsync(currencySettings.PrimaryStoreCurrencyId);
-        return amount * CurrencyRate(primary, currency);
+        return amount * CurrencyRate(currency, primary);
     }
 
     #endregion

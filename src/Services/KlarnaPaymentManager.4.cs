@@ -172,9 +172,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
         if (!IsDirectCapturePayment(paymentMethodType) || !await _orderProcessingService.CanMarkOrderAsPaidAsync(order))
             return;
 
-        order.PaymentStatusId = (int)PaymentStatus.Paid;
-        order.PaidDateUtc = DateTime.UtcNow;
-        await _orderService.UpdateOrderAsync(order);
+        await _orderProcessingService.MarkOrderAsPaidAsync(order);
     }
 
     private static string AppendQuery(string url, string parameter)

@@ -94,10 +94,10 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
         KlarnaOrder klarnaOrder,
         int languageId)
     {
-        klarnaOrder = klarnaOrder ?? await _klarnaApiClient.GetOrderAsync(
+        klarnaOrder = await _klarnaApiClient.GetOrderAsync(
             credentials,
             klarnaOrderId,
-            KlarnaDefaults.RequestTimeoutSeconds);
+            KlarnaDefaults.RequestTimeoutSeconds) ?? klarnaOrder;
 
         var status = klarnaOrder?.Status?.Trim();
 

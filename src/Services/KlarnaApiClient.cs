@@ -114,7 +114,7 @@ public class KlarnaApiClient : IKlarnaApiClient
                 Body = response.Content == null ? string.Empty : await response.Content.ReadAsStringAsync(cancellationTokenSource.Token),
                 CorrelationId = GetHeader(response, KlarnaDefaults.CorrelationHeader) ?? GetHeader(response, "x-request-id"),
                 CaptureId = GetHeader(response, "Capture-Id"),
-                RefundId = GetHeader(response, "Merchant-Reference"),
+                RefundId = GetHeader(response, "Refund-Id"),
                 Location = response.Headers.Location?.ToString() ?? GetHeader(response, "Location"),
                 RetryAfter = response.Headers.RetryAfter?.Delta
             };

@@ -385,7 +385,7 @@ public sealed partial class KlarnaStandIn
         var refund = new Refund { RefundId = NewId(), RefundedAmount = amount };
         order.Refunds.Add(refund);
         order.RefundedAmount += amount;
-        return Created(context, "Merchant-Reference", refund.RefundId);
+        return Created(context, "Refund-Id", refund.RefundId);
     });
 
     private Answer CancelOrder(HttpContext context, string body) => WithOrder(context, order =>

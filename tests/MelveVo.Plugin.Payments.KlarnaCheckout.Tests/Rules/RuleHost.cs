@@ -20,7 +20,7 @@ public sealed class RuleHost : IDisposable
     {
         Http = new FakeKlarnaHttp(klarna ?? (_ => FakeKlarnaHttp.Answer(404)));
         var plugin = typeof(KlarnaTransaction).Assembly;
-        var services = new ServiceCollection().AddNopStandIns($"Data Source={_file}", plugin);
+        var services = new ServiceCollection().AddNopStandIns(ConnectionString, plugin);
         new NopStartup().ConfigureServices(services, null);
         services.AddSingleton<IHttpClientFactory>(Http);
         _provider = services.BuildServiceProvider();

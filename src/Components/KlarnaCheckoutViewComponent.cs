@@ -81,7 +81,7 @@ public class KlarnaCheckoutViewComponent : NopViewComponent
             IsWidget = settings.IntegrationType == KlarnaIntegrationType.Widget
         };
 
-        var viewPath = await ResolveViewPathHelper.GetViewPathAsync("Members/");
+        var viewPath = await ResolveViewPathHelper.GetViewPathAsync("Views/PaymentInfo.cshtml");
 
         //license check
         LicenseStatus licenseStatus;

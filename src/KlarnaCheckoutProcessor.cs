@@ -122,7 +122,7 @@ public class KlarnaCheckoutProcessor : BasePlugin, IPaymentMethod
     {
         get
         {
-            return _klarnaCheckoutSettings.IntegrationType == Domain.KlarnaIntegrationType.Widget
+            return _klarnaCheckoutSettings.IntegrationType == KlarnaIntegrationType.Widget
                 ? PaymentMethodType.Standard
                 : PaymentMethodType.Redirection;
         }
@@ -147,7 +147,7 @@ public class KlarnaCheckoutProcessor : BasePlugin, IPaymentMethod
     public async Task<ProcessPaymentResult> ProcessPaymentAsync(ProcessPaymentRequest processPaymentRequest)
     {
         var settings = await _klarnaPaymentManager.LoadSettingsAsync(processPaymentRequest.StoreId);
-        if (settings.IntegrationType == Domain.KlarnaIntegrationType.HostedPaymentPage)
+        if (settings.IntegrationType == KlarnaIntegrationType.HostedPaymentPage)
             return new ProcessPaymentResult { NewPaymentStatus = PaymentStatus.Pending };
 
         try

@@ -19,7 +19,6 @@ using Nop.Services.Orders;
 using Nop.Services.Payments;
 using Nop.Services.Security;
 using IOrderService = Nop.Services.Orders.IOrderService;
-using PaymentProcessingUtilities = Nop.Core.Domain.Payments.PaymentStatus;
 
 namespace MelveVo.Plugin.Payments.KlarnaCheckout.Services
 {

@@ -45,7 +45,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
                 await transactionService.UpdateAsync(transaction);
             }
             await SaveOrderNoteAsync(order,
-                $"Captured payment using Klarna Order #{orderId}. Total amount captured {Helpers.KlarnaMoney.Format(klarnaOrder?.CapturedAmount ?? transaction?.AmountMinor ?? 0L, ResolveCurrency(klarnaOrder, transaction))}. Capture ID: {captureId}. Settlement Status: {KlarnaOrderIsFullyCaptured(transaction)}");
+                $"Captured payment using Klarna Order #{orderId}. Total amount captured {KlarnaMoney.Format(klarnaOrder?.CapturedAmount ?? transaction?.AmountMinor ?? 0L, ResolveCurrency(klarnaOrder, transaction))}. Capture ID: {captureId}. Settlement Status: {KlarnaOrderIsFullyCaptured(transaction)}");
 
             if (showDebugInfo)
                 await LogDebugAsync($"Capture: order #{order.Id}, Klarna order {orderId}, capture {captureId}, status {klarnaOrder?.Status}");

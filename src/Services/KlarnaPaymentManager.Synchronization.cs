@@ -206,7 +206,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
         var order = await GetOrderForTransactionAsync(row);
         if (order != null && !order.Deleted && order.PaymentStatus == PaymentStatus.Paid)
         {
-            KlarnaPaymentManager.FinalizePaidTransaction(row);
+            FinalizePaidTransaction(row);
             await transactionService.UpdateAsync(row);
             return;
         }

@@ -37,8 +37,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
 
             if (transaction is not null)
             {
-                var fresh = await transactionService.GetByIdAsync(transaction.Id) ?? transaction;
-                transaction = fresh;
+                transaction = await transactionService.GetByIdAsync(transaction.Id) ?? transaction;
                 ApplyOrderSnapshot(transaction, klarnaOrder);
                 transaction.CaptureId = captureId ?? transaction.CaptureId;
                 transaction.Status = KlarnaTransactionStatus.Captured;

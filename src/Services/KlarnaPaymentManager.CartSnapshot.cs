@@ -53,8 +53,6 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
             var (subTotal, _, _, _) = await _shoppingCartService.GetSubTotalAsync(cartItem, true);
             var (priceIncl, taxRate) = await _taxService.GetProductPriceAsync(product, subTotal, true, customer);
 
-            var items = snapshot.Items;
-
             var item = new KlarnaSnapshotItem
             {
                 Reference = cartItem.Id,
@@ -71,7 +69,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
                 IsGiftCard = product.IsGiftCard
             };
 
-            items.Add(item);
+            snapshot.Items.Add(item);
         }
 
         //cart totals
@@ -108,8 +106,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
             && await _shoppingCartService.ShoppingCartRequiresShippingAsync(cart);
 
         //payment fee
-        var paymentAdditionalHandlingFee = await paymentService.GetAdditionalHandlingFeeAsync(cart, PluginLog.SystemName);
-        var paymentAmount = paymentAdditionalHandlingFee;
+        var paymentAmount = await paymentService.GetAdditionalHandlingFeeAsync(cart, PluginLog.SystemName);
 
         var (paymentFeeIncl, paymentFeeTaxRate) = await _taxService.GetPaymentMethodAdditionalFeeAsync(
             paymentAmount, true, customer);

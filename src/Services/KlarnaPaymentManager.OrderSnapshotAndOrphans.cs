@@ -62,7 +62,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
                 ProductId = oi.ProductId,
                 Sku = productItem?.Sku,
                 // Item names go to Klarna in the order's language.
-                Name = productItem is { } productItem1 ? await _localizationService.GetLocalizedAsync(productItem1, p => p.Name, order.CustomerLanguageId, true, true) : null,
+                Name = productItem != null ? await _localizationService.GetLocalizedAsync(productItem, p => p.Name, order.CustomerLanguageId, true, true) : null,
                 Quantity = oi.Quantity,
                 UnitPriceInclTax = oi.UnitPriceInclTax,
                 UnitPriceExclTax = oi.UnitPriceExclTax,

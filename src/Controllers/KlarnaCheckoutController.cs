@@ -38,7 +38,7 @@ public class KlarnaCheckoutController : BasePaymentController
     private readonly ILocalizationService _localizationService;
     private readonly IWorkContext _workContext;
     private readonly Nop.Services.Helpers.IWebHelper _webHelper;
-    private readonly ILogger _orderNoteLogger;
+    private readonly ILogger _logger;
     private readonly bool _showDebugInfo;
     private readonly ZENDATRALogger _zendatraLogger;
 
@@ -61,7 +61,7 @@ public class KlarnaCheckoutController : BasePaymentController
         _localizationService = localizationService;
         _workContext = workContext;
         _webHelper = webHelper;
-        _orderNoteLogger = logger;
+        _logger = logger;
         _showDebugInfo = klarnaCheckoutSettings.showDebugInfo;
         _zendatraLogger = zendatraLogger;
     }
@@ -162,7 +162,7 @@ public class KlarnaCheckoutController : BasePaymentController
         }
         catch (KlarnaException exc)
         {
-            await _orderNoteLogger.ErrorAsync($"Klarna Checkout redirect failed for order {order.Id}: {exc.Message}", exc);
+            await _logger.ErrorAsync($"Klarna Checkout redirect failed for order {order.Id}: {exc.Message}", exc);
             await _klarnaPaymentManager.SaveOrderNoteAsync(order, "Klarna checkout could not be started: " + exc.Message, false);
 
             var starterMessage = exc.IsUnauthorized
@@ -177,7 +177,7 @@ public class KlarnaCheckoutController : BasePaymentController
         }
         catch (Exception exc)
         {
-            await _orderNoteLogger.ErrorAsync($"Klarna Checkout redirect failed for order {order.Id}: {exc.Message}", exc);
+            await _logger.ErrorAsync($"Klarna Checkout redirect failed for order {order.Id}: {exc.Message}", exc);
             var message = await GetResourceAsync("MelveVo.Payments.KlarnaCheckout.Message.UnexpectedError");
             return await AddErrorsAndReturnViewAsync(message, backUrl, backText);
         }
@@ -209,7 +209,7 @@ public class KlarnaCheckoutController : BasePaymentController
         }
         catch (Exception exc)
         {
-            await _orderNoteLogger.ErrorAsync($"Klarna Checkout return processing failed for order {orderGuid}: {exc.Message}", exc);
+            await _logger.ErrorAsync($"Klarna Checkout return processing failed for order {orderGuid}: {exc.Message}", exc);
             result = KlarnaConfirmResult.Of(KlarnaConfirmState.Pending, null, exc.Message);
         }
 
@@ -332,7 +332,7 @@ public class KlarnaCheckoutController : BasePaymentController
         }
         catch (Exception exc)
         {
-            await _orderNoteLogger.ErrorAsync($"Klarna Checkout hpp status processing failed for order {orderGuid}: {exc.Message}", exc);
+            await _logger.ErrorAsync($"Klarna Checkout hpp status processing failed for order {orderGuid}: {exc.Message}", exc);
         }
         return Ok();
     }
@@ -351,7 +351,7 @@ public class KlarnaCheckoutController : BasePaymentController
         }
         catch (Exception exc)
         {
-            await _orderNoteLogger.ErrorAsync($"Klarna Checkout notification processing failed for order {orderGuid}: {exc.Message}", exc);
+            await _logger.ErrorAsync($"Klarna Checkout notification processing failed for order {orderGuid}: {exc.Message}", exc);
             ok = false;
         }
         return ok ? Ok() : StatusCode(500);

@@ -296,9 +296,9 @@ public class KlarnaCheckoutSettingsController : BaseAdminController
         if (!klarnaPaymentManager.IsPublicUrl(klarnaPaymentManager.GetNotificationUrl(Guid.Empty)))
             Warning(await Localize("MelveVo.KlarnaCheckout.Settings.UrlNotPublic"));
 
-        var notConverterablePurchaseCountries = purchaseCountries.Where(c => KlarnaMarkets.Get(c)?.Region != klarnaCheckoutSettings.Region).ToList();
-        if (notConverterablePurchaseCountries.Any())
-            Warning(string.Format(await Localize("MelveVo.KlarnaCheckout.Settings.SPA.IgnoredMarkets"), string.Join(", ", notConverterablePurchaseCountries)));
+        var ignoredPurchaseCountries = purchaseCountries.Where(c => KlarnaMarkets.Get(c)?.Region != klarnaCheckoutSettings.Region).ToList();
+        if (ignoredPurchaseCountries.Any())
+            Warning(string.Format(await Localize("MelveVo.KlarnaCheckout.Settings.SPA.IgnoredMarkets"), string.Join(", ", ignoredPurchaseCountries)));
 
         var missingCurrencyMarkets = 0;
         foreach (var market in KlarnaMarkets.Available(klarnaCheckoutSettings.Region, klarnaCheckoutSettings.PurchaseCountries))

@@ -232,13 +232,13 @@ namespace MelveVo.Plugin.Payments.KlarnaCheckout.Helpers
                 return $"Order lines {sum} differs from order_amount {orderAmount}.";
 
             // Finns momsrader räknas deras belopp plus momsen på övriga rader; annars summan av radmomsen.
-            var goods = lines.Where(l => KlarnaStatus.Is(l.Type, KlarnaStatus.LineSalesTax)).ToList();
-            long goodsTax = goods.Count == 0
+            var salesTaxLines = lines.Where(l => KlarnaStatus.Is(l.Type, KlarnaStatus.LineSalesTax)).ToList();
+            long linesTax = salesTaxLines.Count == 0
                 ? lines.Sum(l => l.TotalTaxAmount)
-                : goods.Sum(l => l.TotalAmount) + lines.Where(l => !KlarnaStatus.Is(l.Type, KlarnaStatus.LineSalesTax)).Sum(l => l.TotalTaxAmount);
-            if (goodsTax < 0) return $"Order lines with summing moms_amount are negative ({goodsTax}).";
+                : salesTaxLines.Sum(l => l.TotalAmount) + lines.Where(l => !KlarnaStatus.Is(l.Type, KlarnaStatus.LineSalesTax)).Sum(l => l.TotalTaxAmount);
+            if (linesTax < 0) return $"Order lines with summing moms_amount are negative ({linesTax}).";
 
-            return orderTax != goodsTax ? $"The known order_tax {orderTax} differs from order_lines moms sum {goodsTax}." : null;
+            return orderTax != linesTax ? $"The known order_tax {orderTax} differs from order_lines moms sum {linesTax}." : null;
         }
     }
 }

@@ -22,8 +22,8 @@ public static class KlarnaLocaleHelper
         // Two-letter language code plus market country, e.g. en + GB
         if (language.Length == 2)
         {
-            var Locale = Find(language + "-" + market.Country);
-            if (Locale != null) return Locale;
+            var locale = Find(language + "-" + market.Country);
+            if (locale != null) return locale;
         }
 
         return  Find("en-" + market.Country)

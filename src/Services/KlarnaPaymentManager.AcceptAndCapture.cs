@@ -30,7 +30,7 @@ namespace MelveVo.Plugin.Payments.KlarnaCheckout.Services
 {
     public partial class KlarnaPaymentManager : IKlarnaPaymentManager
     {
-        public async Task<(bool Accepted, string OrderNumber, string ErrorMessage, KlarnaOrder Order)> AcceptAndCaptureAsync(
+        public async Task<(bool Accepted, string CaptureId, string ErrorMessage, KlarnaOrder Order)> AcceptAndCaptureAsync(
             KlarnaCredentials credentials,
             string klarnaOrderId,
             string reference,

@@ -54,7 +54,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
         if (address != default)
         {
             const int addressMaxLength = KlarnaDefaults.AddressFieldMaxLength;
-            var ISO2 = await GetTwoLetterCountryCodeAsync(address);
+            var countryCode = await GetTwoLetterCountryCodeAsync(address);
             klarnaAddress = new KlarnaAddress
             {
                 GivenName = KlarnaTextHelper.Truncate(address.FirstName, addressMaxLength),
@@ -65,8 +65,8 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
                 StreetAddress2 = KlarnaTextHelper.Truncate(address.Address2, addressMaxLength),
                 PostalCode = KlarnaTextHelper.Truncate(address.ZipPostalCode, KlarnaDefaults.PostalCodeMaxLength),
                 City = KlarnaTextHelper.Truncate(address.City, addressMaxLength),
-                Region = await BuildKlarnaStateAsync(address, ISO2),
-                Country = ISO2
+                Region = await BuildKlarnaStateAsync(address, countryCode),
+                Country = countryCode
             };
         }
 

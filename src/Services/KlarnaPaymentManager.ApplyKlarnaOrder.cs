@@ -81,7 +81,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
 
         if (KlarnaStatus.Is(apiStatus, KlarnaStatus.Captured) || KlarnaStatus.Is(apiStatus, KlarnaStatus.PartCaptured))
         {
-            var settleCoupons = previousStatus != KlarnaTransactionStatus.Authorized && previousStatus != KlarnaTransactionStatus.Captured;
+            var newlyPaid = previousStatus != KlarnaTransactionStatus.Authorized && previousStatus != KlarnaTransactionStatus.Captured;
             // An already refunded transaction should stay refunded when payment is re-confirmed.
             if (row.Status != KlarnaTransactionStatus.Refunded)
                 row.Status = KlarnaTransactionStatus.Captured;
@@ -100,7 +100,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
                     : "";
                 await SaveOrderNoteAsync(order, $"{GetPaymentMethodName(row)} — kupanden har dragits: {KlarnaMoney.Format(row.CapturedAmountMinor, row.CurrencyCode)}.{remaining}" + AdminInfo(row), false);
 
-                if (settleCoupons)
+                if (newlyPaid)
                     await MarkPaidWithPayByAsync(row.PaymentMethodType, order);
             }
             else if (!KlarnaStatus.Is(previousKlarnaStatus, apiStatus) && !string.IsNullOrWhiteSpace(previousKlarnaStatus))
@@ -115,15 +115,15 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
 
         if (KlarnaStatus.Is(apiStatus, KlarnaStatus.Cancelled) || KlarnaStatus.Is(apiStatus, KlarnaStatus.Expired))
         {
-            var cancelled = KlarnaStatus.Is(apiStatus, KlarnaStatus.Expired);
-            row.Status = cancelled ? KlarnaTransactionStatus.Expired : KlarnaTransactionStatus.Failed;
+            var expired = KlarnaStatus.Is(apiStatus, KlarnaStatus.Expired);
+            row.Status = expired ? KlarnaTransactionStatus.Expired : KlarnaTransactionStatus.Failed;
             await transactionService.UpdateAsync(row);
             if (!KlarnaStatus.Is(previousKlarnaStatus, apiStatus))
             {
-                var note = cancelled
+                var note = expired
                     ? $"{GetPaymentMethodName(row)} cancelled by Klarna{(row.ExpiresOnUtc.HasValue ? $" ({row.ExpiresOnUtc.Value:yyyy-MM-dd} UTC)" : "")}." + AdminInfo(row)
                     : string.Concat(GetPaymentMethodName(row), " declined by Klarna.", AdminInfo(row));
-                await SaveOrderNoteAsync(order, note, cancelled);
+                await SaveOrderNoteAsync(order, note, expired);
             }
 
             order = await _orderService.GetOrderByIdAsync(order.Id) ?? order;
@@ -151,7 +151,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
                 return KlarnaConfirmResult.Of(KlarnaConfirmState.Failed, order, row.Note);
             }
 
-            var pending = previousStatus != KlarnaTransactionStatus.Authorized && previousStatus != KlarnaTransactionStatus.Captured;
+            var newlyAuthorized = previousStatus != KlarnaTransactionStatus.Authorized && previousStatus != KlarnaTransactionStatus.Captured;
             row.Status = KlarnaTransactionStatus.Authorized;
             await transactionService.UpdateAsync(row);
             order = await UpdateOrderFromTransactionAsync(order, row);
@@ -159,14 +159,14 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
             if (_orderProcessingService.CanMarkOrderAsAuthorized(order))
                 await _orderProcessingService.MarkAsAuthorizedAsync(order);
 
-            if (pending)
+            if (newlyAuthorized)
             {
                 var validUntil = row.ExpiresOnUtc.HasValue ? $" (giltig till {row.ExpiresOnUtc.Value:yyyy-MM-dd} UTC)" : "";
                 await SaveOrderNoteAsync(order, $"{GetPaymentMethodName(row)} är godkänd{validUntil}. Beloppet dras när ordern levereras." + AdminInfo(row), false);
                 await MarkPaidWithPayByAsync(row.PaymentMethodType, order);
             }
 
-            if (pending && settings.TransactMode == TransactMode.AuthorizeAndCapture)
+            if (newlyAuthorized && settings.TransactMode == TransactMode.AuthorizeAndCapture)
             {
                 var (success, captureId, captureError, capturedOrder) =
                     await AcceptAndCaptureAsync(credentials, row.KlarnaOrderId, order.CustomOrderNumber, klarnaOrder, order.CustomerLanguageId);

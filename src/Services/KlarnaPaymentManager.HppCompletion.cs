@@ -254,19 +254,19 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
     }
 
     /// <summary>
-    /// Snaps an amount to the nearest order total when it lies within 0.5 of it;
-    /// otherwise the amount is returned unchanged.
+    /// Snaps a derived tax rate to the nearest of the order's tax rates when it lies within 0.5 of it;
+    /// otherwise the rate is returned unchanged.
     /// </summary>
-    private static decimal UnifyTaxRate(decimal amount, IList<decimal> orderTotals)
+    private static decimal UnifyTaxRate(decimal amount, IList<decimal> taxRates)
     {
         var derived = amount;
 
-        if (orderTotals is null || !orderTotals.Any())
+        if (taxRates is null || !taxRates.Any())
         {
             return derived;
         }
 
-        var nearest = orderTotals.OrderBy(r => Math.Abs(r - derived)).First();
+        var nearest = taxRates.OrderBy(r => Math.Abs(r - derived)).First();
 
         return Math.Abs(nearest - derived) <= 0.5m ? nearest : derived;
     }

@@ -517,11 +517,11 @@ public static class KlarnaDefaults
 
         public const string PriceNote = "Converted ";
         public const string TotalFormat = "0.00";
-        public const string Start = " to ";
-        public const string Middle = " at rate ";
+        public const string To = " to ";
+        public const string AtRate = " at rate ";
         public const string RateFormat = "0.########";
-        public const string RateSuffix = " for market ";
-        public const string DebugClosing = ".";
+        public const string ForMarket = " for market ";
+        public const string FullStop = ".";
 
         public const string DebugStart = "Klarna order lines for ";
         public const string DebugMiddle = " needed a rounding line of ";

@@ -55,8 +55,8 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
         quote.ConversionNote = !converted
             ? null
             : KlarnaDefaults.Resources.PriceNote
-            + orderTotal.ToString(KlarnaDefaults.Resources.TotalFormat) + KlarnaDefaults.Resources.Start + KlarnaMoney.Format(amountMinor, market.Currency) + KlarnaDefaults.Resources.Middle
-            + rate.ToString(KlarnaDefaults.Resources.RateFormat) + KlarnaDefaults.Resources.RateSuffix + market.Country + KlarnaDefaults.Resources.DebugClosing;
+            + orderTotal.ToString(KlarnaDefaults.Resources.TotalFormat) + KlarnaDefaults.Resources.To + KlarnaMoney.Format(amountMinor, market.Currency) + KlarnaDefaults.Resources.AtRate
+            + rate.ToString(KlarnaDefaults.Resources.RateFormat) + KlarnaDefaults.Resources.ForMarket + market.Country + KlarnaDefaults.Resources.FullStop;
 
         List<KlarnaOrderLine> lines = null;
         long taxMinor = 0;
@@ -75,7 +75,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
                     taxMinor = lineTaxMinor;
                     if (showDebugInfo && roundingMinor != 0)
                         await LogDebugAsync(KlarnaDefaults.Resources.DebugStart + snapshot.Label + KlarnaDefaults.Resources.DebugMiddle + KlarnaMoney.Format(roundingMinor, market.Currency)
-                            + KlarnaDefaults.Resources.Start + KlarnaMoney.Format(amountMinor, market.Currency) + KlarnaDefaults.Resources.DebugClosing);
+                            + KlarnaDefaults.Resources.To + KlarnaMoney.Format(amountMinor, market.Currency) + KlarnaDefaults.Resources.FullStop);
                 }
                 else
                     await logger.WarningAsync(KlarnaDefaults.Resources.WarningStart + snapshot.Label + KlarnaDefaults.Resources.WarningMiddle + rejection + KlarnaDefaults.Resources.WarningEnd);

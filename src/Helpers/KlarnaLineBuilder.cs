@@ -73,7 +73,7 @@ namespace MelveVo.Plugin.Payments.KlarnaCheckout.Helpers
                 long rateBp = showIncl ? RateBp(item.TaxRate) : 0;
 
                 // gåvokort > fysisk vara (leveranspliktig) > digital vara
-                string type = item.IsGiftCard ? "gift_card"
+                string type = item.IsGiftCard ? KlarnaStatus.LineGiftCard
                     : item.IsShipEnabled ? KlarnaStatus.LinePhysical : KlarnaStatus.LineDigital;
 
                 string reference = KlarnaTextHelper.Truncate(item.Sku, KlarnaDefaults.ReferenceMaxLength) ?? item.ProductId.ToString(CultureInfo.InvariantCulture);
@@ -127,7 +127,7 @@ namespace MelveVo.Plugin.Payments.KlarnaCheckout.Helpers
             if (shippingM > 0L)
             {
                 long shippingBp = showIncl ? RateBp(snapshot.ShippingTaxRate) : 0;
-                lines.Add(Service("shipping_fee", Name(snapshot.ShippingMethod, texts.Shipping),
+                lines.Add(Service(KlarnaStatus.LineShippingFee, Name(snapshot.ShippingMethod, texts.Shipping),
                     shippingM, shippingBp, showIncl ? Tax(shippingM, shippingBp) : 0));
             }
 
@@ -163,13 +163,13 @@ namespace MelveVo.Plugin.Payments.KlarnaCheckout.Helpers
             {
                 long giftCardM = M(giftCard);
                 if (giftCardM > 0L)
-                    lines.Add(Service("gift_card", Name(texts.GiftCard, "Gift card"), -giftCardM, 0, 0));
+                    lines.Add(Service(KlarnaStatus.LineGiftCard, Name(texts.GiftCard, "Gift card"), -giftCardM, 0, 0));
             }
 
             long rewardPointsM = M(snapshot.RewardPointsAmount);
             if (rewardPointsM > 0L)
             {
-                lines.Add(Service("store_credit", Name(texts.RewardPoints, "Reward points"),
+                lines.Add(Service(KlarnaStatus.LineStoreCredit, Name(texts.RewardPoints, "Reward points"),
                     -rewardPointsM, 0, 0));
             }
 

@@ -75,7 +75,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
             }
 
             string token = null;
-            if (session is not null && KlarnaStatus.Is(session.Status, "COMPLETED"))
+            if (session is not null && KlarnaStatus.Is(session.Status, KlarnaStatus.HppCompleted))
             {
                 token = session.AuthorizationToken;
             }
@@ -193,7 +193,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
 
         await LogAsync($"Callback {DescribePurchase(row)} (event '{callback?.EventId}'): stav {callback?.Session?.Status}");
 
-        if (KlarnaStatus.Is(callback?.Session?.Status, "COMPLETED"))
+        if (KlarnaStatus.Is(callback?.Session?.Status, KlarnaStatus.HppCompleted))
         {
             var result = await CompleteHppAsync(row, null, true);
             await LogAsync($"Callback {DescribePurchase(row)}: {result.State}, {result.Message}");

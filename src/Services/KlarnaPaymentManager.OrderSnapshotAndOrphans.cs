@@ -107,12 +107,12 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
             actions.Add("refunded " + KlarnaMoney.Format(refundAmount, klarnaOrder.PurchaseCurrency ?? row.CurrencyCode));
         }
 
-        if (KlarnaStatus.Is(klarnaOrder.Status, "AUTHORIZED"))
+        if (KlarnaStatus.Is(klarnaOrder.Status, KlarnaStatus.Authorized))
         {
             await _klarnaApiClient.CancelOrderAsync(credentials, row.KlarnaOrderId, KlarnaTextHelper.IdempotencyKey("orphan-cancel:" + row.KlarnaOrderId));
             actions.Add("cancelled authorization");
         }
-        else if (KlarnaStatus.Is(klarnaOrder.Status, "PART_CAPTURED") && klarnaOrder.RemainingAuthorizedAmount > 0)
+        else if (KlarnaStatus.Is(klarnaOrder.Status, KlarnaStatus.PartCaptured) && klarnaOrder.RemainingAuthorizedAmount > 0)
         {
             await _klarnaApiClient.ReleaseRemainingAuthorizationAsync(credentials, row.KlarnaOrderId, KlarnaTextHelper.IdempotencyKey("orphan-release:" + row.KlarnaOrderId));
             actions.Add("released remaining authorization");

@@ -196,7 +196,7 @@ public class KlarnaTransactionService(IRepository<KlarnaTransaction> transaction
                 transaction.UpdatedOnUtc < beforeUtc)
             .OrderBy(transaction => transaction.UpdatedOnUtc)
             .ThenBy(transaction => transaction.Id)
-            .Take(maxCount > 0 ? maxCount : 20)
+            .Take(maxCount > 0 ? maxCount : KlarnaDefaults.OrphanBatchSize)
             .ToListAsync();
     }
     public virtual async Task<IList<KlarnaTransaction>> GetOpenHppAsync(DateTime fromUtc, DateTime toUtc, int maxCount)
@@ -214,7 +214,7 @@ public class KlarnaTransactionService(IRepository<KlarnaTransaction> transaction
                 transaction.CreatedOnUtc >= fromUtc && transaction.CreatedOnUtc <= toUtc)
             .OrderBy(transaction => transaction.UpdatedOnUtc)
             .ThenBy(transaction => transaction.Id)
-            .Take(maxCount > 0 ? maxCount : 30)
+            .Take(maxCount > 0 ? maxCount : KlarnaDefaults.TaskBatchSize)
             .ToListAsync();
     }
 
@@ -231,7 +231,7 @@ public class KlarnaTransactionService(IRepository<KlarnaTransaction> transaction
                 transaction.UpdatedOnUtc < beforeUtc)
             .OrderBy(transaction => transaction.UpdatedOnUtc)
             .ThenBy(transaction => transaction.Id)
-            .Take(maxCount > 0 ? maxCount : 30)
+            .Take(maxCount > 0 ? maxCount : KlarnaDefaults.TaskBatchSize)
             .ToListAsync();
     }
 
@@ -251,7 +251,7 @@ public class KlarnaTransactionService(IRepository<KlarnaTransaction> transaction
                 (!transaction.ExpiryWarned || transaction.ExpiresOnUtc < now))
             .OrderBy(transaction => transaction.ExpiresOnUtc)
             .ThenBy(transaction => transaction.Id)
-            .Take(maxCount > 0 ? maxCount : 30)
+            .Take(maxCount > 0 ? maxCount : KlarnaDefaults.TaskBatchSize)
             .ToListAsync();
     }
 

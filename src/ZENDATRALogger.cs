@@ -29,7 +29,7 @@ public class ZENDATRALogger
             if (fileName.Length == 0)
                 fileName = "KlarnaCheckout";
 
-            _logFile = Nop.Core.Infrastructure.EngineContext.Current.Resolve<Nop.Core.Infrastructure.INopFileProvider>()
+            _logFile = EngineContext.Current.Resolve<INopFileProvider>()
                 .MapPath("/" + fileName + ".log");
         }
 
@@ -49,7 +49,7 @@ public class ZENDATRALogger
 
             message = $"{DateTime.Now:G} {Environment.NewLine} {message}";
 
-            await ZENDATRALogger._logFileLock.WaitAsync();
+            await _logFileLock.WaitAsync();
             try
             {
                 var logFile = new FileInfo(GetLogFileName());
@@ -65,7 +65,7 @@ public class ZENDATRALogger
             }
             finally
             {
-                ZENDATRALogger._logFileLock.Release();
+                _logFileLock.Release();
             }
         }
         catch
@@ -79,7 +79,7 @@ public class ZENDATRALogger
     /// </summary>
     public void ClearLogFile()
     {
-        ZENDATRALogger._logFileLock.Wait();
+        _logFileLock.Wait();
         try
         {
             var logFile = new FileInfo(GetLogFileName());
@@ -92,7 +92,7 @@ public class ZENDATRALogger
         }
         finally
         {
-            ZENDATRALogger._logFileLock.Release();
+            _logFileLock.Release();
         }
     }
 
@@ -106,7 +106,7 @@ public class ZENDATRALogger
     /// </summary>
     public async Task<byte[]?> ReadAllBytesAsync()
     {
-        await ZENDATRALogger._logFileLock.WaitAsync();
+        await _logFileLock.WaitAsync();
         try
         {
             var file = GetLogFileName();
@@ -121,7 +121,7 @@ public class ZENDATRALogger
         }
         finally
         {
-            ZENDATRALogger._logFileLock.Release();
+            _logFileLock.Release();
         }
     }
 

@@ -29,12 +29,12 @@ public static class KlarnaOrderLock
     public static async Task<Handle> LockAsync(Guid orderGuid, int timeoutMs = 30000)
     {
         KlarnaOrderLockEntry entry;
-        lock (KlarnaOrderLock.Registry)
+        lock (Registry)
         {
-            if (!KlarnaOrderLock.Locks.TryGetValue(orderGuid, out entry))
+            if (!Locks.TryGetValue(orderGuid, out entry))
             {
                 entry = new KlarnaOrderLockEntry();
-                KlarnaOrderLock.Locks[orderGuid] = entry;
+                Locks[orderGuid] = entry;
             }
             entry.RefCount++;
         }
@@ -49,7 +49,7 @@ public static class KlarnaOrderLock
     private static void Release(Guid orderGuid, KlarnaOrderLockEntry entry, bool entered)
     {
         if (entered) entry.Gate.Release();
-        lock (KlarnaOrderLock.Registry)
+        lock (Registry)
         {
             entry.RefCount--;
             if (entry.RefCount <= 0 && Locks.TryGetValue(orderGuid, out var cur) && ReferenceEquals(cur, entry))
@@ -72,7 +72,7 @@ public static class KlarnaOrderLock
         {
             if (_done) return;
             _done = true;
-            KlarnaOrderLock.Release(_orderGuid, _entry, Entered);
+            Release(_orderGuid, _entry, Entered);
         }
     }
 }

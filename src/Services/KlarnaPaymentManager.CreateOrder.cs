@@ -55,7 +55,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
     /// </summary>
     private async Task<(Currency CheckoutCurrency, decimal RateToBase, bool Converted)?> GetCheckoutCurrencyAsync(KlarnaMarket market, KlarnaCheckoutSettings settings)
     {
-        Currency primary = await _currencyService.GetPrimaryStoreCurrencyAsync();
+        Currency primary = await _currencyService.GetCurrencyByIdAsync(currencySettings.PrimaryStoreCurrencyId);
         Currency working = await workContext.GetWorkingCurrencyAsync();
 
         if (working != null && CurrencyCodesEqual(working.CurrencyCode, market.Currency))

@@ -139,15 +139,13 @@ namespace Nop.Services.Directory
             Task.FromResult(data.Find(data.StateProvinces, stateProvinceId));
     }
 
-    public class CurrencyService(NopStandInData data, CurrencySettings currencySettings) : ICurrencyService
+    public class CurrencyService(NopStandInData data) : ICurrencyService
     {
         public Task<Currency> GetCurrencyByIdAsync(int currencyId) => Task.FromResult(data.Find(data.Currencies, currencyId));
 
         public Task<Currency> GetCurrencyByCodeAsync(string currencyCode) =>
             Task.FromResult(data.Where(data.Currencies, c => string.Equals(c.CurrencyCode, currencyCode, StringComparison.OrdinalIgnoreCase))
                 .FirstOrDefault());
-
-        public Task<Currency> GetPrimaryStoreCurrencyAsync() => GetCurrencyByIdAsync(currencySettings.PrimaryStoreCurrencyId);
     }
 }
 

@@ -90,7 +90,6 @@ namespace Nop.Services.Directory
     {
         Task<Currency> GetCurrencyByIdAsync(int currencyId);
         Task<Currency> GetCurrencyByCodeAsync(string currencyCode);
-        Task<Currency> GetPrimaryStoreCurrencyAsync();
     }
 
     public interface IStateProvinceService

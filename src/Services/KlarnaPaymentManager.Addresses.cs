@@ -1,6 +1,7 @@
 using MelveVo.Plugin.Payments.KlarnaCheckout.Domain;
 using MelveVo.Plugin.Payments.KlarnaCheckout.Domain.Api;
 using MelveVo.Plugin.Payments.KlarnaCheckout.Helpers;
+using Nop.Core.Domain.Common;
 
 namespace MelveVo.Plugin.Payments.KlarnaCheckout.Services;
 
@@ -48,7 +49,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
     /// <param name="address">Address object containing address details.</param>
     /// <param name="fallbackEmail">E-mail used when the address has none.</param>
     /// <returns>Task that represents the asynchronous operation.</returns>
-    private async Task<KlarnaAddress?> CreateKlarnaAddressAsync(Nop.Core.Domain.Common.Address? address, string fallbackEmail)
+    private async Task<KlarnaAddress?> CreateKlarnaAddressAsync(Address? address, string fallbackEmail)
     {
         KlarnaAddress? klarnaAddress = null;
         if (address != default)
@@ -80,8 +81,8 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
     /// <param name="shippingAddress">Shipping address.</param>
     /// <param name="email">E-mail used when an address has none.</param>
     /// <returns>Authorization data.</returns>
-    private async Task<KlarnaAuthorizeData> CreateAuthorizeDataAsync(Nop.Core.Domain.Common.Address billingAddress,
-        Nop.Core.Domain.Common.Address? shippingAddress, string email)
+    private async Task<KlarnaAuthorizeData> CreateAuthorizeDataAsync(Address billingAddress,
+        Address? shippingAddress, string email)
     {
         var data = new KlarnaAuthorizeData();
         data.BillingAddress = await CreateKlarnaAddressAsync(billingAddress, email);

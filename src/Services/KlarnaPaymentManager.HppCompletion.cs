@@ -5,6 +5,8 @@ using System.Threading.Tasks;
 using MelveVo.Plugin.Payments.KlarnaCheckout.Domain;
 using MelveVo.Plugin.Payments.KlarnaCheckout.Domain.Api;
 using MelveVo.Plugin.Payments.KlarnaCheckout.Helpers;
+using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.Payments;
 using Nop.Services.Orders;
 
 namespace MelveVo.Plugin.Payments.KlarnaCheckout.Services;
@@ -114,8 +116,8 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
 
         //re-read the order: a buyer cancel may have changed it while the session completed in the background
         order = await _orderService.GetOrderByIdAsync(order.Id) ?? order;
-        if (order.PaymentStatus != Nop.Core.Domain.Payments.PaymentStatus.Pending
-            || order.OrderStatus == Nop.Core.Domain.Orders.OrderStatus.Cancelled)
+        if (order.PaymentStatus != PaymentStatus.Pending
+            || order.OrderStatus == OrderStatus.Cancelled)
         {
             //too late - release the authorization
             try
@@ -127,7 +129,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
                 await LogAsync($"Klarna HPP order {DescribePurchase(row)}: uvolnění autorizace po zrušení orderu selhalo ({ex.Message})");
             }
 
-            var cancelled = order.OrderStatus == Nop.Core.Domain.Orders.OrderStatus.Cancelled;
+            var cancelled = order.OrderStatus == OrderStatus.Cancelled;
 
             row.Status = KlarnaTransactionStatus.Abandoned;
             row.AuthorizationToken = null;
@@ -135,9 +137,9 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
             await transactionService.UpdateAsync(row);
             await SaveOrderNoteAsync(order, $"Klarna HPP: order {DescribePurchase(row)} mezitím {(cancelled ? "zrušen" : "uzavřen")} – autorizace uvolněna bez založení platby (session {row.HppSessionId}){AdminInfo(row)}", true);
 
-            return KlarnaConfirmResult.Of(order.PaymentStatus == Nop.Core.Domain.Payments.PaymentStatus.Paid
+            return KlarnaConfirmResult.Of(order.PaymentStatus == PaymentStatus.Paid
                 ? KlarnaConfirmState.Paid
-                : order.PaymentStatus == Nop.Core.Domain.Payments.PaymentStatus.Authorized
+                : order.PaymentStatus == PaymentStatus.Authorized
                     ? KlarnaConfirmState.Authorized
                     : KlarnaConfirmState.NotPaid, order, null);
         }
@@ -205,7 +207,7 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
     /// authorizations, so buyers can never confirm a cancelled order. Already captured payments
     /// are left for the shop (and Klarna Merchant Portal) to refund.
     /// </summary>
-    public virtual async Task HandleOrderCancelledAsync(Nop.Core.Domain.Orders.Order order)
+    public virtual async Task HandleOrderCancelledAsync(Order order)
     {
         if (order is null)
         {
@@ -246,8 +248,8 @@ public partial class KlarnaPaymentManager : IKlarnaPaymentManager
         }
 
         if (!string.IsNullOrWhiteSpace(order.AuthorizationTransactionId)
-            && (order.PaymentStatus == Nop.Core.Domain.Payments.PaymentStatus.Authorized
-                || order.PaymentStatus == Nop.Core.Domain.Payments.PaymentStatus.Pending))
+            && (order.PaymentStatus == PaymentStatus.Authorized
+                || order.PaymentStatus == PaymentStatus.Pending))
         {
             await SaveOrderNoteAsync(order, $"Klarna HPP: order ručně zrušen – pokud byla platba již zachycena, je ji potřeba vrátit v Merchant Portálu (order_id {order.AuthorizationTransactionId}).", false);
         }

@@ -132,7 +132,7 @@ public class KlarnaCheckoutViewComponent : NopViewComponent
 
         if (!model.IsWidget)
         {
-            model.RedirectionTip = await GetLocaleAsync(settings, store.Id);
+            model.RedirectionTip = await GetRedirectionTipAsync(settings, store.Id);
 
             return await ViewAsync(viewPath, model);
         }
@@ -211,7 +211,7 @@ public class KlarnaCheckoutViewComponent : NopViewComponent
         return await ViewAsync(viewPath, model);
     }
 
-    private async Task<string> GetLocaleAsync(KlarnaCheckoutSettings settings, int storeId)
+    private async Task<string> GetRedirectionTipAsync(KlarnaCheckoutSettings settings, int storeId)
     {
         //custom language tip for redirect button
         var language = await _workContext.GetWorkingLanguageAsync();

@@ -1,5 +1,5 @@
 namespace MelveVo.Plugin.Payments.KlarnaCheckout;
 public static class ResolveViewPathHelper
 {
-    public static Task<string> GetViewPathAsync(string relativePath) => Task.FromResult(PluginLog.Folder + "/" + (relativePath.EndsWith('/') ? relativePath + "Default.cshtml" : relativePath));
+    public static Task<string> GetViewPathAsync(string relativePath) => Task.FromResult(PluginLog.Folder + "/" + relativePath);
 }

@@ -26,7 +26,6 @@ using Nop.Services.Plugins;
 using Nop.Services.ScheduleTasks;
 using Nop.Services.Tax;
 using Nop.Web.Framework.Mvc.Routing;
-using Nop.Web.Framework.Themes;
 
 namespace Nop.Web.Framework.Infrastructure;
 
@@ -49,7 +48,6 @@ public static class NopStandInServiceCollectionExtensions
         services.AddScoped(typeof(IRepository<>), typeof(SqliteRepository<>));
         services.AddSingleton<IStaticCacheManager, MemoryCacheManager>();
         services.AddSingleton<INopFileProvider, NopFileProvider>();
-        services.AddSingleton<IThemeContext, ThemeContext>();
 
         services.AddScoped<IStoreContext, StoreContext>();
         services.AddScoped<IWorkContext, WorkContext>();

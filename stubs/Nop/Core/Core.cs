@@ -52,8 +52,6 @@ namespace Nop.Core.Caching
 
     public interface IStaticCacheManager
     {
-        CacheKey PrepareKeyForDefaultCache(CacheKey cacheKey, params object[] cacheKeyParameters);
-        Task<T> GetAsync<T>(CacheKey key, Func<Task<T>> acquire);
         Task RemoveAsync(CacheKey cacheKey, params object[] cacheKeyParameters);
     }
 }
@@ -91,6 +89,5 @@ namespace Nop.Core.Infrastructure
     public interface INopFileProvider
     {
         string MapPath(string path);
-        bool FileExists(string filePath);
     }
 }

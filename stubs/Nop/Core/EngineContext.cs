@@ -39,6 +39,4 @@ public class NopFileProvider : INopFileProvider
         path = path.Replace("~/", string.Empty).TrimStart('/').Replace('/', Path.DirectorySeparatorChar);
         return Path.Combine(_root, path);
     }
-
-    public bool FileExists(string filePath) => File.Exists(filePath);
 }

@@ -108,12 +108,6 @@ namespace Nop.Core.Caching
     /// <summary>A process-wide cache whose keys are CacheKey patterns filled with their parameters.</summary>
     public class MemoryCacheManager(IMemoryCache memoryCache) : IStaticCacheManager
     {
-        public CacheKey PrepareKeyForDefaultCache(CacheKey cacheKey, params object[] cacheKeyParameters) =>
-            new(string.Format(cacheKey.Key, cacheKeyParameters ?? Array.Empty<object>()), cacheKey.Prefixes.ToArray());
-
-        public async Task<T> GetAsync<T>(CacheKey key, Func<Task<T>> acquire) =>
-            await memoryCache.GetOrCreateAsync(key.Key.ToLowerInvariant(), _ => acquire());
-
         public Task RemoveAsync(CacheKey cacheKey, params object[] cacheKeyParameters)
         {
             memoryCache.Remove(string.Format(cacheKey.Key, cacheKeyParameters ?? Array.Empty<object>()).ToLowerInvariant());

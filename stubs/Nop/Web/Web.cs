@@ -87,20 +87,6 @@ namespace Nop.Web.Framework.Controllers
     }
 }
 
-namespace Nop.Web.Framework.Themes
-{
-    public interface IThemeContext
-    {
-        Task<string> GetWorkingThemeNameAsync();
-    }
-
-    /// <summary>The stand-in store has one theme.</summary>
-    public class ThemeContext : IThemeContext
-    {
-        public Task<string> GetWorkingThemeNameAsync() => Task.FromResult("DefaultClean");
-    }
-}
-
 namespace Nop.Web.Areas.Admin.Controllers
 {
     [Area(Nop.Web.Framework.AreaNames.ADMIN)]
